@@ -1,0 +1,16 @@
+using System;
+
+namespace Galsatec.Exceptions
+{
+    /// <summary>
+    /// Carries no message or inner exception, so callers must tell this case apart by its type
+    /// alone.
+    /// </summary>
+    [Serializable]
+    internal class GalsatecPasswordIncorrectException : Exception
+    {
+        public GalsatecPasswordIncorrectException()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Galsatec
+{
+    /// <summary>
+    /// Holds no members.
+    /// </summary>
+    internal static class GalsatecBuildConstants
+    {
+    }
+}

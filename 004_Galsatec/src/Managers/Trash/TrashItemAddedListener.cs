@@ -1,0 +1,7 @@
+namespace Galsatec.Managers.Trash
+{
+    /// <summary>
+    /// Receives the single TrashItem that was added.
+    /// </summary>
+    delegate void TrashItemAddedListener(TrashItem trashItem);
+}

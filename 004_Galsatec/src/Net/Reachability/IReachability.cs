@@ -1,0 +1,7 @@
+namespace Galsatec.Net.Reachability
+{
+    /// <summary>
+    /// isAvailable reports the current reachability.
+    /// </summary>
+    public delegate void ReachabilityCallback(bool isAvailable);
+}

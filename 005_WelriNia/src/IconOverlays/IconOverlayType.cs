@@ -1,0 +1,9 @@
+namespace WelriNia.IconOverlays
+{
+    internal enum IconOverlayType
+    {
+        Green,
+        Amber,
+        Red
+    }
+}
