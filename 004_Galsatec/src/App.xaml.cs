@@ -26,7 +26,6 @@ using Galsatec.Models;
 using Galsatec.Properties;
 using Galsatec.Settings;
 using Galsatec.Utils;
-using Galsatec.ViewModels;
 using DokanNet;
 
 namespace Galsatec

@@ -4,7 +4,6 @@ using Galsatec.Managers.FileSystem;
 using Galsatec.Managers.i18n;
 using Galsatec.Managers.Notifications;
 using Galsatec.Managers.VersionControl;
-using Galsatec.Managers.WindowsMessenger;
 using Galsatec.Models;
 using Galsatec.Properties;
 using Galsatec.Utils;

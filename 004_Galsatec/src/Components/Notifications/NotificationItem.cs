@@ -1,18 +1,9 @@
 using Hardcodet.Wpf.TaskbarNotification;
 using System.Windows;
 using Galsatec.Logging;
-using Galsatec.Events;
-using Galsatec.Helpers;
-using Galsatec.Attributes;
-using Galsatec.Windows;
 using Galsatec.Utils;
 using System.Windows.Controls;
-using Galsatec.Dialogs;
-using static Galsatec.Components.Notifications.NotificationItems;
 using Galsatec.Models;
-using Galsatec.LocalData;
-using Galsatec.Html.UIHtmlServer;
-using Galsatec.Host;
 
 namespace Galsatec.Components.Notifications
 {

@@ -1,6 +1,5 @@
 using DokanNet;
 using Galsatec.Exceptions;
-using Galsatec.Extensions;
 using Galsatec.Logging;
 using Galsatec.Managers.FileSystem;
 using Galsatec.Managers.ServiceLinking;

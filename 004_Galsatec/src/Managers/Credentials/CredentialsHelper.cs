@@ -1,4 +1,3 @@
-using Galsatec.Cache.Contents;
 using Galsatec.Logging;
 using Galsatec.Settings;
 using System;

@@ -1,6 +1,5 @@
 using DokanNet;
-using Galsatec.Cache;
-using Galsatec.Cache.Contents;
+using Galsatec.Managers.Cache;
 using Galsatec.Logging;
 using Galsatec.Managers.FileSystem;
 using Galsatec.Managers.OfflineFiles;

@@ -1,5 +1,4 @@
-using Galsatec.Cache;
-using Galsatec.Cache.Contents;
+using Galsatec.Managers.Cache;
 using Galsatec.Logging;
 using Galsatec.Managers.FileSystem;
 using Galsatec.Models;

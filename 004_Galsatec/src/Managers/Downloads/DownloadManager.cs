@@ -1,5 +1,4 @@
 using DokanNet;
-using Galsatec.Enums;
 using Galsatec.Logging;
 using Galsatec.Managers.Cache;
 using Galsatec.Managers.Trash;
@@ -7,7 +6,6 @@ using Galsatec.Managers.OfflineFiles;
 using Galsatec.Managers.Process;
 using Galsatec.Models;
 using Galsatec.Net.Client;
-using Galsatec.Net.Upload;
 using Galsatec.Settings;
 using Galsatec.Utils;
 using System.IO;

@@ -1,6 +1,5 @@
 using System.Windows;
 using DokanNet;
-using Galsatec.Extensions;
 using Galsatec.FileSystem;
 using Galsatec.Logging;
 using Galsatec.Managers;

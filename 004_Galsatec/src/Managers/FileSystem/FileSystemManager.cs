@@ -15,7 +15,6 @@ using Galsatec.Net.Client;
 using Galsatec.Logging;
 using Galsatec.Managers.MaSH;
 using Galsatec.Managers.Notifications;
-using Galsatec.Managers.SharePaths;
 using Galsatec.Managers.Security;
 using Galsatec.Managers.Startup;
 using Galsatec.Managers.VersionControl;

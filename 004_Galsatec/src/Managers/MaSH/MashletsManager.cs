@@ -10,8 +10,7 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
-using Galsatec.Authentication.Engine;
-using Galsatec.Cache;
+using Galsatec.Managers.Cache;
 using Galsatec.Logging;
 using Galsatec.Managers.FileSystem;
 using Galsatec.Managers.i18n;
@@ -22,7 +21,6 @@ using Galsatec.Net.Client;
 using Galsatec.Properties;
 using Galsatec.Settings;
 using Galsatec.UI.Mash;
-using Galsatec.UI.Settings;
 using Galsatec.Utils;
 using Microsoft.Extensions.Primitives;
 

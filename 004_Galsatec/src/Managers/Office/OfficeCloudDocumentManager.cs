@@ -17,7 +17,6 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using static Galsatec.Constants;
 
 namespace Galsatec.Managers.Office
 {

@@ -3,7 +3,6 @@ using Galsatec.Logging;
 using Galsatec.Utils;
 using System;
 using System.Collections.Generic;
-using static Galsatec.Constants;
 
 namespace Galsatec.Managers.OfflineFiles
 {

@@ -10,7 +10,6 @@ using Galsatec.Net;
 using Galsatec.Net.Client;
 using Galsatec.Properties;
 using Galsatec.Settings;
-using Galsatec.UI.Common;
 using Galsatec.Utils;
 using Cursors = System.Windows.Input.Cursors;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
