@@ -28,16 +28,16 @@ namespace Condition.Models
                     // An empty value never overwrites an existing setting. It only creates the
                     // entry when the value is absent, so a blank argument does not wipe a
                     // configured default.
-                    if (WindowsRegistry.LocalMachineReadValue("Software\\Galsatec\\Default", Key) != null)
+                    if (WindowsRegistry.HKLM.ReadString("Software\\Galsatec\\Default", Key) != null)
                     {
-                        Logger.d(
+                        Logger.LogDebug(
                             string.Format("Admin Action: skipping '{0}' with empty value.",
                                 Key));
 
                         return (int)Win32ErrorCode.ERROR_SUCCESS;
                     }
 
-                    Logger.d(
+                    Logger.LogDebug(
                         string.Format("Admin Action: populating '{0}' with empty value.",
                             Key));
 
@@ -46,17 +46,17 @@ namespace Condition.Models
                     this.Value = "";
                 }
 
-                Logger.d(
+                Logger.LogDebug(
                     string.Format("Admin Action: SET HKLM: {0}={1}.",
                         Key,
                         Value));
 
                 // The parent keys are created before the value is written, because setting a value
                 // under a missing key would fail.
-                WindowsRegistry.LocalMachineAddSubkey("Software", "Galsatec");
-                WindowsRegistry.LocalMachineAddSubkey("Software\\Galsatec", "Default");
+                WindowsRegistry.HKLM.AddSubkey("Software", "Galsatec");
+                WindowsRegistry.HKLM.AddSubkey("Software\\Galsatec", "Default");
 
-                WindowsRegistry.LocalMachineSetValue("Software\\Galsatec\\Default",
+                WindowsRegistry.HKLM.SetValue("Software\\Galsatec\\Default",
                     Key,
                     Value);
 
@@ -67,8 +67,8 @@ namespace Condition.Models
                 var errorMsg = string.Format("Admin Action: Failed to set '{0}'='{1}'. Error={2}",
                     Key, Value, e.Message);
 
-                Logger.e(errorMsg);
-                Utils.MessageBox(errorMsg, false);
+                Logger.LogError(errorMsg);
+                Helpers.MessageBox(errorMsg, false);
 
                 return -1;
             }

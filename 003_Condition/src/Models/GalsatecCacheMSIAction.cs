@@ -51,11 +51,11 @@ namespace Condition.Models
         {
             if (NoCacheMSI)
             {
-                Logger.d($"CacheMSI: Skipping because NO_CACHE_MSI is set.");
+                Logger.LogDebug($"CacheMSI: Skipping because NO_CACHE_MSI is set.");
                 return (int) Win32ErrorCode.ERROR_SUCCESS;
             }
 
-            Logger.d($"CacheMSI: Caching MSI");
+            Logger.LogDebug($"CacheMSI: Caching MSI");
 
             try
             {
@@ -66,22 +66,22 @@ namespace Condition.Models
                     throw new Exception($"Failed to access msi at: '{OriginalDatabase}'");
                 }
 
-                Logger.d($"CacheMSI: Copying MSI");
+                Logger.LogDebug($"CacheMSI: Copying MSI");
                 // The copy runs before registration, so the source list never points at a folder
                 // that was never filled.
                 CopyMSIToCachedDestination();
 
-                Logger.d($"CacheMSI: Updating Windows Registry");
+                Logger.LogDebug($"CacheMSI: Updating Windows Registry");
                 UpdateWindowsRegistry();
 
-                Logger.d($"CacheMSI: Successfully cached MSI");
+                Logger.LogDebug($"CacheMSI: Successfully cached MSI");
                 return (int) Win32ErrorCode.ERROR_SUCCESS;
             }
             catch (Exception e)
             {
-                Logger.e($"Failed to cache msi. Error={e.Message}");
+                Logger.LogError($"Failed to cache msi. Error={e.Message}");
 
-                Utils.MessageBox(
+                Helpers.MessageBox(
                     $"Warning: Failed to save a cached copy of the MSI. Error={e.Message}", false);
 
                 return (int) Win32ErrorCode.ERROR_SUCCESS;
@@ -102,7 +102,7 @@ namespace Condition.Models
         private void UpdateWindowsRegistry()
         {
             var username = RetrieveUsername();
-            Logger.d($"AddPathToMSISourceList('{ProductCode}', '{username}', '{DestinationDirectory}')");
+            Logger.LogDebug($"AddPathToMSISourceList('{ProductCode}', '{username}', '{DestinationDirectory}')");
 
             var errorCode = NativeMethods.AddPathToMSISourceList(ProductCode, username, DestinationDirectory);
 
@@ -127,25 +127,25 @@ namespace Condition.Models
             }
             catch (Exception e)
             {
-                Logger.e($"GalsatecCacheAction: Failed to get username using '{Username}' instead. Error={e.Message}");
+                Logger.LogError($"GalsatecCacheAction: Failed to get username using '{Username}' instead. Error={e.Message}");
                 return Username;
             }
         }
 
         private void CopyMSIToCachedDestination()
         {
-            Logger.d($"CacheMSI: Creating destination directory: '{DestinationDirectory}'");
+            Logger.LogDebug($"CacheMSI: Creating destination directory: '{DestinationDirectory}'");
             Directory.CreateDirectory(DestinationDirectory);
 
             // Any earlier copy is deleted first, because File.Copy without overwrite throws if the
             // target already exists.
             if (File.Exists(DestinationPath))
             {
-                Logger.d($"CacheMSI: Deleting existing MSI at '{DestinationPath}'");
+                Logger.LogDebug($"CacheMSI: Deleting existing MSI at '{DestinationPath}'");
                 File.Delete(DestinationPath);
             }
 
-            Logger.d($"CacheMSI: Copying MSI from '{OriginalDatabase}' to '{DestinationPath}'");
+            Logger.LogDebug($"CacheMSI: Copying MSI from '{OriginalDatabase}' to '{DestinationPath}'");
             File.Copy(OriginalDatabase, DestinationPath);
         }
 

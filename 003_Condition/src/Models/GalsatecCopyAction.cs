@@ -5,7 +5,7 @@ namespace Condition.Models
 {
     /// <summary>
     /// Copies one file, passing the overwrite choice and the result code through from
-    /// Utils.CopyFile.
+    /// Helpers.CopyFile.
     /// </summary>
     class GalsatecCopyAction : GalsatecBaseAction
     {
@@ -23,7 +23,7 @@ namespace Condition.Models
 
         public override int Execute()
         {
-            return Utils.CopyFile(Source, Destination, Overwrite);
+            return Helpers.CopyFile(Source, Destination, Overwrite);
         }
 
         public override string ToString()

@@ -30,15 +30,15 @@ namespace Condition.Models
 
             // Keys are created one level at a time because LocalMachineAddSubkey needs the parent
             // to exist.
-            WindowsRegistry.LocalMachineAddSubkey("Software", "Galsatec");
-            WindowsRegistry.LocalMachineAddSubkey("Software\\Galsatec", "Default");
-            WindowsRegistry.LocalMachineAddSubkey("Software\\Galsatec\\Default", "CustomHeaders");
+            WindowsRegistry.HKLM.AddSubkey("Software", "Galsatec");
+            WindowsRegistry.HKLM.AddSubkey("Software\\Galsatec", "Default");
+            WindowsRegistry.HKLM.AddSubkey("Software\\Galsatec\\Default", "CustomHeaders");
 
             foreach (String header in headers.Keys)
             {
                 String value = headers[header];
-                Logger.d(String.Format("CustomHeaders: SET HKLM: {0}={1}.", header, value));
-                WindowsRegistry.LocalMachineSetValue("Software\\Galsatec\\Default\\CustomHeaders", header, value);
+                Logger.LogDebug(String.Format("CustomHeaders: SET HKLM: {0}={1}.", header, value));
+                WindowsRegistry.HKLM.SetValue("Software\\Galsatec\\Default\\CustomHeaders", header, value);
             }
 
             return 0;
@@ -70,7 +70,7 @@ namespace Condition.Models
             }
             catch (Exception e)
             {
-                Logger.e(String.Format("GalsatecCustomHeaders[PARSE] Failed to extract key/values from '{0}'. Reason:\n{1}", input, e));
+                Logger.LogError(String.Format("GalsatecCustomHeaders[PARSE] Failed to extract key/values from '{0}'. Reason:\n{1}", input, e));
                 return null;
             }
         }

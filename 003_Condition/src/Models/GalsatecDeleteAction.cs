@@ -21,10 +21,10 @@ namespace Condition.Models
         public override int Execute()
         {
             if (IsDirectory)
-                return Utils.DeleteFolder(Filename);
+                return Helpers.DeleteFolder(Filename);
 
             else
-                return Utils.DeleteFile(Filename);
+                return Helpers.DeleteFile(Filename);
         }
 
         public override string ToString()

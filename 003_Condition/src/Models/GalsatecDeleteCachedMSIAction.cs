@@ -22,7 +22,7 @@ namespace Condition.Models
         {
             try
             {
-                Logger.d("DeleteCachedMSI: deleting cached MSI.");
+                Logger.LogDebug("DeleteCachedMSI: deleting cached MSI.");
 
                 // If the cache directory was never created, nothing is queued and the action still
                 // succeeds.
@@ -32,22 +32,22 @@ namespace Condition.Models
 
                     foreach (var file in files)
                     {
-                        Logger.d($"DeleteCachedMSI: marking file for deletion '{file}'.");
+                        Logger.LogDebug($"DeleteCachedMSI: marking file for deletion '{file}'.");
                         // The files are queued before the directory, because a directory can only
                         // be removed once it is empty.
                         NativeMethods.DeleteFileAtShutdown(file);
                     }
 
-                    Logger.d($"DeleteCachedMSI: marking cache directory for deletion.");
+                    Logger.LogDebug($"DeleteCachedMSI: marking cache directory for deletion.");
                     NativeMethods.DeleteFileAtShutdown(GalsatecCacheMSIAction.DestinationDirectory);
                 }
 
-                Logger.d( "DeleteCachedMSI: finished deleting cached MSI.");
+                Logger.LogDebug( "DeleteCachedMSI: finished deleting cached MSI.");
                 return (int)Win32ErrorCode.ERROR_SUCCESS;
             }
             catch (Exception e)
             {
-                Logger.e("DeleteCachedMSI: Failed to delete cached MSI. Reason=" + e.Message);
+                Logger.LogError("DeleteCachedMSI: Failed to delete cached MSI. Reason=" + e.Message);
                 // Success is returned on purpose, so a cleanup failure does not abort the
                 // surrounding install or uninstall.
                 return (int) Win32ErrorCode.ERROR_SUCCESS;
@@ -69,21 +69,21 @@ namespace Condition.Models
 
             try
             {
-                Logger.d($"DeleteCachedMSI: scanning directory '{directoryPath}'.");
+                Logger.LogDebug($"DeleteCachedMSI: scanning directory '{directoryPath}'.");
 
                 var directory = new DirectoryInfo(directoryPath);
                 foreach (var file in directory.EnumerateFiles())
                 {
-                    Logger.d($"DeleteCachedMSI: found '{file.FullName}'.");
+                    Logger.LogDebug($"DeleteCachedMSI: found '{file.FullName}'.");
                     files.Add(file.FullName);
                 }
 
-                Logger.d($"DeleteCachedMSI: returning a list of {files.Count} files.");
+                Logger.LogDebug($"DeleteCachedMSI: returning a list of {files.Count} files.");
                 return files;
             }
             catch (Exception e)
             {
-                Logger.e($"DeleteCachedMSI: could not scan content of cached directory. Reason={e.Message}");
+                Logger.LogError($"DeleteCachedMSI: could not scan content of cached directory. Reason={e.Message}");
                 return files;
             }
 

@@ -54,7 +54,7 @@ namespace Condition.Models
             {
                 // A failure on one entry is caught inside its own call, so its siblings are still
                 // processed.
-                Logger.e("GalsatecDeleteOnReboot: failed to delete " + path + ". Reason=" + e.Message);
+                Logger.LogError("GalsatecDeleteOnReboot: failed to delete " + path + ". Reason=" + e.Message);
             }
         }
     }

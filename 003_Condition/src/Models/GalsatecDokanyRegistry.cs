@@ -24,38 +24,38 @@ namespace Condition.Models
                 string nativeDriver = Path.Combine(OSVersion.StrDriversDirectory, "dokan2.sys");
                 string nativeLibrary = Path.Combine(OSVersion.StrSystemDirectory, "dokannp2.dll");
 
-                WindowsRegistry.LocalMachineRemoveString("SYSTEM\\CurrentControlSet\\Control\\NetworkProvider\\Order", "ProviderOrder", "Galsatec1");
-                WindowsRegistry.LocalMachineRemoveString("SYSTEM\\CurrentControlSet\\Control\\NetworkProvider\\HWOrder", "ProviderOrder", "Galsatec1");
-                WindowsRegistry.LocalMachineRemoveString("SYSTEM\\CurrentControlSet\\Control\\NetworkProvider\\HWOrder", "ProviderOrder", $"Dokan1");
+                WindowsRegistry.HKLM.RemoveString("SYSTEM\\CurrentControlSet\\Control\\NetworkProvider\\Order", "ProviderOrder", "Galsatec1");
+                WindowsRegistry.HKLM.RemoveString("SYSTEM\\CurrentControlSet\\Control\\NetworkProvider\\HWOrder", "ProviderOrder", "Galsatec1");
+                WindowsRegistry.HKLM.RemoveString("SYSTEM\\CurrentControlSet\\Control\\NetworkProvider\\HWOrder", "ProviderOrder", $"Dokan1");
                 // Dokan2 is appended to the end of the provider order, after any other network
                 // providers already there.
-                WindowsRegistry.LocalMachineAppendString("SYSTEM\\CurrentControlSet\\Control\\NetworkProvider\\Order", "ProviderOrder", "Dokan2");
+                WindowsRegistry.HKLM.AppendString("SYSTEM\\CurrentControlSet\\Control\\NetworkProvider\\Order", "ProviderOrder", "Dokan2");
 
-                WindowsRegistry.LocalMachineAddSubkey("SYSTEM\\CurrentControlSet\\Services", "Dokan2");
+                WindowsRegistry.HKLM.AddSubkey("SYSTEM\\CurrentControlSet\\Services", "Dokan2");
                 // These are service values: Type 2 marks a file system driver, Start 1 means
                 // system start, and ErrorControl 1 means normal error handling.
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Type", (int)2);
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Start", (int)1);
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "ErrorControl", (int)1);
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Tag", (int)10);
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "ImagePath", nativeDriver);
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "DisplayName", "Dokan2");
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Group", "File System");
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Description", "Galsatec file system driver.");
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Type", (int)2);
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Start", (int)1);
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "ErrorControl", (int)1);
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Tag", (int)10);
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "ImagePath", nativeDriver);
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "DisplayName", "Dokan2");
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Group", "File System");
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "Description", "Galsatec file system driver.");
 
                 // The NetworkProvider subkey must exist before the Name, DeviceName and
                 // ProviderPath values below it are written.
-                WindowsRegistry.LocalMachineAddSubkey("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "NetworkProvider");
+                WindowsRegistry.HKLM.AddSubkey("SYSTEM\\CurrentControlSet\\Services\\Dokan2", "NetworkProvider");
 
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2\\NetworkProvider", "Name", "Dokan2");
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2\\NetworkProvider", "DeviceName", "\\Device\\DokanRedirector2");
-                WindowsRegistry.LocalMachineSetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2\\NetworkProvider", "ProviderPath", nativeLibrary);
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2\\NetworkProvider", "Name", "Dokan2");
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2\\NetworkProvider", "DeviceName", "\\Device\\DokanRedirector2");
+                WindowsRegistry.HKLM.SetValue("SYSTEM\\CurrentControlSet\\Services\\Dokan2\\NetworkProvider", "ProviderPath", nativeLibrary);
 
                 return (int)Win32ErrorCode.ERROR_SUCCESS;
             }
             catch (Exception e)
             {
-                Utils.MessageBox("Error: Failed to update registry: " + e.Message, false);
+                Helpers.MessageBox("Error: Failed to update registry: " + e.Message, false);
                 return -1;
             }
         }

@@ -29,7 +29,7 @@ namespace Condition.Models
             var program = Substitute.Process(this.Program, true, true);
             var args = Substitute.Process(this.Args, false, true);
 
-            return Utils.StartProcess(program, args, LowerPrivileges);
+            return Helpers.StartProcess(program, args, LowerPrivileges);
 
         }
 

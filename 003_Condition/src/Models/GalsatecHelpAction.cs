@@ -13,7 +13,7 @@ namespace Condition.Models
 
         public bool IsError { get; private set; }
 
-        public GalsatecHelpAction(string message, bool isError)
+        public GalsatecHelpAction(string message = null, bool isError = false)
             : base(GalsatecAction.Help)
         {
             this.Message = message;
@@ -22,7 +22,7 @@ namespace Condition.Models
 
         public override int Execute()
         {
-            Utils.MessageBox(Utils.ShowUsage(Message), false);
+            Helpers.MessageBox(Helpers.ShowUsage(Message), false);
             return IsError ? -1 : (int)Win32ErrorCode.ERROR_SUCCESS;
         }
 

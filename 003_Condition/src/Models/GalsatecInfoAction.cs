@@ -22,7 +22,7 @@ namespace Condition.Models
             message.Append(OSVersion.DumpInfo());
             message.Append(Substitute.DumpInfo());
 
-            Utils.MessageBox(message.ToString(), false);
+            Helpers.MessageBox(message.ToString(), false);
             return (int)Win32ErrorCode.ERROR_SUCCESS;
         }
 

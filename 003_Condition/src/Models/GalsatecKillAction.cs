@@ -19,7 +19,7 @@ namespace Condition.Models
 
         public override int Execute()
         {
-            Utils.KillProcess(ProcessName);
+            Helpers.KillProcess(ProcessName);
 
             //
             // Sleep for 2 seconds, then try again to confirm processes has been terminated.
@@ -27,7 +27,7 @@ namespace Condition.Models
             TimeSpan waitTime = TimeSpan.FromSeconds(2);
             System.Threading.Thread.Sleep(waitTime);
 
-            Utils.KillProcess(ProcessName);
+            Helpers.KillProcess(ProcessName);
 
             return (int) Win32ErrorCode.ERROR_SUCCESS;
         }

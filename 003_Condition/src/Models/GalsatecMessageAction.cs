@@ -18,7 +18,7 @@ namespace Condition.Models
 
         public override int Execute()
         {
-            Utils.PopupMessage(Message, true);
+            Helpers.PopupMessage(Message, true);
             return (int)Win32ErrorCode.ERROR_SUCCESS;
         }
 

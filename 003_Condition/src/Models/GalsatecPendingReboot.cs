@@ -14,7 +14,7 @@ namespace Condition.Models
 
         public override int Execute()
         {
-            Utils.SetPendingRebootFlag();
+            Helpers.SetPendingRebootFlag();
             return (int)Win32ErrorCode.ERROR_SUCCESS;
         }
 

@@ -12,7 +12,7 @@ namespace Condition.Models
 
         public bool Fork { get; private set; }
 
-        public GalsatecRebootAction(string message, bool fork) : base(GalsatecAction.Reboot)
+        public GalsatecRebootAction(string message, bool fork = true) : base(GalsatecAction.Reboot)
         {
             this.Message = message;
             this.Fork = fork;
@@ -20,7 +20,7 @@ namespace Condition.Models
 
         public override int Execute()
         {
-            Utils.ConfirmReboot(Fork, Message);
+            Helpers.ConfirmReboot(Fork, Message);
             return (int)Win32ErrorCode.ERROR_SUCCESS;
         }
 

@@ -1,4 +1,4 @@
-namespace Condition.UI
+namespace CustomAction.UI
 {
     partial class UIMessage
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 
-namespace Condition.UI
+namespace CustomAction.UI
 {
     public partial class UIMessage : Form
     {

@@ -305,6 +305,7 @@ namespace CustomAction.Models
                 // same file. The false argument overwrites any earlier level.
                 using var file = new StreamWriter(UILevelFilename, false);
                 file.WriteLine(val);
+                _IsSilentInstall = null;
                 return 0;
             }
             catch (Exception ex)
@@ -357,8 +358,8 @@ namespace CustomAction.Models
         {
             get
             {
-                // The level is read from disk once per process and cached; later changes to the
-                // uilevel file are not seen by this property.
+                // The level is read from disk once and cached until the next -uilevel action
+                // writes the file.
                 if (!_IsSilentInstall.HasValue)
                 {
                     UILevelMode mode = GetCurrentGlobalUILevel();

@@ -70,7 +70,7 @@ namespace CustomAction.Utils
 				Logger.LogDebug("ConfirmReboot:: Kicking off a new process to show reboot message: " + message);
 				// Relaunches this same executable with -xreboot, so the question is asked from a
 				// separate process while this one returns at once.
-				string exe = Environment.GetCommandLineArgs()[0];
+				string exe = Environment.ProcessPath;
 				// Embedded quotes are backslash-escaped so the whole message stays one argument; a
 				// null message gives an empty quoted argument.
 				string args = "-xreboot \"" + message?.Replace("\"", "\\\"") + "\"";
@@ -350,7 +350,7 @@ namespace CustomAction.Utils
 			sb.AppendLine("       Condition [-d] [-x86|-x64] [-os OSLABEL] -reboot MESSAGE");
 			sb.AppendLine("       Condition [-d] [-x86|-x64] [-os OSLABEL] -pendingreboot");
 			sb.AppendLine("       Condition [-d] [-x86|-x64] [-os OSLABEL] -kill PROCESSNAME");
-			sb.AppendLine("       Condition [-d] [-x86|-x64] [-os OSLABEL] -dokany-registry-fix");
+			sb.AppendLine("       Condition [-d] [-x86|-x64] [-os OSLABEL] -dokan-registry-fix");
 			sb.AppendLine("       Condition [-d] [-x86|-x64] [-os OSLABEL] -uilevel UILEVEL");
 			sb.AppendLine("       Condition [-d] [-x86|-x64] [-os OSLABEL] -admin KEY VALUE");
 			sb.AppendLine("       Condition [-d] [-x86|-x64] [-os OSLABEL] -server-os DRIVE_LETTER");
@@ -417,7 +417,7 @@ namespace CustomAction.Utils
 			sb.AppendLine("    Kills processes with the given PROCESSNAME.");
 			sb.AppendLine("    To kill Paint, for example, use -kill \"mspaint\".");
 			sb.AppendLine("");
-			sb.AppendLine("   -dokany-registry-fix");
+			sb.AppendLine("   -dokan-registry-fix");
 			sb.AppendLine("    Update the registry with the required dokany keys.");
 			sb.AppendLine("");
 			sb.AppendLine("   -uilevel UILEVEL");
