@@ -14,6 +14,7 @@ namespace EllaVia
         {
             Logger.Debug("EllaVia: Invalidated Proxy");
             CachedWebProxy = null;
+            CachedHttpClient = null;
         }
 
         public static Exception DownloadAppcast(string appcastUrl,
@@ -88,8 +89,23 @@ namespace EllaVia
         
         // Private
         
-        private static readonly HttpClient HttpClient = new();
         private static WebProxy CachedWebProxy { get; set; }
+        private static HttpClient CachedHttpClient { get; set; }
+
+        // Built on first use after each InvalidateProxy, with Updater.Manager.Proxy (none: the system proxy).
+        private static HttpClient HttpClient
+        {
+            get
+            {
+                if (CachedHttpClient == null)
+                {
+                    string proxy = Updater.Manager.Proxy;
+                    CachedWebProxy = proxy == null ? null : new WebProxy(proxy);
+                    CachedHttpClient = new HttpClient(new HttpClientHandler { Proxy = CachedWebProxy });
+                }
+                return CachedHttpClient;
+            }
+        }
         
         private static async Task<bool> DownloadFileAsync(string url,
             string destination)

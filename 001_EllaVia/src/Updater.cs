@@ -208,6 +208,7 @@ namespace EllaVia
         {
             Logger.Debug("EllaVia: Stopping");
             StopAutoChecker = true;
+            RunningAutoChecker = false;
         }
 
         public void CheckForUpdate(bool shouldCheckWhetherToSkipUpdate = false,
