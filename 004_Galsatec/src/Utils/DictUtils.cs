@@ -4,7 +4,7 @@ using System.Text.Json;
 
 namespace Galsatec.Utils;
 
-internal class DictUtils
+internal static class DictUtils
 {
     /// <summary>
     /// A new options instance is created on every access.
@@ -15,7 +15,7 @@ internal class DictUtils
     /// Any missing, null, non-array or failing value gives an empty list, never null. Array items
     /// that deserialize to null are dropped.
     /// </summary>
-    public static List<T> GetList<T>(Dictionary<string, object> dictionary, string key)
+    public static List<T> GetList<T>(this Dictionary<string, object> dictionary, string key)
     {
         List<T> ret;
 
@@ -69,7 +69,7 @@ internal class DictUtils
         return JsonSerializer.Deserialize<T>(document.RootElement, SerializerOptions);
     }
 
-    public static Dictionary<string, object>? GetDictionary(Dictionary<string, object> dictionary, string key)
+    public static Dictionary<string, object>? GetDictionary(this Dictionary<string, object> dictionary, string key)
     {
         try
         {
@@ -141,12 +141,12 @@ internal class DictUtils
         }
     }
 
-    public static bool HasValue(Dictionary<string, object>? dict, string key)
+    public static bool HasValue(this Dictionary<string, object>? dict, string key)
     {
         return (dict is not null && dict.TryGetValue(key, out object? v) && !string.IsNullOrWhiteSpace(Convert.ToString(v)));
     }
 
-    public static string? GetString(Dictionary<string, object> dictionary, string key)
+    public static string? GetString(this Dictionary<string, object> dictionary, string key)
     {
         try
         {
@@ -251,7 +251,7 @@ internal class DictUtils
         }
     }
 
-    public static bool GetBoolean(Dictionary<string, object> dictionary, string key, bool defaultValue = false)
+    public static bool GetBoolean(this Dictionary<string, object> dictionary, string key, bool defaultValue = false)
     {
         if (dictionary.TryGetValue(key, out object? value))
         {

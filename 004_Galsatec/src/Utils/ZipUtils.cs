@@ -12,14 +12,14 @@ namespace Galsatec.Utils {
     /// Helpers that build a support zip bundle; every Add method logs or records failure and
     /// returns false instead of throwing.
     /// </summary>
-    class ZipUtils {
+    static class ZipUtils {
         public delegate Task StreamWriterCallback(StreamWriter streamWriter);
         public delegate Task CreateArchiveCallback(ZipArchive archive);
         /// <summary>
         /// FileMode.Create truncates an existing file of the same name, so each call starts a fresh
         /// archive.
         /// </summary>
-        public static async Task CreateArchive(string fileName, CreateArchiveCallback listener) {
+        public static async Task CreateArchive(this string fileName, CreateArchiveCallback listener) {
             using (FileStream zipToOpen = new FileStream(fileName, FileMode.Create)) {
                 await createArchiveForFileStream(zipToOpen, listener);
             }
@@ -29,7 +29,7 @@ namespace Galsatec.Utils {
         /// Returns false when the file is missing or reading fails; a failure after CreateEntry can
         /// leave a partial entry in the archive.
         /// </summary>
-        public static async Task<bool> AddFileToArchive(ZipArchive archive, string filename, string entryName = null, List<string> ignoredLines = null) {
+        public static async Task<bool> AddFileToArchive(this ZipArchive archive, string filename, string entryName = null, List<string> ignoredLines = null) {
             if (!File.Exists(filename)) {
                 Logger.w("Cannot add " + filename + " to support bundle as it does not exist.");
                 return false;
@@ -71,7 +71,7 @@ namespace Galsatec.Utils {
         /// The entry is created even when callback is null, giving an empty entry; the writer is
         /// disposed before returning so the entry is flushed.
         /// </summary>
-        public static async Task<bool> AddEntryToArchive(ZipArchive archive, string entryName, StreamWriterCallback callback) {
+        public static async Task<bool> AddEntryToArchive(this ZipArchive archive, string entryName, StreamWriterCallback callback) {
             try {
                 ZipArchiveEntry zae = archive.CreateEntry(entryName);
                 using (StreamWriter streamWriter = new(zae.Open())) {
@@ -90,7 +90,7 @@ namespace Galsatec.Utils {
         /// Returns true only when the log was read to the end; a failure is written into the entry
         /// itself rather than thrown, so the bundle still holds the reason.
         /// </summary>
-        public static async Task<bool> AddWindowsEventsToArchive(ZipArchive archive, string entryName, bool shouldWriteEvents, string eventLogName, string entrySource = "*", int maxEntries = 500) {
+        public static async Task<bool> AddWindowsEventsToArchive(this ZipArchive archive, string entryName, bool shouldWriteEvents, string eventLogName, string entrySource = "*", int maxEntries = 500) {
             if (!shouldWriteEvents) {
                 return false;
             }
