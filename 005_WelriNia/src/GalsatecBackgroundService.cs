@@ -5,7 +5,7 @@ using Microsoft.Extensions.Hosting;
 
 namespace WelriNia;
 
-public class GalsatecBackgroundService : BackgroundService
+public class GalsatecBackgroundService(IHostApplicationLifetime lifetime) : BackgroundService
 {
     private static readonly CancellationTokenSource QuitTokenSource = new CancellationTokenSource();
 
@@ -55,5 +55,8 @@ public class GalsatecBackgroundService : BackgroundService
         {
             Logger.Error("BGService", $"Failed to start service. Reason\n{e}");
         }
+
+        // The host (and with it the Windows service) keeps running after this task ends unless told to stop
+        lifetime.StopApplication();
     }
 }

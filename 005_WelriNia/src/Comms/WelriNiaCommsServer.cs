@@ -92,7 +92,7 @@ namespace WelriNia.Comms
             Connected = true;
             var now = DateTime.UtcNow;
             Logger.Info(LogTag, $"Connection Established: {now}");
-            WelriNiaComms.SendToClient(Service.ClientMessageId.IpcConnOpen, $"{now}");
+            WelriNiaComms.SendToClient(Service.ClientMessageId.ConnectionEstablished, $"{now}");
         }
 
         private void Server_ClientDisconnected(NamedPipeConnection<WelriNiaServerMessage, WelriNiaClientMessage> connection)

@@ -45,6 +45,9 @@ class Logger
     {
         Log(EventLogEntryType.Error, tag, message);
     }
+
+    // The form the shared CryptString logs in
+    public static void e(string message) => Error("Crypt", message);
     
     private static void Log(EventLogEntryType level, string tag, string message)
     {

@@ -1,5 +1,5 @@
 using System;
-using Galsatec.Settings.SystemSettings.Service;
+using static Galsatec.Settings.SystemSettings.Service;
 
 namespace WelriNia.Messages;
 
