@@ -2,19 +2,10 @@ using System;
 using System.Windows;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using Galsatec.Logging;
 
 namespace Galsatec.Utils
 {
-    enum LogLevel
-    {
-        Debug,
-        Info,
-        Warn,
-        Error,
-        Special,
-        FileSystem
-    }
-
     /// <summary>
     /// Immutable record of one queued message; the time is taken when the entry is created, not
     /// when it is written.

@@ -4,8 +4,11 @@ using Galsatec.Logging;
 using Galsatec.Managers.Startup;
 using Galsatec.Managers.Updates;
 using WelriNia.Messages;
-using Galsatec.Settings.SystemSettings.Service;
+using static Galsatec.Settings.SystemSettings.Service;
 using Galsatec.Utils;
+using Managers = Galsatec.Managers;
+using Properties = Galsatec.Properties;
+using Settings = Galsatec.Settings;
 
 namespace WelriNia;
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Galsatec.Logging;
 using WelriNia.Messages;
-using Galsatec.Settings.SystemSettings.Service;
+using static Galsatec.Settings.SystemSettings.Service;
 using Galsatec.Utils;
 using NamedPipeWrapper;
 

@@ -13,6 +13,8 @@ namespace Galsatec.Managers.Startup
 
     using Utils;
 
+    using Service = WelriNia;
+
     internal class StartupManager
     {
         public static event OnStateChange OnStateChange;
