@@ -1,4 +1,5 @@
 using DokanNet;
+using Galsatec.Managers.Process;
 using Galsatec.Utils;
 using System.IO;
 
@@ -20,12 +21,12 @@ namespace Galsatec.FileSystem
         /// </summary>
         private static bool LogFilestreamOperations { get; set; }
 
-        public static void OpenedFilestream( string fileName, FileAccess fileAccess, long identifier, DokanFileInfo dokanInfo )
+        public static void OpenedFilestream( string fileName, System.IO.FileAccess fileAccess, long identifier, IDokanFileInfo dokanInfo )
         {
             if ( LogFilestreamOperations )
             {
                 // dokanInfo may be null; the process id is then passed on as null.
-                string processName = ProcessUtils.ProcessNameForPid( dokanInfo?.ProcessId );
+                string processName = ProcessInfoManager.ProcessNameForPid( dokanInfo?.ProcessId );
                 Logger.d1( $"FSDiagnostics: [id={identifier}] Open('{fileName}', '{fileAccess}') - {processName}" );
             }
         }

@@ -32,6 +32,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using FileAccess = System.IO.FileAccess;
 
 public partial class GalsatecWidget {
     /*

@@ -4,7 +4,7 @@ using Galsatec.Managers.Cache;
 using Galsatec.Models;
 using Microsoft.Win32;
 
-namespace Galsatec.Managers
+namespace Galsatec.Managers.Power
 {
     /// <summary>
     /// Records when the system suspends and resumes, so other code can see whether the machine is

@@ -11,8 +11,10 @@ using Galsatec.Settings;
 using Galsatec.Utils;
 using System;
 
-namespace Galsatec.Managers
+namespace Galsatec.Managers.Process
 {
+    using Process = System.Diagnostics.Process;
+
     /// <summary>
     /// One filter rule parsed from config text. A value without the local path separator matches by
     /// process file name. A value with the separator matches the full path exactly, or as a prefix

@@ -463,7 +463,7 @@ class FileSystemUtils
         
         // A folder with queued uploads cannot be deleted, because those uploads would lose their
         // target.
-        var uploadsContains = GalsatecDatabase.Uploads.GetUploadsInDirectory(fileName);
+        var uploadsContains = GalsatecDatabase.Uploads.GetUploadsInDirectory(fileName, true);
         if (uploadsContains.Count > 0)
         {
             NotificationManager.ShowWarning(Strings.ERROR_DIRECTORY_CONTAINS_UPLOADS);
@@ -533,7 +533,7 @@ class FileSystemUtils
             throw new OperationCanceledException("Move directory denied by SecurityManager");
         }
         
-        var uploadsContains = GalsatecDatabase.Uploads.GetUploadsInDirectory(oldName);
+        var uploadsContains = GalsatecDatabase.Uploads.GetUploadsInDirectory(oldName, true);
         if (uploadsContains.Count > 0)
         {
             NotificationManager.ShowWarning(Strings.ERROR_DIRECTORY_CONTAINS_UPLOADS);

@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using InvalidatingShareCallback = Galsatec.Managers.FileSystem.FileSystemManager.InvalidatingShareCallback;
 
 namespace Galsatec.Managers.Cache
 {
@@ -31,7 +30,7 @@ namespace Galsatec.Managers.Cache
                     if (directory.IsRootOfShare && directory.IsServiceAuthRequired == serviceAuthRequired) { 
                         Logger.i($"DirectoryCache[REFRESH]: {directory}");
                         progressCallback?.Invoke(directory.Share, directory.DrivePath);
-                        await directory.Invalidate(InvalidatePolicy.ForceRefresh, updateExplorer: true, invalidateUnchagedFiles: true);
+                        await directory.Invalidate(InvalidatePolicy.ForceRefresh, updateExplorer: true, clearCachedContent: true);
                     }
                 }
                 catch (Exception ex) {
@@ -47,7 +46,7 @@ namespace Galsatec.Managers.Cache
             directories = new Dictionary<string, GalsatecDirectory>();
         }
 
-        internal static async Task InvalidateDirectory (string directory, InvalidatePolicy invalidatePolicy, bool updateExplorer)
+        internal static async Task InvalidateDirectory (string directory, InvalidatePolicy invalidatePolicy, bool updateExplorer = false)
         {
             var directoryKey = CryptUtils.GetMD5HashForPath(directory);
             if (directoryKey != null && (directories.TryGetValue(directoryKey, out var serverDirectory)))
@@ -185,7 +184,7 @@ namespace Galsatec.Managers.Cache
                 // Look up folder in cache, first examining base directories
                 lock (directories) {
                     if (directories.TryGetValue(directoryKey, out var serverDirectory)) {
-                        MetadataStatsManager.LocalRequestCacheHitResult(hit: true);
+                        MetadataStatsManager.LocalRequestCacheHitResult(hitCache: true);
                         return serverDirectory;
                     }
                 }
@@ -194,7 +193,7 @@ namespace Galsatec.Managers.Cache
                 var newServerDirectory = createCacheEntryForDirectory(directoryPath, info);
                 if (newServerDirectory != null) {
                     lock (directories) {
-                        MetadataStatsManager.LocalRequestCacheHitResult(hit: false);
+                        MetadataStatsManager.LocalRequestCacheHitResult(hitCache: false);
                         directories[directoryKey] = newServerDirectory;
                     }
                 }

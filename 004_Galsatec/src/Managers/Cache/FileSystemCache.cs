@@ -77,7 +77,7 @@ namespace Galsatec.Managers.Cache
 		/// <param name="fileName">File name.</param>
 		/// <param name="customMaxCacheAge">The custom max age between (re)loading the cache directory.</param>
 		/// <param name="info">Info.</param>
-		internal static FileItem GetFile(string fileName, TimeSpan customMaxCacheAge, IDokanFileInfo info)
+		internal static FileItem GetFile(string fileName, TimeSpan customMaxCacheAge, IDokanFileInfo info = null)
         {
 			// Null or empty names never reach the last-hit cache or the directory cache, and they
 			// return null.
@@ -222,7 +222,7 @@ namespace Galsatec.Managers.Cache
 		/// <returns>The cache path for filename.</returns>
 		/// <param name="fileName">File name.</param>
 		/// <param name="info">Info.</param>
-		public static string GetCachePathForFilename(string fileName, IDokanFileInfo info)
+		public static string GetCachePathForFilename(string fileName, IDokanFileInfo info = null)
 		{
 			string hashedPath = null;
 

@@ -350,7 +350,7 @@ namespace Galsatec.Managers.Cache
             Content = null;
             // Files is rebuilt from a copy of SharePointers so that pointer entries are always
             // present and later adds or removes never touch SharePointers itself.
-            Files = [.. SharePointers];
+            Files = new Dictionary<String, GalsatecFile>(SharePointers);
         }
 
         void ParseMetadata(string metadata)
@@ -361,7 +361,7 @@ namespace Galsatec.Managers.Cache
             // Parsing starts from the pointers alone, so server entries that collide with a
             // pointer name get a numbered name from GetUniqueNameForFileDictionary rather than
             // replacing the pointer.
-            Files = [.. SharePointers];
+            Files = new Dictionary<String, GalsatecFile>(SharePointers);
             try
             {
                 var contents = DictUtils.GetList<Dictionary<String, Object>>(JSONUtils.DictionaryForJSON(metadata), "contents");

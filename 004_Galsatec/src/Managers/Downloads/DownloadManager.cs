@@ -9,6 +9,7 @@ using Galsatec.Net.Client;
 using Galsatec.Settings;
 using Galsatec.Utils;
 using System.IO;
+using FileAccess = System.IO.FileAccess;
 
 namespace Galsatec.Managers.Downloads;
 

@@ -466,7 +466,7 @@ namespace Galsatec.Managers.FileSystem
                 StringComparison.OrdinalIgnoreCase);
         }
 
-        public static string PathForShareName(string shareName, bool addRootSlash)
+        public static string PathForShareName(string shareName, bool addRootSlash = false)
         {
             if (Configuration.UseMyFiles)
             {// Inside 'MyFiles' directory
@@ -782,7 +782,7 @@ namespace Galsatec.Managers.FileSystem
             }
             else if (shares.Count > 0)
             {
-                var isFile = AdvancedQuerySyntax.IsFile(combineAQSWithAND: true);
+                var isFile = AdvancedQuerySyntax.IsFile(allowReadOnly: true);
                 var isRootedInShare = AdvancedQuerySyntax.IsRootedInShare(shares);
                 return AdvancedQuerySyntax.And(isFile, isRootedInShare);
             }
@@ -809,7 +809,7 @@ namespace Galsatec.Managers.FileSystem
                 return AdvancedQuerySyntax.NoMatch();
             }
 
-            var isFile = AdvancedQuerySyntax.IsFile(combineAQSWithAND: true);
+            var isFile = AdvancedQuerySyntax.IsFile(allowReadOnly: true);
             var isRootedInShare = AdvancedQuerySyntax.IsRootedInShare(writeableShares);
             return AdvancedQuerySyntax.And(isFile, isRootedInShare);
         }
@@ -821,7 +821,7 @@ namespace Galsatec.Managers.FileSystem
                 return AdvancedQuerySyntax.NoMatch();
             }
 
-            var isFile = AdvancedQuerySyntax.IsFile(combineAQSWithAND: true);
+            var isFile = AdvancedQuerySyntax.IsFile(allowReadOnly: true);
             var isRootedInShare = AdvancedQuerySyntax.IsRootedInShare(shares);
             return AdvancedQuerySyntax.And(isFile, isRootedInShare);
         }
@@ -833,7 +833,7 @@ namespace Galsatec.Managers.FileSystem
                 return AdvancedQuerySyntax.NoMatch();
             }
 
-            var isFile = AdvancedQuerySyntax.IsFile(combineAQSWithAND: true);
+            var isFile = AdvancedQuerySyntax.IsFile(allowReadOnly: true);
             var isRootedInShare = AdvancedQuerySyntax.IsRootedInShare(shares);
             return AdvancedQuerySyntax.And(isFile, isRootedInShare);
         }

@@ -1,5 +1,4 @@
 using DokanNet;
-using DokanNet.Logging;
 
 using Galsatec.FileSystem;
 using Galsatec.Logging;
@@ -431,7 +430,7 @@ namespace Galsatec.Managers.FileSystem
                                     {
                                         WelriNiaComms.SendMountedDriveMessage(MountContext.DriveLetter);
                                         Office.OfficeCloudDocumentManager.Invalidate();
-                                        DriveUtils.SetVolumeLabel(SystemSettings.Drive.VolumeLabel);
+                                        DriveUtils.SetVolumeLabel(Configuration.VolumeLabel);
                                         NativeMethods.BroadcastDriveMounted(MountContext.DriveLetter);
                                     });
 

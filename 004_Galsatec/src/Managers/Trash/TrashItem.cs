@@ -1,5 +1,4 @@
 using Galsatec.Logging;
-using Galsatec.Managers.FileIcon;
 using Galsatec.Managers.FileTypeSniffer;
 using Galsatec.Properties;
 using Galsatec.Settings;

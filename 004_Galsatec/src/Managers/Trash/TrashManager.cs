@@ -196,7 +196,7 @@ namespace Galsatec.Managers.Trash
 
                         // Sparse files are removed outright, and their recorded ranges are dropped
                         // first so no stale entries stay keyed by this name.
-                        GalsatecDatabase.SparseFiles.DeleteRangesForFileName(niceName);
+                        GalsatecDatabase.SparseFiles.DeleteRangesForFileName(cachePath);
 
                         DeleteFile(niceName, cachePath);
 

@@ -5,6 +5,7 @@ using Galsatec.Managers.FileSystem;
 using Galsatec.Models;
 using Galsatec.Net;
 using Galsatec.Net.Client;
+using Galsatec.Properties;
 using Galsatec.Settings;
 using Galsatec.UI;
 using Galsatec.Utils;
