@@ -173,7 +173,7 @@ namespace Galsatec
                 ThreadUtils.RunActionOnUIThread(() =>
                 {
                     var msg = LocaliseManager.StringWithOption(Strings.ADMIN_DRIVE_UNAVAILABLE, LocaliseOptions.AppendPleaseContactYourSystemAdministrator);
-                    UIUtils.Alert(null, msg, options:MessageBoxButton.OK, image: MessageBoxImage.Error);
+                    UIUtils.Alert(null, msg, options:MessageBoxButton.OK, icon: MessageBoxImage.Error);
                     Current.Shutdown(-1);
                 });
                 return;
@@ -199,7 +199,7 @@ namespace Galsatec
                 
                 ThreadUtils.RunActionOnUIThread(() =>
                 {
-                    UIUtils.Alert(null, Strings.FATAL_ERROR, options:MessageBoxButton.OK, image: MessageBoxImage.Error);
+                    UIUtils.Alert(null, Strings.FATAL_ERROR, options:MessageBoxButton.OK, icon: MessageBoxImage.Error);
                     Current.Shutdown(-1);
                 });
                 return;
@@ -266,12 +266,12 @@ namespace Galsatec
                 }
                 else if (arg.StartsWith(SystemSettings.CommandLine.Checkin))
                 {
-                    await VersionControlManager.CheckInFile(arg.Substring(SystemSettings.CommandLine.Checkin.Length, arg.Length - SystemSettings.CommandLine.Checkin.Length));
+                    await VersionControlManager.CheckInFile(arg.Substring(SystemSettings.CommandLine.Checkin.Length, arg.Length - SystemSettings.CommandLine.Checkin.Length), true, null);
                 }
                 else if (arg.StartsWith(SystemSettings.CommandLine.CheckOut))
                 {
                     string driveRelPath = arg.Substring(SystemSettings.CommandLine.CheckOut.Length, arg.Length - SystemSettings.CommandLine.CheckOut.Length);
-                    await VersionControlManager.CheckoutFile(driveRelPath);
+                    await VersionControlManager.CheckoutFile(driveRelPath, true, null);
                 }
                 else if (arg.StartsWith(SystemSettings.CommandLine.CustomFields))
                 {
@@ -290,7 +290,7 @@ namespace Galsatec
                     string? drivePath = PathForCommandLineArgument(SystemSettings.CommandLine.AddBookmark, arg);
                     if (!string.IsNullOrEmpty(drivePath))
                     {
-                        await BookmarkManager.AddBookmark(drivePath);
+                        await BookmarkManager.AddBookmark(drivePath, false, false);
                     }
                 }
                 else if (arg.StartsWith(SystemSettings.CommandLine.DeleteBookmark))

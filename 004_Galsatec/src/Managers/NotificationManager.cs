@@ -20,8 +20,13 @@ using Galsatec.Settings;
 using Galsatec.Managers.Cache;
 using System.Windows;
 using Galsatec.UI;
+using Galsatec.Components.Notifications;
+using Galsatec.Managers.Duplicate;
+using Galsatec.Managers.FileSystem;
+using Galsatec.Managers.Uploads;
+using Galsatec.Managers.VersionControl;
 
-namespace Galsatec.Managers
+namespace Galsatec.Managers.Notifications
 {
     internal static class NotificationManager
     {
@@ -289,7 +294,7 @@ namespace Galsatec.Managers
         public static void ShowError(string message, OnNotifyIcon_NotificationClicked callback = null) => 
             ShowNotification(BalloonIcon.Error, "Error", message, false, true, callback);
 
-        public static void ShowInfo(string message, bool ignoreRepeat, bool silent = false, OnNotifyIcon_NotificationClicked callback = null) =>
+        public static void ShowInfo(string message, bool ignoreRepeat = true, bool silent = false, OnNotifyIcon_NotificationClicked callback = null) =>
             ShowNotification(BalloonIcon.Info, "Info", message, silent, ignoreRepeat, callback);
 
         public static void ShowWarning(string message, bool silent, OnNotifyIcon_NotificationClicked callback = null) =>
@@ -317,12 +322,21 @@ namespace Galsatec.Managers
         public static void ShowSilentError(string message, OnNotifyIcon_NotificationClicked callback = null) => 
             ShowNotification(BalloonIcon.Error, "Error", message, true, true, callback);
 
-        public static void WriteInfoToSupportBundleStream(StreamWriter streamWriter)
+        /// <summary>
+        /// A notice sent by the server: kept in the history like the others, shown under its own title.
+        /// </summary>
+        public static void ShowEvent(string title, string message)
+        {
+            ShowNotification(BalloonIcon.Info, "Event", message, true, false, null);
+            PopupNotification(title, message, BalloonIcon.Info);
+        }
+
+        public static async Task WriteInfoToSupportBundleStream(StreamWriter streamWriter)
         {
             foreach(var notification in History)
             {
                 var msg = $"{notification.Time.ToLocalTime()}\t{notification.Icon.ToString()}\t{notification.Message}";
-                streamWriter.WriteLine(msg);
+                await streamWriter.WriteLineAsync(msg);
             }
         }
 
@@ -462,7 +476,7 @@ namespace Galsatec.Managers
 
         private static void OnNotificationItemProgress(ProgressBaseItem item)
         {
-            if(item.State == ProgressState.Succeeded)
+            if(item.State == ProgressState.Complete)
             {
                 // It is known to have completed successfully
 
@@ -473,7 +487,7 @@ namespace Galsatec.Managers
 
         private static void OnNotificationItemProgressWithErrorCheck(ProgressBaseItem item)
         {
-            if (item.State == ProgressState.Succeeded)
+            if (item.State == ProgressState.Complete)
             {
                 // It is known to have completed successfully
 

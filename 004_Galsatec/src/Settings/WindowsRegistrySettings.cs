@@ -1163,7 +1163,7 @@ namespace Galsatec.Settings
                 // The product type comes from the Windows ProductOptions key rather than the
                 // client's own key. It is assigned only when present, so the getter can fall back
                 // to "UNKNOWN".
-                string? productType = RegistryUtils.HKLM.ReadString( @"SYSTEM\CurrentControlSet\Control\ProductOptions", "ProductType", retryOnNullReferenceException: true );
+                string? productType = RegistryUtils.HKLM.ReadString( @"SYSTEM\CurrentControlSet\Control\ProductOptions", "ProductType" );
                 if ( productType != null )
                 {
                     WindowsProductType = productType;
@@ -1195,14 +1195,14 @@ namespace Galsatec.Settings
                 // This value is read even when SignOutOnExit is absent, in which case it becomes
                 // false rather than SystemSettings.App.DefaultSignOutOnExit.
                 IsSignOutOnExit = RegistryUtils.HKLM.ReadStringBool( GalsatecDefaultsKey, "SignOutOnExit", false );
-                GalsatecDrive = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "GalsatecDrive", retryOnNullReferenceException: true );
+                GalsatecDrive = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "GalsatecDrive" );
                 IsRemovableDriveType = RegistryUtils.HKLM.ReadStringBool( GalsatecDefaultsKey, "DriveTypeRemovable", SystemSettings.Drive.Default.DriveTypeRemovable );
                 IsUserCanChangeDriveType = RegistryUtils.HKLM.ReadStringBool( GalsatecDefaultsKey, "UserCanChangeDriveType", true );
                 IsUserCanChangeDriveLetter = RegistryUtils.HKLM.ReadStringBool( GalsatecDefaultsKey, "UserCanChangeDriveLetter", true );
                 IsUseSSOLoginByDefault = RegistryUtils.HKLM.ReadStringBool( GalsatecDefaultsKey, "SSOLoginByDefault", SystemSettings.UI.IsUseSSOLoginByDefault );
-                DefaultGalsatecServer = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "GalsatecServer", retryOnNullReferenceException: true );
+                DefaultGalsatecServer = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "GalsatecServer" );
                 ServerFixed = RegistryUtils.HKLM.ReadStringBool( GalsatecDefaultsKey, "ServerFixed", false );
-                VolumeLabel = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "VolumeLabel", retryOnNullReferenceException: true );
+                VolumeLabel = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "VolumeLabel" );
                 EnabledShares = RegistryUtils.HKLM.ReadStringList( GalsatecDefaultsKey, "EnabledShares" );
 
                 IsAutomaticUpdatesConfigured = RegistryUtils.HKLM.IsKeyNullOrEmpty( GalsatecDefaultsKey, "UpdatesEnabled" ) == false;
@@ -1345,7 +1345,7 @@ namespace Galsatec.Settings
                 Proxy = null;
                 if ( RegistryUtils.HKLM.IsKeyNullOrEmpty( GalsatecDefaultsKey, "Proxy" ) == false )
                 {
-                    Proxy = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "Proxy", retryOnNullReferenceException: true );
+                    Proxy = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "Proxy" );
                 }
 
                 IsBitlockerRequired = RegistryUtils.HKLM.ReadStringBool( GalsatecDefaultsKey, "RequiresBitlocker", false );
@@ -1361,7 +1361,7 @@ namespace Galsatec.Settings
                 IsCacheLocationConfigured = RegistryUtils.HKLM.IsKeyNullOrEmpty( GalsatecDefaultsKey, "CacheLocation" ) == false;
                 if ( IsCacheLocationConfigured == true )
                 {
-                    CacheLocation = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "CacheLocation", retryOnNullReferenceException: true );
+                    CacheLocation = RegistryUtils.HKLM.ReadString( GalsatecDefaultsKey, "CacheLocation" );
                 }
 
                 // Every string value under the CustomHeaders subkey becomes one header, with the

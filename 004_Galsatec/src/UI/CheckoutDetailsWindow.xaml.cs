@@ -163,7 +163,7 @@ namespace Galsatec.UI
                             // Null items and in-progress reports are ignored. Only a finished
                             // report triggers a reload, which redraws the window and hides the
                             // busy indicator.
-                            if (item != null && item.State != CheckoutProgressItemState.InProgress)
+                            if (item != null && item.IsFinished)
                             {
                                 resolvePath(path);
                             }
@@ -174,7 +174,7 @@ namespace Galsatec.UI
                         Logger.d1("Check-out the file: " + path);
                         await VersionControlManager.CheckoutFile(path, true, (CheckoutProgressItem item) =>
                         {
-                            if (item != null && item.State != CheckoutProgressItemState.InProgress)
+                            if (item != null && item.IsFinished)
                             {
                                 resolvePath(path);
                             }

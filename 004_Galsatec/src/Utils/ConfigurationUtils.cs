@@ -1,3 +1,5 @@
+using Galsatec.Settings;
+
 namespace Galsatec.Utils;
 
 internal class ConfigurationUtils

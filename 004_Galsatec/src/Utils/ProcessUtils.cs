@@ -156,7 +156,7 @@ namespace Galsatec.Utils
           var result = await RunProcessAsync( processStartInfo, scriptText, (int)( timeout.TotalMilliseconds ) );
 
           callback?.Invoke(
-            exitCode: result.ExitCode,
+            status: result.ExitCode,
             stdout: result.StdOut,
             stderr: result.StdErr
           );

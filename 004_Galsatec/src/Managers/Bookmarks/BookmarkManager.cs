@@ -187,7 +187,7 @@ namespace Galsatec.Managers.Bookmarks
             if (existing != null)
             {
                 var message = LocaliseManager.LocaliseUsingKeyValue(Properties.Strings.BOOKMARK_EXISTS, "item", filenameOnly); 
-                NotificationManager.ShowInfo(message, persistent: false, silent: silent, callback: null);
+                NotificationManager.ShowInfo(message, ignoreRepeat: false, silent: silent, callback: null);
                 return true;
             }
 
@@ -250,7 +250,7 @@ namespace Galsatec.Managers.Bookmarks
                     message = Properties.Strings.OFFLINE_FILES + ":\n" + message;
                 }
 
-                NotificationManager.ShowInfo(message, persistent: false, silent: silent, callback: null);
+                NotificationManager.ShowInfo(message, ignoreRepeat: false, silent: silent, callback: null);
                 success = true;
 
                 // Invalidate
@@ -618,7 +618,7 @@ namespace Galsatec.Managers.Bookmarks
                                                             msg = LocaliseManager.LocaliseUsingKeysAndValues(Properties.Strings.DELETED_FILE_FROM_FOLDER, new[] { "file", "folder" }, new[] { bookmark.Name ?? string.Empty, folder });
                                                         }
 
-                                                        NotificationManager.ShowInfo(msg, persistent: false, silent: silent, callback: null);
+                                                        NotificationManager.ShowInfo(msg, ignoreRepeat: false, silent: silent, callback: null);
                                                         Invalidate(true);
                                                         OfflineFilesManager.Invalidate($"Update bookmark status {bookmark.Name}={makeAvailableOffline}");
                                                     },
@@ -645,7 +645,7 @@ namespace Galsatec.Managers.Bookmarks
             }
 
             var whereFrom = bookmark.IsOfflineFile ? Properties.Strings.OFFLINE_FILES : Properties.Strings.BOOKMARKS;
-            NotificationManager.ShowInfo(LocaliseManager.LocaliseUsingKeysAndValues(Properties.Strings.DELETED_FILE_FROM_FOLDER, new[] { "file", "folder" }, new[] { bookmark.Name ?? string.Empty, whereFrom }), persistent: false, silent: silent, callback: null);
+            NotificationManager.ShowInfo(LocaliseManager.LocaliseUsingKeysAndValues(Properties.Strings.DELETED_FILE_FROM_FOLDER, new[] { "file", "folder" }, new[] { bookmark.Name ?? string.Empty, whereFrom }), ignoreRepeat: false, silent: silent, callback: null);
             return true;
         }
 

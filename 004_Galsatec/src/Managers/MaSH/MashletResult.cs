@@ -145,7 +145,7 @@ namespace Galsatec.Managers.MaSH
                     AddToDiagnostics(value);
                     // The alert value is treated as Markdown and rendered to HTML. A missing value
                     // shows the "none" string rather than an empty alert.
-                    AlertMessageHtml = Markdown.ToHtml(value ?? Strings.NONE);
+                    AlertMessageHtml = Markdig.Markdown.ToHtml(value ?? Strings.NONE);
                     break;
 
                 case "navigate":

@@ -158,7 +158,7 @@ namespace Galsatec.Managers.Office
             var typeQuery = AdvancedQuerySyntax.HasExtensionInList(SystemSettings.Documents.Office.Extensions.All);
             // Matches files whose extension is an office one and that are rooted in one of the
             // supported shares.
-            return AdvancedQuerySyntax.And([typeQuery, driveQuery]);
+            return AdvancedQuerySyntax.And(typeQuery, driveQuery);
         }
 
         public static class LocalOfficeApp

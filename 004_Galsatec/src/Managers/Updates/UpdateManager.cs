@@ -301,7 +301,7 @@ namespace Galsatec.Managers.Updates
         private void EllaVia_InstallerShutdownRequest(EllaVia.Appcast appcast)
         {
             Logger.i("UpdateManager: Shutting down to install " + appcast.UpdateItem?.Version);
-            StartupManager.UpdateState(StartupState.InstallingUpdate, quitOnSuccess: true);
+            StartupManager.UpdateState(StartupState.InstallingUpdate, true);
         }
 
         #endregion
@@ -510,7 +510,7 @@ namespace Galsatec.Managers.Updates
 
         private static string RegistryKeyForGalsatecGPOInstallation()
         {
-            var allSubkeys = RegistryUtils.HKLM.SubkeysUnderKey(SystemSettings.Updates.GPO.RegistryKey);
+            var allSubkeys = RegistryUtils.HKLM.SubkeysUnderKey(SystemSettings.Updates.GPO.RegistryKey, true);
             foreach (string key in allSubkeys)
             {
                 var vals = RegistryUtils.HKLM.ValuesUnderKey(SystemSettings.Updates.GPO.RegistryKey + @"\" + key);

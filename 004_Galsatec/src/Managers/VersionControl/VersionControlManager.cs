@@ -167,7 +167,7 @@ namespace Galsatec.Managers.VersionControl
 
                 // Get AQS
                 var aqsMessagePath = AdvancedQuerySyntax.IsRootedInShare(validShares);
-                var aqsMessageType = AdvancedQuerySyntax.IsFile();
+                var aqsMessageType = AdvancedQuerySyntax.IsFile(true);
 
                 // Currently only used for Windows Explorer context menu.
                 AdvancedQuerySyntaxForWindowsExplorerContextMenu = AdvancedQuerySyntax.And(aqsMessageType, aqsMessagePath);
