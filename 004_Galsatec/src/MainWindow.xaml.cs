@@ -6,6 +6,15 @@ using Galsatec.Database;
 using Galsatec.IconHandlerPipe;
 using Galsatec.Logging;
 using Galsatec.Managers;
+using Galsatec.Managers.Cache;
+using Galsatec.Managers.FileSystem;
+using Galsatec.Managers.i18n;
+using Galsatec.Managers.Import;
+using Galsatec.Managers.Notifications;
+using Galsatec.Managers.Security;
+using Galsatec.Managers.Startup;
+using Galsatec.Managers.Updates;
+using Galsatec.Managers.Uploads;
 using Galsatec.Models;
 using Galsatec.Properties;
 using Galsatec.Settings;
@@ -101,7 +110,7 @@ namespace Galsatec
                 GalsatecIconPipe.Start();
 
                 //Setup Notification Manager
-                NotificationManager.Initialise(OnNotifyIcon_ContextMenuOpening, OnNotifyIcon_ContextMenuClicked);
+                NotificationManager.SetupMenu(OnNotifyIcon_ContextMenuOpening, OnNotifyIcon_ContextMenuClicked);
 
                 //Run the startup flow (check things like update, login, etc)
                 automatedStartup();
@@ -133,7 +142,7 @@ namespace Galsatec
                 }
                 else if (menuItem.Tag.Equals(SystemTrayMenu.CheckForUpdate))
                 {
-                    bool isVisible = !StartupManager.IsStartingUpAutomatically && Configuration.IsAutomaticUpdatesEnabled && UpdateManager.IsStarted;
+                    bool isVisible = !StartupManager.IsStartingUpAutomatically && Configuration.IsAutomaticUpdatesEnabled && UpdateManager.Instance.IsStarted;
                     menuItem.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
                 }
                 else if (menuItem.Tag.Equals(SystemTrayMenu.Import))
@@ -143,12 +152,12 @@ namespace Galsatec
                 }
                 else if (menuItem.Tag.Equals(SystemTrayMenu.RefreshMyFiles))
                 {
-                    bool isVisible = (StartupManager.CurrentState == StartupState.GalsatecDriveIsReady);
+                    bool isVisible = (StartupManager.CurrentState == StartupState.SignedIn);
                     menuItem.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
                 }
                 else if (menuItem.Tag.Equals(SystemTrayMenu.UpdatePassword))
                 {
-                    bool isVisible = (StartupManager.CurrentState == StartupState.GalsatecDriveIsReady);
+                    bool isVisible = (StartupManager.CurrentState == StartupState.SignedIn);
                     menuItem.Visibility = isVisible ? Visibility.Visible : Visibility.Collapsed;
                 }
                 else if (menuItem.Tag.Equals(SystemTrayMenu.SignOut))
@@ -202,12 +211,12 @@ namespace Galsatec
                 {
                     // This re-checks the state on click, because it may have changed since the
                     // menu was opened.
-                    if (StartupManager.CurrentState == StartupState.GalsatecDriveIsReady)
+                    if (StartupManager.CurrentState == StartupState.SignedIn)
                         StartupManager.UpdateState(StartupState.RefreshGalsatecShares);
                 }
                 else if (menuItem.Tag.Equals(SystemTrayMenu.UpdatePassword))
                 {
-                    if (StartupManager.CurrentState == StartupState.GalsatecDriveIsReady)
+                    if (StartupManager.CurrentState == StartupState.SignedIn)
                         SSOPasswordWindow.ShowUpdatePasswordDialog(null, ()=>
                         {
                             StartupManager.UpdateState(StartupState.RefreshGalsatecShares);
@@ -270,7 +279,7 @@ namespace Galsatec
             if (!checkOkayToClearCache(window, Strings.SIGN_OUT))
                 return;
 
-            CacheCleanerManager.ClearCache(true);
+            CacheCleanerManager.ClearCache("SignOut", true);
             StartupManager.UpdateState(StartupState.SignOut);
         }
 
@@ -288,7 +297,7 @@ namespace Galsatec
             if (checkOkayToClearCache(window, Strings.USE_MY_FILES))
             {
                 //Toggle value
-                CacheCleanerManager.ClearCache(true);
+                CacheCleanerManager.ClearCache("ToggleMyFiles");
                 Configuration.UseMyFiles = !Configuration.UseMyFiles;
                 string value = Configuration.UseMyFiles ? Strings.ENABLED : Strings.DISABLED;
                 NotificationManager.ShowSilentInfo(Strings.USE_MY_FILES + " - " + value);
@@ -296,8 +305,7 @@ namespace Galsatec
         }
 
         /// <summary>
-        /// The argument to ClearCache here is false, whereas sign-out and the My Files toggle pass
-        /// true.
+        /// Only sign-out clears the cache as signing out; this and the My Files toggle do not.
         /// </summary>
         public static void ConfirmClearCache(Window window)
         {
@@ -306,7 +314,7 @@ namespace Galsatec
                 return;
 
             if (checkOkayToClearCache(window, Strings.CACHE_CLEAR_CACHE))
-                CacheCleanerManager.ClearCache(false); ;
+                CacheCleanerManager.ClearCache("ConfirmClearCache"); ;
         }
 
         /// <summary>

@@ -8,6 +8,9 @@ using WelriNia;
 using Galsatec.Settings;
 using Galsatec.Utils;
 using Galsatec.Logging;
+using Galsatec.Managers.i18n;
+using Galsatec.Managers.Notifications;
+using Galsatec.Managers.Office;
 
 namespace Galsatec.Managers
 {

@@ -242,7 +242,7 @@ namespace Galsatec.UI
             task = archive.AddEntryToArchive("Updates.txt", UpdateManager.Instance.WriteInfoToSupportBundleStream);
             await ProcessZipTask(task, ++completed, totalTasks);
 
-            task = archive.AddEntryToArchive("TrashInfo.txt", TrashManager.WriteInfoToSupportBundleStream);
+            task = archive.AddEntryToArchive("TrashInfo.txt", Managers.Trash.TrashManager.WriteInfoToSupportBundleStream);
             await ProcessZipTask(task, ++completed, totalTasks);
 
             task = archive.AddEntryToArchive("IPAddresses.txt", NetUtils.WriteInfoToSupportBundleStream);
@@ -257,7 +257,7 @@ namespace Galsatec.UI
             task = archive.AddEntryToArchive("MetadataStats.txt", MetadataStatsManager.WriteInfoToSupportBundleStream);
             await ProcessZipTask(task, ++completed, totalTasks);
 
-            task = archive.AddEntryToArchive("KestrelServer.txt", KestrelServer.WriteInfoToSupportBundleStream);
+            task = archive.AddEntryToArchive("KestrelServer.txt", Managers.WebServer.KestrelServer.WriteInfoToSupportBundleStream);
             await ProcessZipTask(task, ++completed, totalTasks);
 
             task = archive.AddEntryToArchive("Mashlets.txt", MashletsManager.WriteInfoToSupportBundleStream);

@@ -13,6 +13,7 @@ using Galsatec.Properties;
 using Galsatec.Settings;
 using Galsatec.Utils;
 using Ookii.Dialogs.Wpf;
+using FileAccess = System.IO.FileAccess;
 
 namespace Galsatec.Managers.Duplicate;
 

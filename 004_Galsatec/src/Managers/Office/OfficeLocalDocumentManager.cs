@@ -12,6 +12,7 @@ using Galsatec.Models;
 using DokanNet;
 using Galsatec.Database;
 using Galsatec.Managers.VersionControl;
+using FileAccess = System.IO.FileAccess;
 
 namespace Galsatec.Managers.Office
 {
