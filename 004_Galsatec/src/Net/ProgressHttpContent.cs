@@ -5,7 +5,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Threading;
 using System;
-using static Galsatec.Net.Client;
+using Galsatec.Net.Client;
 
 namespace Galsatec.Net;
 

@@ -6,6 +6,7 @@ using Galsatec.Models;
 using Galsatec.Properties;
 using Galsatec.Settings;
 using Galsatec.Utils;
+using System.IO;
 
 namespace Galsatec.Managers.Security
 {

@@ -10,7 +10,7 @@ namespace Galsatec.Managers.ServiceLinking
     public class GalsatecLinkServiceItem
     {
         public GalsatecShare? Share { get; private set; }
-        public WelriNia? Service { get; private set; }
+        public Galsatec.Models.WelriNia? Service { get; private set; }
         /// <summary>
         /// Holds the parsed SERVICE_AUTH_REQUIRED response; ServiceId and Uri are read from its
         /// "extra" object.
@@ -51,7 +51,7 @@ namespace Galsatec.Managers.ServiceLinking
             LinkServiceDictionary = dictionary;
         }
 
-        public GalsatecLinkServiceItem(WelriNia service, Dictionary<string, object> dictionary)
+        public GalsatecLinkServiceItem(Galsatec.Models.WelriNia service, Dictionary<string, object> dictionary)
         {
             Service = service;
             LinkServiceDictionary = dictionary;

@@ -19,7 +19,7 @@ namespace Galsatec.Managers.ServiceLinking
         void GalsatecLinkServiceManagerRefreshingServices();
         void GalsatecLinkServiceManagerRefreshedServices();
         void GalsatecLinkServiceManagerCancelledOperation();
-        void GalsatecLinkServiceManagerFailedToLink(WelriNia service, GalsatecError error);
-        void GalsatecLinkServiceManagerFailedToUnlink(WelriNia service, GalsatecError error);
+        void GalsatecLinkServiceManagerFailedToLink(Galsatec.Models.WelriNia service, GalsatecError error);
+        void GalsatecLinkServiceManagerFailedToUnlink(Galsatec.Models.WelriNia service, GalsatecError error);
     }
 }

@@ -350,7 +350,7 @@ namespace Galsatec.Net.Client
             return cancelToken;
         }
 
-        public static async Task<GalsatecCancelToken> ListDirectoryContents(GalsatecShare share, string directoryPath, string? previousServerHash, TimeSpan shortTimeout, bool expireRemote, IDokanFileInfo info, cbOnListDirectoryContents successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> ListDirectoryContents(GalsatecShare share, string directoryPath, string? previousServerHash, TimeSpan shortTimeout, bool expireRemote, IDokanFileInfo info, cbOnListDirectoryContents onListDirectoryContents, cbOnServerError onServerError)
         {
             await WaitForRefresh();
             var cancelToken = new GalsatecCancelToken();
@@ -375,7 +375,7 @@ namespace Galsatec.Net.Client
                if (result == null)
                {
                    var exception = new Exception("Null metadata");
-                   errorCallback.Invoke(new GalsatecError(exception, "Null metadata"));
+                   onServerError.Invoke(new GalsatecError(exception, "Null metadata"));
                    return;
                }
 
@@ -387,8 +387,8 @@ namespace Galsatec.Net.Client
                bool metadataIdenticalToPrevious = (serverHash != null && string.Equals(serverHash, previousServerHash));
                string? cacheResponse = GalsatecClientUtils.ValueForGalsatecServerCacheInHeaders(headers);
 
-               successCallback.Invoke(result, serverHash, metadataIdenticalToPrevious, cacheResponse);
-           }, serverError: errorCallback);
+               onListDirectoryContents.Invoke(result, serverHash, metadataIdenticalToPrevious, cacheResponse);
+           }, serverError: onServerError);
             return cancelToken;
         }
 
@@ -426,22 +426,22 @@ namespace Galsatec.Net.Client
             return cancelToken;
         }
 
-        public static async Task<GalsatecCancelToken> Delete(GalsatecShare share, string fileName, bool shouldThrow, cbOnDelete successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> Delete(GalsatecShare fileInfo, string path, bool ghostSource, cbOnDelete successCallback, cbOnServerError errorCallback)
         {
             await WaitForRefresh();
             var cancelToken = new GalsatecCancelToken();
             // Only one leading separator is removed; for example "/a.txt" is sent as "a.txt".
-            if (fileName.StartsWith(Settings.SystemSettings.FileSystem.RemotePathSeparatorString))
+            if (path.StartsWith(Settings.SystemSettings.FileSystem.RemotePathSeparatorString))
             {
-                fileName = fileName.Substring(1, fileName.Length - 1);
+                path = path.Substring(1, path.Length - 1);
             }
 
             var postData = new PostData();
-            postData.Add("share", share.ShareId);
-            postData.Add("path", fileName);
-            await SharedClient.PostAsync(cancelToken, "/fileops/delete", postData, true, false, shouldThrow, success: (headers, result) =>
+            postData.Add("share", fileInfo.ShareId);
+            postData.Add("path", path);
+            await SharedClient.PostAsync(cancelToken, "/fileops/delete", postData, true, false, ghostSource, success: (headers, result) =>
            {
-               Logger.net("Delete File Success: " + fileName);
+               Logger.net("Delete File Success: " + path);
                successCallback.Invoke();
            }, serverError: (error) =>
            {
@@ -450,14 +450,14 @@ namespace Galsatec.Net.Client
 
             return cancelToken;
         }
-        public static async Task<GalsatecCancelToken> CreateFolder(GalsatecShare share, string folderName, bool shouldThrow, cbOnCreateFolder successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> CreateFolder(GalsatecShare fileInfo, string path, bool ghostSource, cbOnCreateFolder successCallback, cbOnServerError errorCallback)
         {
             await WaitForRefresh();
             var cancelToken = new GalsatecCancelToken();
             var postData = new PostData();
-            postData.Add("share", share.ShareId);
-            postData.Add("path", folderName);
-            await SharedClient.PostAsync(cancelToken, "/fileops/create_folder", postData, true, false, shouldThrow, success: (headers, result) =>
+            postData.Add("share", fileInfo.ShareId);
+            postData.Add("path", path);
+            await SharedClient.PostAsync(cancelToken, "/fileops/create_folder", postData, true, false, ghostSource, success: (headers, result) =>
            {
                if (result == null)
                {
@@ -465,7 +465,7 @@ namespace Galsatec.Net.Client
                    errorCallback.Invoke(new GalsatecError(exception, "Null metadata"));
                    return;
                }
-               var file = GalsatecFile.ParseMetadata(share, folderName, result);
+               var file = GalsatecFile.ParseMetadata(fileInfo, path, result);
                successCallback.Invoke(file);
            }, serverError: (error) =>
            {
@@ -474,15 +474,15 @@ namespace Galsatec.Net.Client
             return cancelToken;
         }
 
-        public static async Task<GalsatecCancelToken> MoveFile(GalsatecShare oldShare, string fromPath, GalsatecShare newShare, string toPath, cbOnMoveFile successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> MoveFile(GalsatecShare oldFileInfo, string oldPath, GalsatecShare newFileInfo, string newFileName, cbOnMoveFile successCallback, cbOnServerError errorCallback)
         {
             await WaitForRefresh();
             var cancelToken = new GalsatecCancelToken();
             var postData = new PostData();
-            postData.Add("share", oldShare.ShareId);
-            postData.Add("path", fromPath);
-            postData.Add("to_share", newShare.ShareId);
-            postData.Add("to_path", toPath);
+            postData.Add("share", oldFileInfo.ShareId);
+            postData.Add("path", oldPath);
+            postData.Add("to_share", newFileInfo.ShareId);
+            postData.Add("to_path", newFileName);
             await SharedClient.PostAsync(cancelToken, "/fileops/move", postData, true, false, true, success: (headers, result) =>
            {
                if (result == null)
@@ -491,8 +491,8 @@ namespace Galsatec.Net.Client
                    errorCallback.Invoke(new GalsatecError(exception, "Null metadata"));
                    return;
                }
-               Logger.net("Moved " + fromPath + " -> " + toPath);
-               var file = GalsatecFile.ParseMetadata(newShare, toPath, result);
+               Logger.net("Moved " + oldPath + " -> " + newFileName);
+               var file = GalsatecFile.ParseMetadata(newFileInfo, newFileName, result);
                successCallback.Invoke(file);
            }, serverError: (error) =>
            {
@@ -727,7 +727,7 @@ namespace Galsatec.Net.Client
             return cancelToken;
         }
 
-        public static async Task<Stream?> GetReadStreamForFilePath(GalsatecShare share, string path, bool isOfflineFile)
+        public static async Task<Stream?> GetReadStreamForFilePath(GalsatecShare share, string path, bool offlineFile)
         {
             await WaitForRefresh();
             try
@@ -749,7 +749,7 @@ namespace Galsatec.Net.Client
 
                 Uri? uri = null;
                 // Offline files are addressed by path alone, without a share id.
-                if (isOfflineFile)
+                if (offlineFile)
                 {
                     uri = SharedClient.GetServerUri("/offline/files" + path, queryParams);
                 }
@@ -762,7 +762,7 @@ namespace Galsatec.Net.Client
             }
             catch (Exception ex)
             {
-                Logger.w($"Client[ReadStream] Failed for {path} (offline={isOfflineFile}). Reason: {ex.Message}");
+                Logger.w($"Client[ReadStream] Failed for {path} (offline={offlineFile}). Reason: {ex.Message}");
                 return null;
             }
         }
@@ -783,7 +783,7 @@ namespace Galsatec.Net.Client
         }
 
 
-        public static async Task<GalsatecCancelToken> CreateBookmark(GalsatecShare share, GalsatecFile file, bool availableOffline, cbOnCreateBookmark successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> CreateBookmark(GalsatecShare share, GalsatecFile file, bool availableOffline, cbOnCreateBookmark onBookmarkCreated, cbOnServerError onServerError)
         {
             await WaitForRefresh();
             var cancelToken = new GalsatecCancelToken();
@@ -792,7 +792,7 @@ namespace Galsatec.Net.Client
             if (serverPath == null)
             {
                 var exception = new Exception("Null path for bookmark");
-                errorCallback.Invoke(new GalsatecError(exception, "Null path for bookmark"));
+                onServerError.Invoke(new GalsatecError(exception, "Null path for bookmark"));
                 return cancelToken;
             }
             // One leading separator is removed so the path is sent relative to the share.
@@ -814,20 +814,20 @@ namespace Galsatec.Net.Client
                if (result == null)
                {
                    var exception = new Exception("Null metadata");
-                   errorCallback.Invoke(new GalsatecError(exception, "Null metadata"));
+                   onServerError.Invoke(new GalsatecError(exception, "Null metadata"));
                    return;
                }
                var bookmark = new GalsatecBookmark(result);
-               successCallback.Invoke(bookmark);
+               onBookmarkCreated.Invoke(bookmark);
            }, serverError: (error) =>
            {
-               errorCallback.Invoke(error);
+               onServerError.Invoke(error);
            });
 
             return cancelToken;
         }
 
-        public static async Task<GalsatecCancelToken> UpdateBookmarkOfflineStatus(string bookmarkId, bool makeAvailableOffline, cbOnUpdatedBookmarkStatus successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> UpdateBookmarkOfflineStatus(string bookmarkId, bool makeAvailableOffline, cbOnUpdatedBookmarkStatus onUpdatedBookmarkStatus, cbOnServerError onServerError)
         {
             await WaitForRefresh();
             var cancelToken = new GalsatecCancelToken();
@@ -836,33 +836,33 @@ namespace Galsatec.Net.Client
             string endPoint = "/bookmarks/" + bookmarkId;
             await SharedClient.PostAsync(cancelToken, endPoint, postData, true, false, false, success: (headers, result) =>
            {
-               successCallback?.Invoke();
+               onUpdatedBookmarkStatus?.Invoke();
            }, serverError: (error) =>
            {
-               errorCallback.Invoke(error);
+               onServerError.Invoke(error);
            });
             return cancelToken;
         }
 
-        public static async Task<GalsatecCancelToken> DeleteBookmark(string bookmarkId, cbOnSuccess successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> DeleteBookmark(string bookmarkId, cbOnSuccess onSuccess, cbOnServerError onServerError)
         {
             await WaitForRefresh();
             var cancelToken = new GalsatecCancelToken();
             await SharedClient.DeleteAsync(cancelToken, "/bookmarks/" + bookmarkId, null, true, success: (headers, result) =>
            {
-               successCallback.Invoke(headers, result);
+               onSuccess.Invoke(headers, result);
            }, serverError: (error) =>
            {
-               errorCallback.Invoke(error);
+               onServerError.Invoke(error);
            });
 
             return cancelToken;
         }
 
-        public static async Task<GalsatecCancelToken> ListBookmarks(cbOnListBookmarks successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> ListBookmarks(cbOnListBookmarks onBookmarks, cbOnServerError onServerError)
         {
             // Paging starts at page 1 and continues until the server reports no next page (-1).
-            return await ListBookmarksForPage(1, successCallback, errorCallback);
+            return await ListBookmarksForPage(1, onBookmarks, onServerError);
         }
         private static async Task<GalsatecCancelToken> ListBookmarksForPage(long pageNumber, cbOnListBookmarks successCallback, cbOnServerError errorCallback)
         {
@@ -953,7 +953,7 @@ namespace Galsatec.Net.Client
             return cancelToken;
         }
 
-        public static async Task<GalsatecCancelToken> RetrieveLinkServiceMetadataForService(WelriNia service, cbOnSuccess successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> RetrieveLinkServiceMetadataForService(Models.WelriNia service, cbOnSuccess successCallback, cbOnServerError errorCallback)
         {
             string endpoint = "/services/" + service.ServiceId + "/link";
             await WaitForRefresh();
@@ -963,7 +963,7 @@ namespace Galsatec.Net.Client
             return cancelToken;
         }
 
-        public static async Task<GalsatecCancelToken> UnlinkService(WelriNia service, cbOnDelete successCallback, cbOnServerError errorCallback)
+        public static async Task<GalsatecCancelToken> UnlinkService(Models.WelriNia service, cbOnDelete successCallback, cbOnServerError errorCallback)
         {
             string endpoint = "/services/" + service.ServiceId + "/link";
             await WaitForRefresh();
@@ -1022,7 +1022,7 @@ namespace Galsatec.Net.Client
                 Logger.net($"{logPrefix} {request.RequestUri} [{range}]");
                 // Authentication headers are added from the current value after the refresh wait,
                 // so a retry picks up a renewed token.
-                GalsatecClientUtils.AddRequestHeaders(request, SharedClient.AuthenticationValue);
+                GalsatecClientUtils.AddRequestHeaders(request, SharedClient.AuthenticationValue, false);
                 request.Headers.Add("Range", range);
 
                 var response = (await client.SendAsync(request));

@@ -72,7 +72,7 @@ namespace Galsatec.Managers.ServiceLinking.Utils
         /// Only a 404 whose error code is SERVICE_AUTH_REQUIRED and whose body carries both
         /// extra.service and extra.uri yields an item; any other error gives null.
         /// </summary>
-        public static GalsatecLinkServiceItem? ExtractServiceItemFromLinkServiceResponse(WelriNia service, GalsatecError error)
+        public static GalsatecLinkServiceItem? ExtractServiceItemFromLinkServiceResponse(Galsatec.Models.WelriNia service, GalsatecError error)
         {
             if (error.StatusCode != HttpStatusCode.NotFound)
             {
@@ -160,7 +160,7 @@ namespace Galsatec.Managers.ServiceLinking.Utils
             });
         }
 
-        private static bool CheckForSuccessInServices(List<WelriNia> services, GalsatecLinkServiceItem itemToCheck)
+        private static bool CheckForSuccessInServices(List<Galsatec.Models.WelriNia> services, GalsatecLinkServiceItem itemToCheck)
         {
             if (services != null)
             {

@@ -192,7 +192,7 @@ namespace Galsatec.UI.Services.ListServices
         /// The table is rebuilt first so the switch flips back to the real state before the error
         /// alert appears.
         /// </summary>
-        public void GalsatecLinkServiceManagerFailedToLink(WelriNia service, GalsatecError error) {
+        public void GalsatecLinkServiceManagerFailedToLink(Galsatec.Models.WelriNia service, GalsatecError error) {
             RefreshTable();
 
             // Let the user know
@@ -202,7 +202,7 @@ namespace Galsatec.UI.Services.ListServices
             });
         }
 
-        public void GalsatecLinkServiceManagerFailedToUnlink(WelriNia service, GalsatecError error) {
+        public void GalsatecLinkServiceManagerFailedToUnlink(Galsatec.Models.WelriNia service, GalsatecError error) {
             RefreshTable();
 
             // Let the user know
@@ -286,7 +286,7 @@ namespace Galsatec.UI.Services.ListServices
     /// </summary>
     class ServiceItem : INotifyPropertyChanged {
 
-        public ServiceItem(WelriNia service) {
+        public ServiceItem(Galsatec.Models.WelriNia service) {
             Service = service;
         }
 
@@ -318,7 +318,7 @@ namespace Galsatec.UI.Services.ListServices
             ? (ImageUtils.ImageNamed(Service.IconName + ".png") ?? new BitmapImage())
             : new BitmapImage());
 
-        public WelriNia Service { get; private set; }
+        public Galsatec.Models.WelriNia Service { get; private set; }
 
         // We could/should really clone a reusable TextBlock rather than have two static properties for checked and
         //  unchaked. However, sharing a single TextBlock causes a WPF exception when the focus state changes. Since it

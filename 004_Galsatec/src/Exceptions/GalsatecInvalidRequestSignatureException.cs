@@ -1,0 +1,12 @@
+using System;
+
+namespace Galsatec.Exceptions
+{
+    [Serializable]
+    internal class GalsatecInvalidRequestSignatureException : Exception
+    {
+        public GalsatecInvalidRequestSignatureException()
+        {
+        }
+    }
+}

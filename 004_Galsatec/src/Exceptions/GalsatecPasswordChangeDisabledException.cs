@@ -1,0 +1,12 @@
+using System;
+
+namespace Galsatec.Exceptions
+{
+    [Serializable]
+    internal class GalsatecPasswordChangeDisabledException : Exception
+    {
+        public GalsatecPasswordChangeDisabledException()
+        {
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Galsatec.Exceptions
+{
+    [Serializable]
+    internal class GalsatecServerErrorException : Exception
+    {
+        public GalsatecServerErrorException()
+        {
+        }
+    }
+}
