@@ -14,7 +14,7 @@ namespace Galsatec.Utils
   {
     #region Process Launching
 
-    static public bool StartBrowserWithUrl( string url, Action onExit )
+    static public bool StartBrowserWithUrl( string url, Action onExit = null )
     {
       Logger.i( "Start[Browser] Opening url " + url );
       return Execute( url, onExit: onExit );

@@ -5,6 +5,7 @@ using Galsatec.Logging;
 using Galsatec.Managers;
 using Galsatec.Models;
 using Galsatec.Net;
+using Galsatec.Net.Client;
 using Galsatec.UI;
 using Galsatec.Settings;
 
