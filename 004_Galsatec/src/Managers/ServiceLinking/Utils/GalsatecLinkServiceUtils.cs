@@ -1,5 +1,6 @@
 using Galsatec.Logging;
 using Galsatec.Managers.Cache;
+using Galsatec.Managers.Startup;
 using Galsatec.Models;
 using Galsatec.Net;
 using Galsatec.Net.Client;

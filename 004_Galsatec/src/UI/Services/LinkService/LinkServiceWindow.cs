@@ -15,14 +15,12 @@ using StringUtils = Galsatec.Utils.StringUtils;
 using ThreadUtils = Galsatec.Utils.ThreadUtils;
 using UIUtils = Galsatec.Utils.UIUtils;
 using NetUtils = Galsatec.Utils.NetUtils;
-using EnvironmentUtils = Galsatec.Utils.EnvironmentUtils;
 using OnceFlag = Galsatec.Utils.OnceFlag;
 using Galsatec.Settings;
 using Galsatec.Logging;
 using Galsatec.Net;
 using Galsatec.Net.Client;
 using Galsatec.Managers.Startup;
-using Galsatec.Managers.ServiceLinking.Models;
 using Galsatec.Properties;
 using Galsatec.Managers.ServiceLinking;
 

@@ -1,4 +1,4 @@
-using Galsatec.Managers.ServiceLinking.Models;
+using Galsatec.Managers.ServiceLinking;
 
 namespace Galsatec.UI.Services.LinkService
 {
