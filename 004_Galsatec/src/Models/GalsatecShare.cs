@@ -80,7 +80,7 @@ namespace Galsatec.Models
             ShareId = dict.GetString("id") ?? String.Empty;
             // The name becomes a local directory name, so it is passed through LegaliseShareName
             // first. An empty result makes the share invalid.
-            Name = dict.GetString("name").LegaliseShareName() ?? String.Empty;
+            Name = DriveUtils.LegaliseShareName(dict.GetString("name")) ?? String.Empty;
             Icon = dict.GetString("icon");
 
             Writable = dict.GetBoolean("writable");

@@ -18,7 +18,6 @@ using Galsatec.Managers.OfflineFiles;
 using Galsatec.Managers.Security;
 using Galsatec.Managers.Process;
 using Galsatec.Managers.Trash;
-using Galsatec.Managers.Helpers;
 using Galsatec.Managers.i18n;
 using Galsatec.Managers.Updates;
 using Galsatec.Managers.VersionControl;

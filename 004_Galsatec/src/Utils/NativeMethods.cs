@@ -91,18 +91,18 @@ public static class NativeMethods
     }
 
     /// <summary>
-    /// Tells Explorer a folder changed. refresh asks it to list the folder's contents again;
+    /// Tells Explorer a folder changed. notifyShell asks it to list the folder's contents again;
     /// otherwise only the folder item itself is updated. A path without a drive letter, such as
     /// "\Share\Folder", is a path on the Galsatec drive. A null path is ignored.
     /// </summary>
-    public static void SendChangedNotificationForDirectory(string path, bool refresh = true)
+    public static void SendChangedNotificationForDirectory(string path, bool notifyShell = true)
     {
         if (path == null)
         {
             return;
         }
 
-        NotifyShell(refresh ? SHCNE_UPDATEDIR : SHCNE_UPDATEITEM, FullPathOnDrive(path));
+        NotifyShell(notifyShell ? SHCNE_UPDATEDIR : SHCNE_UPDATEITEM, FullPathOnDrive(path));
     }
 
     /// <summary>

@@ -300,7 +300,7 @@ namespace Galsatec.Managers.Cache
 
                 // Inform explorer/shell they should go back and re-query for contents
                 if (updateExplorer || refreshIndicatesWorseConnection || exitedLinkedServiceAuth)
-                    NativeMethods.SendChangedNotificationForDirectory(this.DrivePath, refresh: true);
+                    NativeMethods.SendChangedNotificationForDirectory(this.DrivePath, notifyShell: true);
             },
             onServerError: (error) =>   // If timed out....
             {
@@ -338,7 +338,7 @@ namespace Galsatec.Managers.Cache
 
                 // Inform explorer/shell they should go back and re-query for contents
                 if (updateExplorer || serviceAuthRequiredChanged)
-                    NativeMethods.SendChangedNotificationForDirectory(this.DrivePath, refresh: true);
+                    NativeMethods.SendChangedNotificationForDirectory(this.DrivePath, notifyShell: true);
 
             });
         }
