@@ -348,7 +348,8 @@ api.MapGet("/events/sse", async (HttpContext ctx) =>
     return Results.Empty;
 });
 
-Console.WriteLine($"Galsatec stand-in server: https://127.0.0.1:{options.Port} (user '{options.User}', root '{options.Root}')");
+app.Lifetime.ApplicationStarted.Register(() =>
+    Console.WriteLine($"Galsatec stand-in server: https://127.0.0.1:{options.Port} (user '{options.User}', root '{options.Root}')"));
 app.Run();
 
 IResult Error(int status, string code, Dictionary<string, object> extra = null) =>
