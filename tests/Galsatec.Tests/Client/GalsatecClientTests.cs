@@ -3,6 +3,7 @@ using Galsatec.Managers.Startup;
 using Galsatec.Models;
 using Galsatec.Net;
 using Galsatec.Net.Client;
+using Galsatec.Settings;
 using Galsatec.Utils;
 using Xunit;
 
@@ -78,14 +79,17 @@ public class GalsatecClientTests
     }
 
     [Fact]
-    public async Task RefusesWrongPassword()
+    public async Task SignInRefusesWrongPassword()
     {
         using var server = new StandInServer();
+        LoginConfiguration.SaveLogin(new GalsatecLogin(server.Address, StandInServer.User, "wrong"));
+        var result = new TaskCompletionSource<GalsatecError>();
 
-        var error = await SignIn(server, "wrong");
+        LoginManager.SignIn(false, true, (success, error) => result.TrySetResult(error));
 
-        Assert.IsType<GalsatecInvalidCredentialsException>(error.Exception);
-        Assert.False(GalsatecBaseClient.DoesUserNeedsToSignInAgainForError(error, false));
+        var refused = await result.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.IsType<GalsatecInvalidCredentialsException>(refused.Exception);
+        Assert.False(GalsatecBaseClient.DoesUserNeedsToSignInAgainForError(refused, false));
     }
 
     [Fact]
