@@ -18,6 +18,7 @@ using System.Windows.Markup;
 [assembly: AssemblyProduct("Galsatec")]
 [assembly: AssemblyCompany("")]
 [assembly: ComVisible(false)]
+[assembly: InternalsVisibleTo("Galsatec.Tests")]
 
 [assembly: Guid("0AE429FC-A068-457B-A306-1EB2C57C815B")]
 
