@@ -10,8 +10,6 @@ namespace Galsatec.Logging
 {
     class Logger
     {
-        private static readonly Brush textBrush = new SolidColorBrush(System.Windows.Media.Colors.Black);
-        private static readonly Brush requestBrush = new SolidColorBrush(System.Windows.Media.Colors.Blue);
 
         /// <summary>
         /// Entries are appended at the end and taken from index 0, so they are written in the order
