@@ -55,6 +55,8 @@ sealed class StandInServer : IDisposable
         process.Start();
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+        // A server a test never disposed ends with the test run.
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Dispose();
         Assert.True(started.Task.Wait(TimeSpan.FromSeconds(30)) && started.Task.Result, "Server failed to start:\n" + string.Join("\n", output));
     }
 
@@ -70,7 +72,10 @@ sealed class StandInServer : IDisposable
         {
             Stop();
         }
-        Directory.Delete(Root, true);
+        if (Directory.Exists(Root))
+        {
+            Directory.Delete(Root, true);
+        }
     }
 
     private static int FreePort()
