@@ -36,7 +36,8 @@ namespace Galsatec.FileSystem
         {
             this.fileName = fileName;
             this.cachePath = cachePath;
-            serverUri = $"/files/{share.ShareId}" + (serverPath.StartsWith(SystemSettings.FileSystem.RemotePathSeparator) ? "" : SystemSettings.FileSystem.RemotePathSeparatorString) + serverPath;
+            // Offline files are addressed by their path alone, as GalsatecClient.GetReadStreamForFilePath does.
+            serverUri = (file is GalsatecFile { IsOfflineFile: true } ? "/offline/files" : $"/files/{share.ShareId}") + (serverPath.StartsWith(SystemSettings.FileSystem.RemotePathSeparator) ? "" : SystemSettings.FileSystem.RemotePathSeparatorString) + serverPath;
             directDownload = share.DirectDownloads;
             length = file.ItemLength;
             processId = dokanInfo?.ProcessId;

@@ -85,7 +85,8 @@ internal class DownloadStreamManager
 
         public DownloadStream(GalsatecShare share, string serverPath, string cachePath, FileItem file, int? processId)
         {
-            serverUri = $"/files/{share.ShareId}" + (serverPath.StartsWith(SystemSettings.FileSystem.RemotePathSeparator) ? "" : SystemSettings.FileSystem.RemotePathSeparatorString) + serverPath;
+            // Offline files are addressed by their path alone, as GalsatecClient.GetReadStreamForFilePath does.
+            serverUri = (file is GalsatecFile { IsOfflineFile: true } ? "/offline/files" : $"/files/{share.ShareId}") + (serverPath.StartsWith(SystemSettings.FileSystem.RemotePathSeparator) ? "" : SystemSettings.FileSystem.RemotePathSeparatorString) + serverPath;
             directDownload = share.DirectDownloads;
             this.cachePath = cachePath;
             // Blocks are kept per version of the file, so a file changed on the server is not
