@@ -24,11 +24,3 @@ using System.Windows.Markup;
 
 [assembly: TargetFramework(".NETCoreApp,Version=v8.0", FrameworkDisplayName = ".NET Core 8")]
 
-[assembly: ThemeInfo(
-    ResourceDictionaryLocation.None, //where theme specific resource dictionaries are located
-                                     //(used if a resource is not found in the page,
-                                     // or application resource dictionaries)
-    ResourceDictionaryLocation.SourceAssembly //where the generic resource dictionary is located
-                                              //(used if a resource is not found in the page,
-                                              // app, or any theme specific resource dictionaries)
-)]

@@ -1180,7 +1180,7 @@ namespace Galsatec.Database
                     filename = SystemSettings.Database.Filename;
                 }
 
-                Connection = new SqliteConnection($"Data Source={filename}");
+                Connection = new SqliteConnection($"Data Source={filename};Pooling=False");
                 Connection.Open();
 
                 Logger.i($"Database: Schema Version = {SchemaVersion}");

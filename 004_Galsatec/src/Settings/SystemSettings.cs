@@ -506,8 +506,8 @@ public static partial class SystemSettings
 
     public static class FileSystem
     {
-        public static readonly char LocalPathSeparator = '\\';
-        public static readonly string LocalPathSeparatorString = "\\";
+        public static readonly char LocalPathSeparator = Path.DirectorySeparatorChar;
+        public static readonly string LocalPathSeparatorString = Path.DirectorySeparatorChar.ToString();
         public static readonly char RemotePathSeparator = '/';
         public static readonly string RemotePathSeparatorString = "/";
 

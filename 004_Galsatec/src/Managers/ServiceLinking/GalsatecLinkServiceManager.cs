@@ -52,7 +52,8 @@ namespace Galsatec.Managers.ServiceLinking
         /// <summary>
         /// Open link windows keyed by GalsatecLinkServiceUtils.KeyForItem; only touched on the UI thread.
         /// </summary>
-        private static readonly Dictionary<string, LinkServiceWindow> Windows = new();
+        private static Dictionary<string, LinkServiceWindow> Windows => windows ??= new();
+        private static Dictionary<string, LinkServiceWindow> windows;
 
         #region Pseudo shortcut
 
