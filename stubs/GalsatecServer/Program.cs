@@ -204,6 +204,14 @@ api.MapPost("/fileops/{operation}", async (HttpContext ctx, string operation) =>
                 return Error(404, "NOT_FOUND");
             }
             bool overwrite = form["overwite"] == "1" || ctx.Request.Headers["GALSATEC-FILE-OVERWRITE"] == "TRUE";
+            // A file copied onto itself is a duplicate: the copy takes the next free name beside it, "a (1).txt".
+            if (operation == "copy" && to == from && !overwrite)
+            {
+                for (int n = 1; Path.Exists(to); n++)
+                {
+                    to = Path.Combine(Path.GetDirectoryName(from), $"{Path.GetFileNameWithoutExtension(from)} ({n}){Path.GetExtension(from)}");
+                }
+            }
             if (Path.Exists(to) && !overwrite)
             {
                 return Error(409, "FILE_EXISTS");

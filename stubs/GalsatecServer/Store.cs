@@ -128,7 +128,11 @@ class Store(Options options)
     public Dictionary<string, object> ShareMetadata(DirectoryInfo share) => new()
     {
         ["id"] = ShareId(share.Name), ["name"] = share.Name, ["writable"] = true, ["enable_thumbnails"] = false,
-        ["extra"] = new Dictionary<string, object> { ["seekable"] = true, ["unique_names"] = true }
+        ["extra"] = new Dictionary<string, object>
+        {
+            ["seekable"] = true, ["unique_names"] = true,
+            ["checkout"] = new Dictionary<string, object> { ["configured"] = true, ["enabled"] = true, ["manage"] = false }
+        }
     };
 
     /// <summary>
@@ -164,13 +168,10 @@ class Store(Options options)
         FileSystemInfo info = Directory.Exists(full) ? new DirectoryInfo(full) : new FileInfo(full);
         bool isDir = info is DirectoryInfo;
         var extra = new Dictionary<string, object>();
+        // A check-out carries its user only when it is someone else's: here every check-out is the one user's.
         if (checkouts.TryGetValue(full, out var date))
         {
-            extra["checkout"] = new Dictionary<string, object>
-            {
-                ["active"] = true, ["date"] = date.ToString("o"),
-                ["user"] = new Dictionary<string, object> { ["name"] = Options.User, ["display_name"] = Options.User }
-            };
+            extra["checkout"] = new Dictionary<string, object> { ["active"] = true, ["date"] = date.ToString("o") };
         }
         var metadata = new Dictionary<string, object>
         {

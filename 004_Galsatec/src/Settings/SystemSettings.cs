@@ -482,8 +482,8 @@ public static partial class SystemSettings
 
         public static class Mount
         {
-            /// <summary>D: to Z:, ascending; in the form of DriveInfo.Name.</summary>
-            public static readonly string[] SupportedDriveLetters = Enumerable.Range('D', 'Z' - 'D' + 1).Select(c => $"{(char)c}:\\").ToArray();
+            /// <summary>D: to Z:, ascending; in the form of DriveInfo.Name ("Z:\"), ending in the local paths' separator.</summary>
+            public static readonly string[] SupportedDriveLetters = Enumerable.Range('D', 'Z' - 'D' + 1).Select(c => $"{(char)c}:{Path.DirectorySeparatorChar}").ToArray();
 
             public static readonly DokanOptions DefaultMountOptions = DokanOptions.MountManager;
             /// <summary>The older mounts (registry OldStyleMounts), by the drive type chosen.</summary>

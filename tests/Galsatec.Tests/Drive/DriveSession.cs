@@ -97,10 +97,12 @@ sealed class DriveSession : IDisposable
         Drive.CloseFile(path, info);
     }
 
-    public static async Task WaitUntil(Func<bool> condition)
+    public static Task WaitUntil(Func<bool> condition) => WaitUntil(() => Task.FromResult(condition()));
+
+    public static async Task WaitUntil(Func<Task<bool>> condition)
     {
         var deadline = DateTime.Now.AddSeconds(30);
-        while (!condition())
+        while (!await condition())
         {
             Assert.True(DateTime.Now < deadline, "Timed out");
             await Task.Delay(100);
