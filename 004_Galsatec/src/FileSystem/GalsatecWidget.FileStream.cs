@@ -51,7 +51,8 @@ public partial class GalsatecWidget {
             if (!IsAvailable) {
                 waitForDownload();
             }
-            fileStream = new System.IO.FileStream(cachePath, mode, access, share, bufferSize, options);
+            // A truncated file's cache copy has already gone to the trash, so it is created anew.
+            fileStream = new System.IO.FileStream(cachePath, mode == FileMode.Truncate ? FileMode.Create : mode, access, share, bufferSize, options);
             OpenFileManager.Opened(fileName, cachePath);
             Logger.fs($"Open[{Identifier}] ({access}) '{Path.GetFileName(fileName)}'");
         }

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Web;
 using Galsatec.IconHandlerPipe;
 using Galsatec.Managers.Cache;
+using Galsatec.Managers.DesktopIni;
 using Galsatec.Managers.FileSystem;
 using Galsatec.Managers.WebServer;
 using Galsatec.Models;
@@ -36,6 +37,20 @@ public class DriveServicesTests
         Assert.True(File.Exists(recent));
         Assert.Equal(3, sizeKept);
         cache.Delete(true);
+    }
+
+    [Fact]
+    public async Task ShareFoldersGetTheBundledFolderIcon()
+    {
+        // Mounting the shares, as the sign-in does, provisions their icons in the background.
+        using var session = await DriveSession.SignIn();
+        var share = FileSystemManager.MountedShares.Single(s => s.Name == "Documents");
+
+        var shareCachePath = DesktopIniFileItem.GetShareRootCachePath(share.ShareId)!;
+        var icon = Path.Combine(shareCachePath, DesktopIniUtils.CustomIconFileName);
+        var desktopIni = Path.Combine(shareCachePath, DesktopIniManager.DesktopIniFileName);
+        await DriveSession.WaitUntil(() => File.Exists(icon) && File.Exists(desktopIni));
+        Assert.Contains("IconFile=" + icon, File.ReadAllText(desktopIni));
     }
 
     [Fact]

@@ -64,6 +64,25 @@ public class DriveTests
     }
 
     [Fact]
+    public async Task TruncatesACachedFileAndUploadsWhatIsWritten()
+    {
+        using var session = await DriveSession.SignIn();
+        var path = DriveSession.Documents + DriveSession.Separator + "a.txt";
+        Assert.Equal(StandInServer.FileText, session.Read(path));
+        var cachePath = FileSystemCache.GetCachePathForFilename(path);
+        await DriveSession.WaitUntil(() => File.Exists(cachePath) && !DownloadManager.IsDownloadInProgress(cachePath));
+
+        var info = new DriveFileInfo();
+        Assert.Equal(NtStatus.Success, session.Drive.CreateFile(path, FileAccess.GenericWrite, FileShare.None, FileMode.Truncate, FileOptions.None, FileAttributes.Normal, info));
+        var bytes = System.Text.Encoding.UTF8.GetBytes("short");
+        Assert.Equal(NtStatus.Success, session.Drive.WriteFile(path, bytes, out _, 0, info));
+        session.Drive.Cleanup(path, info);
+        session.Drive.CloseFile(path, info);
+
+        await DriveSession.WaitUntil(() => File.ReadAllText(session.ServerFile("a.txt")) == "short" && !GalsatecDatabase.Uploads.ContainsFileName(path));
+    }
+
+    [Fact]
     public async Task DeletesIntoTheTrashWhereACopyIsKept()
     {
         using var session = await DriveSession.SignIn();

@@ -196,8 +196,10 @@ internal class UploadManager
             if (uploadedFile != null)
             {
                 item.UploadedFile = uploadedFile;
-                GalsatecDatabase.Uploads.DeleteUploadsBeforeDateTime(item.FileName, item.Timestamp);
+                // The listing learns of the file before its upload rows go, so its server path is
+                // always found through one or the other.
                 FileSystemCache.UploadedItem(item);
+                GalsatecDatabase.Uploads.DeleteUploadsBeforeDateTime(item.FileName, item.Timestamp);
                 OfficeLocalDocumentManager.UploadedFile(item.FileName);
                 item.State = ProgressState.Complete;
                 Logger.net($"UPLOAD: Complete {item.DisplayName}");
