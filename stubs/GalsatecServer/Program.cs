@@ -71,7 +71,8 @@ app.MapPost("/two-factor/authenticate", async (HttpContext ctx) =>
 });
 
 app.MapGet("/user/web-token", (string token, string redirect_uri) =>
-    token != null && redirect_uri != null ? Results.Redirect(redirect_uri) : Error(400, "INVALID_REQUEST"));
+    token == null || redirect_uri == null ? Error(400, "INVALID_REQUEST")
+    : store.IsValidAuthToken(token) ? Results.Redirect(redirect_uri) : Error(401, "TOKEN_EXPIRED"));
 
 // Everything else needs a valid auth token.
 
@@ -108,7 +109,7 @@ api.MapPost("/user/password/reset", async (HttpContext ctx) =>
     return Results.Json(new Dictionary<string, object>());
 });
 
-api.MapPost("/user/web-token", () => Results.Json(new Dictionary<string, object> { ["token"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)) }));
+api.MapPost("/user/web-token", () => Results.Json(new Dictionary<string, object> { ["token"] = store.IssueAuthToken() }));
 
 api.MapGet("/shares", () => Results.Json(store.ShareDirectories().Select(store.ShareMetadata).ToList()));
 

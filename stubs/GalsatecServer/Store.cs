@@ -74,11 +74,17 @@ class Store(Options options)
 
     static string Base64(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=');
 
-    public Dictionary<string, object> IssueTokens(bool trustDevice = false)
+    public string IssueAuthToken()
     {
         var token = NewAuthToken();
-        var refresh = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
         authTokens[token] = DateTime.UtcNow.Add(Options.TokenLifetime);
+        return token;
+    }
+
+    public Dictionary<string, object> IssueTokens(bool trustDevice = false)
+    {
+        var token = IssueAuthToken();
+        var refresh = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
         refreshTokens[refresh] = true;
         var extra = new Dictionary<string, object> { ["token"] = token, ["refresh_token"] = refresh };
         if (trustDevice)
@@ -109,8 +115,11 @@ class Store(Options options)
         {
             return TokenState.Pending;
         }
-        return token != null && authTokens.TryGetValue(token, out var expiry) && expiry > DateTime.UtcNow ? TokenState.Valid : TokenState.Expired;
+        return IsValidAuthToken(token) ? TokenState.Valid : TokenState.Expired;
     }
+
+    /// <summary>An auth token that this server issued and that has not expired.</summary>
+    public bool IsValidAuthToken(string token) => token != null && authTokens.TryGetValue(token, out var expiry) && expiry > DateTime.UtcNow;
 
     public void EndPendingToken(HttpRequest request) => pendingTokens.TryRemove(request.Headers.Authorization.ToString()["Bearer ".Length..], out _);
 

@@ -1,6 +1,8 @@
 // Stand-in for the NamedPipeWrapper library (not served by any package registry): the server end, which
 // takes any number of clients at once on one pipe name.
 using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 
 namespace NamedPipeWrapper;
 
@@ -17,11 +19,18 @@ public class Server<TRead, TWrite> where TRead : class where TWrite : class
     private CancellationTokenSource? _listening;
     private int _nextId;
 
-    /// <param name="pipeSecurity">Access rules for the pipe (Windows only; other systems ignore them).</param>
+    /// <param name="pipeSecurity">Access rules for the pipe (Windows only; other systems ignore them). This
+    /// process's own identity is also allowed to create the pipe's next instances, so any number of clients
+    /// connect whatever the caller's rules grant.</param>
     public Server(string pipeName, PipeSecurity? pipeSecurity)
     {
         _pipeName = pipeName;
         _pipeSecurity = pipeSecurity;
+        if (_pipeSecurity != null && OperatingSystem.IsWindows())
+        {
+            using var identity = WindowsIdentity.GetCurrent();
+            _pipeSecurity.AddAccessRule(new PipeAccessRule(identity.User!, PipeAccessRights.FullControl, AccessControlType.Allow));
+        }
     }
 
     /// <summary>Listens for clients on a background task until <see cref="Stop"/>.</summary>
