@@ -106,7 +106,10 @@ public class ProgramTests
     public void UILevelIsStoredForLaterRuns()
     {
         Assert.Equal(0, Run("-uilevel", "3").exit);
-        Assert.Equal("3", File.ReadAllText("uilevel").Trim());
+
+        // What every later run reads to decide whether it is silent.
+        var uiLevelAction = typeof(Helpers).Assembly.GetType("CustomAction.Models.GalsatecUILevelAction")!;
+        Assert.Equal(CustomAction.Models.UILevelMode.BasicSilent, uiLevelAction.GetMethod("GetCurrentGlobalUILevel")!.Invoke(null, null));
     }
 
     [Fact]

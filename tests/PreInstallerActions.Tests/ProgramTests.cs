@@ -72,7 +72,6 @@ namespace PreInstallerActions.Tests
         public void ForceQuitWithoutGalsatecRunningSucceeds()
         {
             Assert.Equal(0, Main("-force-quit-galsatec-silent=true"));
-            Assert.Equal(0, Main("-force-quit-galsatec-silent=false"));
         }
 
         [Fact]

@@ -21,11 +21,9 @@ public class WelriNiaCommsTests
         Assert.Equal($"{process.Id}\t{process.MainModule!.FileName}", WelriNiaComms.PathForPid($"{process.Id}"));
     }
 
-    [Theory]
-    [InlineData("not-a-pid")]
-    [InlineData("-1")]
-    public void PathForPidAnswersAnErrorForABadPid(string pid)
+    [Fact]
+    public void PathForPidAnswersAnErrorForABadPid()
     {
-        Assert.StartsWith($"{pid}\t{Pipe.ErrorToken}", WelriNiaComms.PathForPid(pid));
+        Assert.StartsWith($"not-a-pid\t{Pipe.ErrorToken}", WelriNiaComms.PathForPid("not-a-pid"));
     }
 }

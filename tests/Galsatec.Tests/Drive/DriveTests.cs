@@ -37,6 +37,16 @@ public class DriveTests
     }
 
     [Fact]
+    public async Task ListsOnlyTheFilesMatchingAPatternWhateverTheirCase()
+    {
+        using var session = await DriveSession.SignIn();
+        File.WriteAllText(session.ServerFile("b.doc"), "doc");
+
+        Assert.Equal(NtStatus.Success, session.Drive.FindFilesWithPattern(DriveSession.Documents, "*.TXT", out var files, new DriveFileInfo()));
+        Assert.Equal(["a.txt"], files.Select(f => f.FileName));
+    }
+
+    [Fact]
     public async Task ReadsAFileIntoTheCacheThenFromIt()
     {
         using var session = await DriveSession.SignIn();

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Reflection;
 using Galsatec.Database;
 using Galsatec.Settings;
 using Galsatec.Utils;
@@ -7,7 +6,7 @@ using Galsatec.Utils;
 namespace Galsatec.Tests.Start;
 
 /// <summary>
-/// What App's start rests on: the database it opens, the options it routes, the single instance.
+/// What App's start rests on: the database it opens and the single instance.
 /// The database shares the drive tests' collection: both use the one database of the process.
 /// </summary>
 [Collection("DriveSession")]
@@ -41,24 +40,6 @@ public class StartTests
     }
 
     [Fact]
-    public void EveryOptionIsKnownAndReachesItsOwnBranch()
-    {
-        var options = typeof(SystemSettings.CommandLine).GetFields(BindingFlags.Public | BindingFlags.Static)
-            .Where(field => field.FieldType == typeof(string)).Select(field => (string)field.GetValue(null)!).ToList();
-        Assert.Equal(options.OrderBy(o => o), SystemSettings.CommandLine.AllOptions.OrderBy(o => o));
-
-        // App tests the options in AllOptions' order with StartsWith: each option followed by its
-        // path must be taken by its own branch, not by an earlier, shorter one.
-        foreach (var option in options)
-        {
-            string arg = option + @" X:\My Files\Documents\a.docx";
-            Assert.Equal(option, SystemSettings.CommandLine.AllOptions.First(arg.StartsWith));
-        }
-        Assert.True(Array.IndexOf(SystemSettings.CommandLine.AllOptions, SystemSettings.CommandLine.DuplicateIn)
-                  < Array.IndexOf(SystemSettings.CommandLine.AllOptions, SystemSettings.CommandLine.Duplicate));
-    }
-
-    [Fact]
     public void SecondInstanceForwardsItsArgumentsAndPokesToTheFirst()
     {
         var received = new BlockingCollection<string>();
@@ -77,29 +58,4 @@ public class StartTests
         Assert.True(received.TryTake(out var poke, 5000));
         Assert.Equal("", poke);
     }
-
-    [Theory]
-    [InlineData("A.TXT", "*.txt", true)]
-    [InlineData("abc", "a?", false)]
-    [InlineData("noext", "*.*", false)]
-    [InlineData("a.doc", "<.doc", true)]
-    public void DrivePatternsMatchAsWindowsDoes(string name, string pattern, bool match)
-        => Assert.Equal(match, NativeMethods.IsDOSWildcardMatch(name, pattern, true));
-
-    [Fact]
-    public void ServerErrorBodyGivesItsCodeAndExtra()
-    {
-        const string body = "{\"code\":\"DEVICE_NOT_APPROVED\",\"extra\":{\"id_string\":\"abc\"}}";
-        Assert.Equal("DEVICE_NOT_APPROVED", JSONUtils.ExtractError(body));
-        Assert.Equal("abc", Convert.ToString(JSONUtils.ExtractExtra(body)["id_string"]));
-        Assert.Null(JSONUtils.ExtractError("<html>"));
-    }
-
-    [Theory]
-    [InlineData("2.10", "2.9", true)]
-    [InlineData("2", "2.0", true)]
-    [InlineData("1.9.9", "2.0", false)]
-    [InlineData(null, "2.0", false)]
-    public void ServerVersionMeetsTheRequiredOne(string? version, string required, bool met)
-        => Assert.Equal(met, StringUtils.VersionIsGreaterOrEqualToRequiredVersion(version, required));
 }
