@@ -5,6 +5,7 @@ using DokanNet;
 using Galsatec.Database;
 using Galsatec.FileSystem;
 using Galsatec.Managers.Cache;
+using Galsatec.Managers.Downloads;
 using Galsatec.Managers.FileSystem;
 using Galsatec.Managers.Startup;
 using Galsatec.Managers.Trash;
@@ -86,10 +87,21 @@ sealed class DriveSession : IDisposable
         return Encoding.UTF8.GetString(buffer, 0, read);
     }
 
-    public void Write(string path, string text)
+    /// <summary>
+    /// Reads the file, then waits until its download to the cache is over.
+    /// </summary>
+    public async Task<string> ReadIntoCache(string path)
+    {
+        var text = Read(path);
+        var cachePath = FileSystemCache.GetCachePathForFilename(path);
+        await WaitUntil(() => File.Exists(cachePath) && !DownloadManager.IsDownloadInProgress(cachePath));
+        return text;
+    }
+
+    public void Write(string path, string text, FileMode mode = FileMode.CreateNew)
     {
         var info = new DriveFileInfo();
-        Assert.Equal(NtStatus.Success, Drive.CreateFile(path, FileAccess.GenericWrite, FileShare.None, FileMode.CreateNew, FileOptions.None, FileAttributes.Normal, info));
+        Assert.Equal(NtStatus.Success, Drive.CreateFile(path, FileAccess.GenericWrite, FileShare.None, mode, FileOptions.None, FileAttributes.Normal, info));
         var bytes = Encoding.UTF8.GetBytes(text);
         Assert.Equal(NtStatus.Success, Drive.WriteFile(path, bytes, out int written, 0, info));
         Assert.Equal(bytes.Length, written);

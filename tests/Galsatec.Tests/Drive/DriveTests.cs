@@ -1,7 +1,6 @@
 using DokanNet;
 using Galsatec.Database;
 using Galsatec.Managers.Cache;
-using Galsatec.Managers.Downloads;
 using Galsatec.Managers.FileSystem;
 using Galsatec.Managers.OfflineFiles;
 using Galsatec.Managers.Trash;
@@ -52,9 +51,7 @@ public class DriveTests
         using var session = await DriveSession.SignIn();
         var path = DriveSession.Documents + DriveSession.Separator + "a.txt";
 
-        Assert.Equal(StandInServer.FileText, session.Read(path));
-        var cachePath = FileSystemCache.GetCachePathForFilename(path);
-        await DriveSession.WaitUntil(() => File.Exists(cachePath) && !DownloadManager.IsDownloadInProgress(cachePath));
+        Assert.Equal(StandInServer.FileText, await session.ReadIntoCache(path));
 
         // The server's copy changes but the listing still shows the cached one, which is read.
         File.WriteAllText(session.ServerFile("a.txt"), StandInServer.FileText.ToUpperInvariant());
@@ -78,16 +75,9 @@ public class DriveTests
     {
         using var session = await DriveSession.SignIn();
         var path = DriveSession.Documents + DriveSession.Separator + "a.txt";
-        Assert.Equal(StandInServer.FileText, session.Read(path));
-        var cachePath = FileSystemCache.GetCachePathForFilename(path);
-        await DriveSession.WaitUntil(() => File.Exists(cachePath) && !DownloadManager.IsDownloadInProgress(cachePath));
+        Assert.Equal(StandInServer.FileText, await session.ReadIntoCache(path));
 
-        var info = new DriveFileInfo();
-        Assert.Equal(NtStatus.Success, session.Drive.CreateFile(path, FileAccess.GenericWrite, FileShare.None, FileMode.Truncate, FileOptions.None, FileAttributes.Normal, info));
-        var bytes = System.Text.Encoding.UTF8.GetBytes("short");
-        Assert.Equal(NtStatus.Success, session.Drive.WriteFile(path, bytes, out _, 0, info));
-        session.Drive.Cleanup(path, info);
-        session.Drive.CloseFile(path, info);
+        session.Write(path, "short", FileMode.Truncate);
 
         await DriveSession.WaitUntil(() => File.ReadAllText(session.ServerFile("a.txt")) == "short" && !GalsatecDatabase.Uploads.ContainsFileName(path));
     }
@@ -98,9 +88,7 @@ public class DriveTests
         using var session = await DriveSession.SignIn();
         File.WriteAllText(session.ServerFile("kept.txt"), "worth keeping");
         var path = DriveSession.Documents + DriveSession.Separator + "kept.txt";
-        Assert.Equal("worth keeping", session.Read(path));
-        var cachePath = FileSystemCache.GetCachePathForFilename(path);
-        await DriveSession.WaitUntil(() => File.Exists(cachePath) && !DownloadManager.IsDownloadInProgress(cachePath));
+        Assert.Equal("worth keeping", await session.ReadIntoCache(path));
 
         var info = new DriveFileInfo();
         Assert.Equal(NtStatus.Success, session.Drive.CreateFile(path, FileAccess.Delete | FileAccess.Synchronize, FileShare.Delete, FileMode.Open, FileOptions.None, FileAttributes.Normal, info));
