@@ -128,6 +128,7 @@ namespace EllaVia
                 }
 
                 Logger.Info("EllaVia: Started installer - requesting shutdown.");
+                downloadFilename = null;
                 InstallerShutdownRequest?.Invoke(appcast);
             }
             catch (Exception ex)

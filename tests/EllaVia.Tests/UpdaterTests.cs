@@ -65,6 +65,29 @@ public class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task StartedInstallerIsLeftInPlace()
+    {
+        Publish("2.0.0");
+        string path = null;
+
+        Seen seen = await Check(onDownloaded: (_, downloaded) =>
+        {
+            path = downloaded;
+            if (!OperatingSystem.IsWindows())
+            {
+                File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+            }
+            return true;
+        });
+
+        // The check tidies up right after the shutdown request: give it the time to.
+        SpinWait.SpinUntil(() => !File.Exists(path), TimeSpan.FromSeconds(2));
+        Assert.Equal(["Checking", "Found", "Downloaded", "ShutdownRequest"], seen.Events);
+        Assert.True(File.Exists(path)); // the installer may open its own file after it starts
+        File.Delete(path);
+    }
+
+    [Fact]
     public async Task VersionThatIsNotNewerIsNotOffered()
     {
         Publish("1.0.0");
