@@ -46,7 +46,7 @@ namespace EllaVia.Utilities
             {
                 DateTime origin = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 // Dates before 1970 give negative seconds and are clamped to 0 below.
-                double secondsSince1970 = (value - origin).TotalSeconds;
+                double secondsSince1970 = ((value.Kind == DateTimeKind.Local ? value.ToUniversalTime() : value) - origin).TotalSeconds;
                 // Truncates fractional seconds, e.g. 1970-01-01 00:01:30.7 UTC is stored as "90".
                 secondsSince1970 = (long)Math.Max(0, secondsSince1970);
                 // A stored 0 is read back by ReadStringDateTimeSecondsSince1970 as "no value" and
