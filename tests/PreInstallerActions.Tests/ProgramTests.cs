@@ -124,6 +124,15 @@ namespace PreInstallerActions.Tests
         }
 
         [Fact]
+        public void StartupArgFalseDeletesTheLegacyRunValueToo()
+        {
+            using (var run = Run()) run.SetValue("Galsatec", "legacy");
+
+            Assert.Equal(0, Main("-startup-arg=false"));
+            using (var run = Run()) Assert.Null(run.GetValue("Galsatec"));
+        }
+
+        [Fact]
         public void BlankStartupArgRestoresOnlyWhenItExistedBefore()
         {
             using (var run = Run())

@@ -216,6 +216,11 @@ namespace PreInstallerActions.Actions
                         {
                             Logger.Info("AllUsersStartup: No startup to remove (user preference: disabled)");
                         }
+                        if (runKey.GetValue("Galsatec") != null)
+                        {
+                            runKey.DeleteValue("Galsatec", false);
+                            Logger.Info("AllUsersStartup: Removed old key 'Galsatec' (user preference: disabled)");
+                        }
                         return ExitCode.Success;
                     }
 
