@@ -137,6 +137,13 @@ namespace Condition.Models
             Logger.LogDebug($"CacheMSI: Creating destination directory: '{DestinationDirectory}'");
             Directory.CreateDirectory(DestinationDirectory);
 
+            if (string.Equals(Path.GetFullPath(OriginalDatabase), Path.GetFullPath(DestinationPath),
+                    StringComparison.OrdinalIgnoreCase))
+            {
+                Logger.LogDebug($"CacheMSI: MSI is already cached at '{DestinationPath}'");
+                return;
+            }
+
             // Any earlier copy is deleted first, because File.Copy without overwrite throws if the
             // target already exists.
             if (File.Exists(DestinationPath))
