@@ -46,8 +46,7 @@ namespace Condition
 
         /// <summary>
         /// With startNewProcess set, this program is started again with -xreboot so the prompt is
-        /// shown by a separate process. That call waits up to 30 s for the child like any other
-        /// StartProcess call.
+        /// shown by a separate process, which is not waited for.
         /// </summary>
         public static void ConfirmReboot(bool startNewProcess, String message)
         {
@@ -89,7 +88,14 @@ namespace Condition
             // are doubled. For example, C:\dir\ becomes "C:\dir\\", which parses back to C:\dir\.
             escapedMessage = Regex.Replace(escapedMessage, @"(\\+)$", @"$1$1");
             var args = "-xreboot \"" + escapedMessage + "\"";
-            StartProcess(program, args, 30 * 1000);
+            try
+            {
+                Process.Start(program, args)?.Dispose();
+            }
+            catch (Exception e)
+            {
+                Logger.e("ConfirmReboot:: Failed to start reboot prompt process. Error=" + e.Message);
+            }
         }
 
         /// <summary>
@@ -231,7 +237,7 @@ namespace Condition
 
                 // CreateDirectory also creates any missing parent folders of DST.
                 var directoryName = Path.GetDirectoryName(dst);
-                if (!Directory.Exists(directoryName))
+                if (!String.IsNullOrEmpty(directoryName) && !Directory.Exists(directoryName))
                 {
                     Directory.CreateDirectory(directoryName);
                 }
@@ -524,6 +530,9 @@ namespace Condition
                     EnableRaisingEvents = true
                 };
                 processStarter.Start();
+                // Drain both pipes so a child with a lot of output does not block on a full buffer.
+                processStarter.BeginOutputReadLine();
+                processStarter.BeginErrorReadLine();
 
                 // A timeout is turned into an exception so it is reported through the same catch
                 // as a failure to start.
