@@ -38,9 +38,10 @@ namespace Condition
                         var currentValue = key.GetValue(valueKeyName) as String;
                         if (currentValue != null)
                         {
-                            if (currentValue.Contains(removeValue))
+                            var parts = currentValue.Split(',');
+                            if (parts.Skip(1).Contains(removeValue))
                             {
-                                string newValue = currentValue.Replace("," + removeValue, "");
+                                string newValue = String.Join(",", parts.Where((p, i) => i == 0 || p != removeValue));
                                 key.SetValue(valueKeyName, newValue);
                             }
                         }
@@ -68,7 +69,7 @@ namespace Condition
                         var currentValue = key.GetValue(valueKeyName) as String;
                         if (currentValue != null)
                         {
-                            if (!currentValue.Contains(appendValue))
+                            if (!currentValue.Split(',').Contains(appendValue))
                             {
                                 var newValue = new System.Text.StringBuilder(currentValue).Append(",").Append(appendValue).ToString();
                                 key.SetValue(valueKeyName, newValue);
