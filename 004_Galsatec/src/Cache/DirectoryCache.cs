@@ -31,7 +31,7 @@ namespace Galsatec.Cache
         internal static void InvalidateDirectory(string directory, bool forceRefresh)
         {
             string directoryId = GalsatecUtils.GetMD5HashForPath(directory);
-            if (directories.TryGetValue(directoryId, out var cachedDirectory))
+            if (TryGetCachedDirectory(directoryId, out var cachedDirectory))
             {
                 cachedDirectory.Invalidate(forceRefresh);
             }
@@ -49,7 +49,7 @@ namespace Galsatec.Cache
             if (directory != null)
             {
                 string parentId = GalsatecUtils.GetMD5HashForPath(directory);
-                if (directories.TryGetValue(parentId, out var cachedDirectory))
+                if (TryGetCachedDirectory(parentId, out var cachedDirectory))
                 {
                     cachedDirectory.UploadedItem(uploadItem);
                 }
@@ -67,7 +67,7 @@ namespace Galsatec.Cache
             if(parentDirectory != null)
             {
                 string parentId = GalsatecUtils.GetMD5HashForPath(parentDirectory);
-                if (directories.TryGetValue(parentId, out var cachedDirectory))
+                if (TryGetCachedDirectory(parentId, out var cachedDirectory))
                 {
                     cachedDirectory.AddFile(file);
                 }
@@ -85,10 +85,18 @@ namespace Galsatec.Cache
             if (parentDirectory != null)
             {
                 string parentId = GalsatecUtils.GetMD5HashForPath(parentDirectory);
-                if (directories.TryGetValue(parentId, out var cachedDirectory))
+                if (TryGetCachedDirectory(parentId, out var cachedDirectory))
                 {
                     cachedDirectory.DeleteFile(file);
                 }
+            }
+        }
+
+        private static bool TryGetCachedDirectory(string directoryId, out GalsatecDirectory cachedDirectory)
+        {
+            lock (directories)
+            {
+                return directories.TryGetValue(directoryId, out cachedDirectory);
             }
         }
 
@@ -99,7 +107,10 @@ namespace Galsatec.Cache
         internal static bool DeleteDirectory(string directoryName)
         {
             string directoryId = GalsatecUtils.GetMD5HashForPath(directoryName);
-            return directories.Remove(directoryId);
+            lock (directories)
+            {
+                return directories.Remove(directoryId);
+            }
         }
 
         /// <summary>
