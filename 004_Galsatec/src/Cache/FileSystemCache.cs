@@ -67,9 +67,10 @@ namespace Galsatec.Cache
             if (!string.IsNullOrEmpty(fileName))
             {
                 // Firstly check that we've not recently looked up this file to maintain consistency!
-                if (lastFileAccessed.Matches(fileName, customMaxCacheAge))
+                CachedFileItem lastFile = lastFileAccessed;
+                if (lastFile.Matches(fileName, customMaxCacheAge))
                 {
-                    return lastFileAccessed.FileItem;
+                    return lastFile.FileItem;
                 }
 
                 // Files must be enumerated over the network, so this is the first time we've looked up this file recently
@@ -132,8 +133,9 @@ namespace Galsatec.Cache
             if (fileName.Contains("desktop.ini"))
                 return Path.Combine(SystemSettings.Cache.Directory, "desktop.ini");
 
-            if (lastCachePathAccessed.Matches(fileName))
-                return lastCachePathAccessed.CachePath;
+            CachedFilePath lastPath = lastCachePathAccessed;
+            if (lastPath.Matches(fileName))
+                return lastPath.CachePath;
 
             if (string.Equals(Path.GetExtension(fileName), SystemSettings.FileSystem.ShortcutExtension, StringComparison.OrdinalIgnoreCase))
             {
