@@ -625,10 +625,9 @@ namespace Galsatec.Database
                     return ret;
                 }
 
-                // The inner query orders newest first and the outer GROUP BY keeps one row per
-                // server path; SQLite returns the first row it meets per group, which is how the
-                // latest upload per path is meant to be picked.
-                var sql = $"SELECT * FROM (SELECT * FROM {TableUploads} ORDER BY {ColumnUploadTimestamp} DESC) AS t1 GROUP BY {ColumnUploadServerPath} LIMIT @maxrows";
+                // The inner query picks the newest timestamp per server path; as timestamps are
+                // unique, the outer query returns exactly the latest upload per path.
+                var sql = $"SELECT * FROM {TableUploads} WHERE {ColumnUploadTimestamp} IN (SELECT MAX({ColumnUploadTimestamp}) FROM {TableUploads} GROUP BY {ColumnUploadServerPath}) ORDER BY {ColumnUploadServerPath} LIMIT @maxrows";
 
                 var parameters = new Dictionary<string, object>() { { "maxrows", maxRows } };
 
@@ -769,7 +768,9 @@ namespace Galsatec.Database
                     // so the updates do not run while the reader is still open.
                     var items = new List<DBUploadItem>();
                     {
-                        var sql = $"SELECT * FROM {TableUploads} WHERE {ColumnUploadFileName}=@filename;";
+                        // Rows are shifted starting from the end they move towards, so no row lands
+                        // on one not yet moved.
+                        var sql = $"SELECT * FROM {TableUploads} WHERE {ColumnUploadFileName}=@filename ORDER BY {ColumnUploadTimestamp} {(incrementTimeSpan.Ticks > 0 ? "DESC" : "ASC")};";
 
                         var parameters = new Dictionary<string, object>()
                         {
@@ -802,7 +803,10 @@ namespace Galsatec.Database
                         // Each row is shifted by the same span, so rows keep their relative order.
                         // A shift that lands on an existing timestamp conflicts with the primary
                         // key.
-                        UpdateLatestDateForUploadItem(item, item.Timestamp.Ticks + incrementTimeSpan.Ticks);
+                        if (!UpdateLatestDateForUploadItem(item, item.Timestamp.Ticks + incrementTimeSpan.Ticks))
+                        {
+                            throw new Exception($"Failed to shift timestamp {item.Timestamp.Ticks}");
+                        }
                     }
                     transaction.Commit();
 
@@ -1012,10 +1016,10 @@ namespace Galsatec.Database
         public static bool OpenDatabase()
         {
             Closing = false;
-            CreateDatabase();
-            // CreateDatabase may already have opened the connection while restoring, upgrading or
-            // creating; connecting again only happens when it returned without one.
-            return Connection != null ? true : ConnectToDatabase();
+            // A failed create leaves no usable database, so opening fails. Otherwise CreateDatabase
+            // may already have opened the connection while restoring, upgrading or creating;
+            // connecting again only happens when it returned without one.
+            return CreateDatabase() && (Connection != null || ConnectToDatabase());
         }
 
         public static void CloseDatabase()
