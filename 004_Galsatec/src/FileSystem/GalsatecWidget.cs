@@ -731,7 +731,7 @@ public partial class GalsatecWidget {
             // permanently and fetched again.
             if (MountManager.FilesystemSupportsSparseFiles && serverShare.Seekable) {
                 var fileInfo = new FileInfo(cachePath);
-                if(fileInfo != null && fileInfo.Attributes.HasFlag(FileAttributes.SparseFile)) {
+                if(fileInfo != null && fileInfo.Exists && fileInfo.Attributes.HasFlag(FileAttributes.SparseFile)) {
                     if(GalsatecDatabase.SparseFiles.GetSizeWrittenToDiskForFileName(cachePath) == fileInfo.Length) {
                         Logger.fs($"SparseFile[{Identifier}] Opened for writing '{Path.GetFileName(fileName)}'");
                         IsAvailable = true;

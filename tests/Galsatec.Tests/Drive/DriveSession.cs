@@ -109,11 +109,11 @@ sealed class DriveSession : IDisposable
         Drive.CloseFile(path, info);
     }
 
-    public static Task WaitUntil(Func<bool> condition) => WaitUntil(() => Task.FromResult(condition()));
+    public static Task WaitUntil(Func<bool> condition, int seconds = 30) => WaitUntil(() => Task.FromResult(condition()), seconds);
 
-    public static async Task WaitUntil(Func<Task<bool>> condition)
+    public static async Task WaitUntil(Func<Task<bool>> condition, int seconds = 30)
     {
-        var deadline = DateTime.Now.AddSeconds(30);
+        var deadline = DateTime.Now.AddSeconds(seconds);
         while (!await condition())
         {
             Assert.True(DateTime.Now < deadline, "Timed out");

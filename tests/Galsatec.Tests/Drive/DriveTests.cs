@@ -83,6 +83,28 @@ public class DriveTests
     }
 
     [Fact]
+    public async Task OpensAFileNotYetCachedForWritingOnAVolumeWithSparseFiles()
+    {
+        using var session = await DriveSession.SignIn();
+        File.WriteAllText(session.ServerFile("draft.txt"), "draft");
+        var path = DriveSession.Documents + DriveSession.Separator + "draft.txt";
+        // NTFS supports sparse files, as the mount finds on Windows.
+        var sparseFiles = typeof(MountManager).GetProperty(nameof(MountManager.FilesystemSupportsSparseFiles))!;
+        sparseFiles.SetValue(null, true);
+        try
+        {
+            session.Write(path, "final", FileMode.Open);
+            // An upload that starts before the closing handle lets go of the file is tried again
+            // after UploadManager's 30 s retry delay.
+            await DriveSession.WaitUntil(() => File.ReadAllText(session.ServerFile("draft.txt")) == "final" && !GalsatecDatabase.Uploads.ContainsFileName(path), 45);
+        }
+        finally
+        {
+            sparseFiles.SetValue(null, false);
+        }
+    }
+
+    [Fact]
     public async Task DeletesIntoTheTrashWhereACopyIsKept()
     {
         using var session = await DriveSession.SignIn();
