@@ -97,25 +97,27 @@ internal class OpenFileManager
 	public static bool UploadFileIfRequiredOnClose( string fileName, GalsatecShare share, string serverPath )
 	{
 		OpenFileDetails? details;
+		bool uploaded;
 		lock( LockObject )
 		{
 			if ( !OpenFiles.TryGetValue( fileName, out details ) )
 				return false;
+
+			uploaded = details.LastWritten > DateTime.MinValue;
+			if ( uploaded )
+			{
+				// Records the write time as the modified time before LastWritten is reset, since a
+				// MinValue reset leaves ModifiedTime untouched.
+				details.ModifiedTime = details.LastWritten;
+
+				details.LastWritten = DateTime.MinValue;
+
+				OpenFiles[ details.FilePath ] = details;
+			}
 		}
 
-		bool uploaded = details.LastWritten > DateTime.MinValue;
 		if ( uploaded )
-		{
-			// Records the write time as the modified time before LastWritten is reset, since a
-			// MinValue reset leaves ModifiedTime untouched.
-			details.ModifiedTime = details.LastWritten;
-
-			details.LastWritten = DateTime.MinValue;
-
-			OpenFiles[ details.FilePath ] = details;
-
 			GalsatecDatabase.Uploads.Add( details.FilePath, details.CachePath, share, serverPath );
-		}
 
 		return uploaded;
 	}

@@ -113,26 +113,28 @@ namespace Galsatec.Managers.FileSystem
         public static bool UploadFileIfRequiredOnClose(string fileName, GalsatecShare share, string serverPath)
         {
             OpenFileDetails openFile;
+            bool madeChanges;
             lock (LockObject)
             {
                 if (!OpenFiles.TryGetValue(fileName, out openFile))
                 {
                     return false;
                 }
+
+                // If changes were made or close force upload...
+                madeChanges = openFile.LastWritten > DateTime.MinValue;
+                // Clearing LastWritten under the lock ensures the monitor does not queue the same
+                // write a second time.
+                if (madeChanges)
+                {
+                    openFile.ModifiedTime = openFile.LastWritten;
+                    openFile.LastWritten = DateTime.MinValue;
+                    OpenFiles[openFile.FilePath] = openFile;
+                }
             }
 
-            // If changes were made or close force upload...
-            var madeChanges = openFile.LastWritten > DateTime.MinValue;
-            // Clearing LastWritten ensures the monitor does not queue the same write a second
-            // time.
             if (madeChanges)
             {
-                openFile.ModifiedTime = openFile.LastWritten;
-                openFile.LastWritten = DateTime.MinValue;
-                // The entry is updated outside LockObject; it is also the same object, so this
-                // assignment changes only the dictionary slot.
-                OpenFiles[openFile.FilePath] = openFile;
-
                 GalsatecDatabase.Uploads.Add(openFile.FilePath, openFile.CachePath, share, serverPath);
             }
 
