@@ -33,7 +33,7 @@ namespace Galsatec.Managers
                 // change notification has cleared it.
                 if (_bookmarksFileInfo == null)
                 {
-                    var src = Bookmarks;
+                    var src = LockedBookmarks;
                     int count = src.Count;
                     var list = new List<FileItem>(count);
                     // Pre-sizing the list and filling it through a span copies the bookmarks
@@ -404,11 +404,13 @@ namespace Galsatec.Managers
                 if (idx != -1)
                 {
                     bookmark.CachedDriveDestination = Bookmarks[idx].CachedDriveDestination;
-                    Bookmarks[idx] = bookmark;
+                    lock (Bookmarks)
+                        Bookmarks[idx] = bookmark;
                 }
                 else if (AddBookmarkToFilesystem(bookmark))
                 {
-                    Bookmarks.Add(bookmark);
+                    lock (Bookmarks)
+                        Bookmarks.Add(bookmark);
                     InformExplorerBookmarksChanged();
                 }
                 else
@@ -620,7 +622,8 @@ namespace Galsatec.Managers
                 Logger.d1("BookmarkManager: Delete Bookmark: " + bookmark.Name);
                 // The bookmark is dropped from the cache before the file is deleted, so a failed
                 // file delete is only logged and does not leave it listed.
-                Bookmarks.Remove(bookmark);
+                lock (Bookmarks)
+                    Bookmarks.Remove(bookmark);
                 _bookmarksFileInfo = null;
                 if (bookmark.LocalPath != null)
                     File.Delete(bookmark.LocalPath);
