@@ -31,7 +31,7 @@ namespace Galsatec.Managers.Bookmarks
             {
                 if (_bookmarksFileInfo == null)
                 {
-                    var src = Bookmarks;
+                    var src = LockedBookmarks;
                     var num = src.Count;
                     var dst = new List<FileItem>(num);
                     // SetCount sizes the list to the bookmark count up front, so the span below
@@ -469,11 +469,11 @@ namespace Galsatec.Managers.Bookmarks
                     // Bookmarks that already exist only swap objects and their shortcut file is
                     // not written again. A name change from the server is therefore not applied on
                     // disk here.
-                    Bookmarks[index] = refreshedBookmark;
+                    lock (Bookmarks) { Bookmarks[index] = refreshedBookmark; }
                 }
                 else if (AddBookmarkToFilesystem(refreshedBookmark))
                 {
-                    Bookmarks.Add(refreshedBookmark);
+                    lock (Bookmarks) { Bookmarks.Add(refreshedBookmark); }
 
                     // Advise the shell
                     InformExplorerBookmarksChanged();
@@ -687,8 +687,8 @@ namespace Galsatec.Managers.Bookmarks
             try
             {
                 Logger.d1("BookmarkManager: Delete Bookmark: " + bookmark.Name);
-                // Remove changes the live list without the lock that LockedBookmarks takes.
-                Bookmarks.Remove(bookmark);
+                // Remove changes the live list under the same lock that LockedBookmarks takes.
+                lock (Bookmarks) { Bookmarks.Remove(bookmark); }
                 // Clearing the cache makes BookmarksFileInfo rebuild from the list without this
                 // bookmark.
                 _bookmarksFileInfo = null;
