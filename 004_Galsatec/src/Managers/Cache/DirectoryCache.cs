@@ -21,7 +21,9 @@ namespace Galsatec.Managers.Cache
         internal static async Task InvalidateShareDirectoriesWithServiceAuthRequired (bool serviceAuthRequired, InvalidatingShareCallback progressCallback)
         {
             //Loop through all directories, and invalidate them
-            var directoryClones = new List<GalsatecDirectory>(directories.Values);
+            List<GalsatecDirectory> directoryClones;
+            lock (directories)
+                directoryClones = new List<GalsatecDirectory>(directories.Values);
             foreach (var directory in directoryClones)
             {
                 try {
@@ -49,8 +51,14 @@ namespace Galsatec.Managers.Cache
         internal static async Task InvalidateDirectory (string directory, InvalidatePolicy invalidatePolicy, bool updateExplorer = false)
         {
             var directoryKey = CryptUtils.GetMD5HashForPath(directory);
-            if (directoryKey != null && (directories.TryGetValue(directoryKey, out var serverDirectory)))
+            if (directoryKey != null && (TryGetCachedDirectory(directoryKey, out var serverDirectory)))
                 await serverDirectory.Invalidate(invalidatePolicy, updateExplorer, false);
+        }
+
+        private static bool TryGetCachedDirectory (string directoryKey, out GalsatecDirectory serverDirectory)
+        {
+            lock (directories)
+                return directories.TryGetValue(directoryKey, out serverDirectory);
         }
 
         internal static void UploadedItem (DBUploadItem uploadItem)
@@ -59,7 +67,7 @@ namespace Galsatec.Managers.Cache
             if (parentDir != null)
             {
                 var parentDirKey = CryptUtils.GetMD5HashForPath(parentDir);
-                if (parentDirKey != null && (directories.TryGetValue(parentDirKey, out var serverDirectory)))
+                if (parentDirKey != null && (TryGetCachedDirectory(parentDirKey, out var serverDirectory)))
                     serverDirectory.UploadedItem(uploadItem);
             }
         }
@@ -67,7 +75,7 @@ namespace Galsatec.Managers.Cache
         internal static void AddFile (string parentDirectory, GalsatecFile file)
         {
             var parentDirKey = CryptUtils.GetMD5HashForPath(parentDirectory);
-            if (parentDirKey != null && (directories.TryGetValue(parentDirKey, out var serverDirectory)))
+            if (parentDirKey != null && (TryGetCachedDirectory(parentDirKey, out var serverDirectory)))
                 serverDirectory.AddFile(file);
         }
 
@@ -76,7 +84,7 @@ namespace Galsatec.Managers.Cache
             if (parentDirectory != null)
             {
                 var parentDirKey = CryptUtils.GetMD5HashForPath(parentDirectory);
-                if (parentDirKey != null && (directories.TryGetValue(parentDirKey, out var serverDirectory)))
+                if (parentDirKey != null && (TryGetCachedDirectory(parentDirKey, out var serverDirectory)))
                     serverDirectory.DeleteFile(file);
             }
         }
@@ -88,7 +96,10 @@ namespace Galsatec.Managers.Cache
         internal static bool DeleteDirectory (string directoryName)
         {
             var directoryKey = CryptUtils.GetMD5HashForPath(directoryName);
-            return directoryKey == null || directories.Remove(directoryKey);
+            if (directoryKey == null)
+                return true;
+            lock (directories)
+                return directories.Remove(directoryKey);
         }
 
         /// <summary>
