@@ -77,9 +77,9 @@ namespace Galsatec.Managers.DesktopIni
                 return virtualDesktopIniPath;
             }
 
-            // When the name is neither a share with an icon nor a virtual directory, one shared
-            // desktop.ini in the cache root answers for every other folder.
-            return System.IO.Path.Combine(SystemSettings.Cache.Directory, DesktopIniFileName);
+            // When the name is neither a share with an icon nor a virtual directory, there is no
+            // cache location for its desktop.ini.
+            return null;
         }
 
         // Check if the cache file exists
