@@ -192,7 +192,7 @@ namespace Galsatec.Managers.DesktopIni
                 // partly written.
                 await using (var fileStream = new FileStream(tempFilePath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
-                    await using (var streamWriter = new StreamWriter(fileStream, Encoding.UTF8))
+                    await using (var streamWriter = new StreamWriter(fileStream, new UTF8Encoding(false)))
                     {
                         await streamWriter.WriteAsync(desktopIniContent);
                         await streamWriter.FlushAsync();
