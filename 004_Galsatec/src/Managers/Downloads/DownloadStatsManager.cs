@@ -29,7 +29,16 @@ internal class DownloadStatsManager
     /// <summary>
     /// Returns a snapshot copy, so callers can enumerate it while background updates continue.
     /// </summary>
-    public static List<DownloadStatsItem> DownloadStats => [.. Statistics.Values];
+    public static List<DownloadStatsItem> DownloadStats
+    {
+        get
+        {
+            lock (Statistics)
+            {
+                return [.. Statistics.Values];
+            }
+        }
+    }
 
     public static event DownloadStatsUpdatedListener? UpdateListeners;
 
@@ -78,9 +87,12 @@ internal class DownloadStatsManager
             return;
         }
         Logger.i($"DownloadStatsManager: Resetting period stats");
-        foreach (var item in Statistics.Values)
+        lock (Statistics)
         {
-            item.InvalidatePeriodStats();
+            foreach (var item in Statistics.Values)
+            {
+                item.InvalidatePeriodStats();
+            }
         }
         TimePeriodStarted = now;
     }
@@ -95,16 +107,15 @@ internal class DownloadStatsManager
             return;
         }
         var processPath = processItem.ProcessPath;
-        // The lookup and increment run outside the lock, so only the dictionary write is
-        // serialised.
-        if (!Statistics.TryGetValue(processKey, out var statsItem))
-        {
-            statsItem = new(processKey, processPath);
-        }
-        statsItem.IncrementStats(incrementFilesDownloaded ? 1 : 0, bytesDownloaded);
-
+        // The lookup, increment and dictionary write all run under the lock.
+        DownloadStatsItem statsItem;
         lock (Statistics)
         {
+            if (!Statistics.TryGetValue(processKey, out statsItem))
+            {
+                statsItem = new(processKey, processPath);
+            }
+            statsItem.IncrementStats(incrementFilesDownloaded ? 1 : 0, bytesDownloaded);
             Statistics[processKey] = statsItem;
         }
 
