@@ -83,15 +83,17 @@ internal class DuplicateManager
         DuplicateProgressItem item = new(sourcePath, type);
 
         // Add
+        bool startProcessing;
         lock (lockObject)
         {
             ItemQueue.Enqueue(item);
+            startProcessing = !_processingQueue;
+            _processingQueue = true;
         }
 
         // Upload
-        if (!ProcessingQueue)
+        if (startProcessing)
         {
-            ProcessingQueue = true;
             await ProcessNextItemInQueue();
         }
     }
@@ -128,11 +130,15 @@ internal class DuplicateManager
     private static async Task ProcessNextItemInQueue()
     {
         // Get
-        DuplicateProgressItem? item = Dequeue();
-        if (item == null)
+        DuplicateProgressItem? item;
+        lock (lockObject)
         {
-            ProcessingQueue = false;
-            return;
+            item = Dequeue();
+            if (item == null)
+            {
+                _processingQueue = false;
+                return;
+            }
         }
 
         // Notify Start
@@ -363,13 +369,18 @@ internal class DuplicateManager
     
     /// <summary>
     /// The destination path is renamed to the matching office extension before the overwrite check.
-    /// A name with no office mapping throws here, before any completion is reported for the item.
+    /// A name with no office mapping completes the item as Failed.
     /// </summary>
     private static void DownloadOfficeVersionToNonGalsatecLocation(DuplicateProgressItem item, GalsatecShare serverShare, GalsatecFile folderFile, string googlePath)
     {
         // Get Office Path
-        string saveFileName = GoogleDocsUtils.GetOfficeFilenameForGoogleFilename(googlePath)
-                           ?? throw new Exception("Unable to convert filename to its office equivalent");
+        string? saveFileName = GoogleDocsUtils.GetOfficeFilenameForGoogleFilename(googlePath);
+        if (saveFileName == null)
+        {
+            Logger.e("DuplicateManager:: Unable to convert filename to its office equivalent: " + googlePath);
+            ThreadUtils.FireAsync(() => ProcessCompletedItem(item, ProgressState.Failed), "Duplicate.ConvertToOfficeFailed");
+            return;
+        }
         
         // Confirm Overwrite
         CheckWhetherToOverwrite(item, saveFileName, (string? saveFileName) =>
