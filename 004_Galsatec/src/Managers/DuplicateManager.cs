@@ -65,13 +65,17 @@ namespace Galsatec.Managers {
             var item = new DuplicateProgressItem(sourcePath, type);
 
             // Add to the queue
+            bool startProcessing = false;
             lock (lockObject) {
                 queue.Enqueue(item);
+                if (_processingQueue is false) {
+                    _processingQueue = true;
+                    startProcessing = true;
+                }
             }
 
             // Invoke handler
-            if (processingQueue is false) {
-                processingQueue = true;
+            if (startProcessing) {
                 await processNextItemInQueue();
             }
         }
@@ -103,10 +107,13 @@ namespace Galsatec.Managers {
         /// with processingQueue still true.
         /// </summary>
         private static async Task processNextItemInQueue() {
-            DuplicateProgressItem item = dequeue();
-            if (item == null) {
-                processingQueue = false;
-                return;
+            DuplicateProgressItem item;
+            lock (lockObject) {
+                item = dequeue();
+                if (item == null) {
+                    _processingQueue = false;
+                    return;
+                }
             }
 
             // Show a progress modal inititally
@@ -314,7 +321,9 @@ namespace Galsatec.Managers {
         private static void downloadOfficeVersionToNonGalsatecLocation(DuplicateProgressItem item, GalsatecShare? serverShare, GalsatecFile? folderFile, String googlePath) {
             string? officeFileName = GoogleDocsUtils.GetOfficeFilenameForGoogleFilename(googlePath);
             if (officeFileName is null) {
-                throw new Exception("Unable to convert filename to its office equivalent");
+                Logger.e("DuplicateManager:: Unable to convert filename to its office equivalent: " + googlePath);
+                _ = processCompletedItem(item, ProgressState.Failed);
+                return;
             }
 
             // A Yes from the overwrite prompt returns the same name. "Choose again" goes back to
