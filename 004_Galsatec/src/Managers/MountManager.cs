@@ -354,7 +354,6 @@ namespace Galsatec.Managers
                             // further probe starts for this context.
                             if (DriveUtils.IsDriveOnline($"{MountContext.DriveLetter}:"))
                             {
-                                MountContext.IsWaitingForDriveInfoResponse = false;
                                 if (MountContext.IsMounted)
                                 {
                                     return;

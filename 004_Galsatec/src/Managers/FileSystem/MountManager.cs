@@ -169,9 +169,6 @@ namespace Galsatec.Managers.FileSystem
                 return;
             }
 
-            // The new state is installed before mounting so the monitor and disconnect handling
-            // see this letter.
-            MountContext = new MountState(driveLetter[0], driveLetter);
             MountDriveWithRoot(driveLetter, callback);
         }
 
@@ -208,9 +205,9 @@ namespace Galsatec.Managers.FileSystem
                     }
 
                     Logger.i("MountManager: Successfully unmounted Drive: " + MountContext.DriveLetter);
-                    MountContext.IsDisconnecting = false;
                     MountContext.IsDisconnected = true;
                     MountContext.IsMounted = false;
+                    MountContext.IsDisconnecting = false;
                     InvokeCallbackWithResult(callback, null);
                 }
                 catch (Exception ex)
@@ -312,6 +309,10 @@ namespace Galsatec.Managers.FileSystem
                         }
                     }
 
+                    // The new state is installed only after any unmount has finished, so the wait
+                    // above sees the old state and the monitor and disconnect handling see this letter.
+                    MountContext = new MountState(driveRoot[0], driveRoot);
+
                     // Creates the cache directory so that the filesystem does not get confused by the file availability check (the NTStatus is ERR_INVALID_PARAMETER !!!)
                     Cache.CacheLocationManager.CreateLocationOrDie();
 
@@ -363,6 +364,7 @@ namespace Galsatec.Managers.FileSystem
                     // Any exception, including from Build, marks the mount as failed and passes
                     // the exception to the callback.
                     MountContext.IsFailedMount = true;
+                    MountContext.IsBlockedByDokany = false;
                     Logger.e("MountManager: Failed to mount shares on: '" + MountContext.DriveRoot + "'. Reason: " + e.Message);
                     InvokeCallbackWithResult(callback, e);
                 }
@@ -412,11 +414,12 @@ namespace Galsatec.Managers.FileSystem
 
                         await ThreadUtils.RunActionInBackground(() =>
                         {
-                            // If the drive stays offline the waiting flag is never cleared, so no
-                            // further probe is started for this mount.
-                            if (DriveUtils.IsDriveOnline($"{MountContext.DriveLetter}:"))
+                            // The waiting flag is cleared whatever the result, so a later check
+                            // can start a new probe for this mount.
+                            bool isOnline = DriveUtils.IsDriveOnline($"{MountContext.DriveLetter}:");
+                            MountContext.IsWaitingForDriveInfoResponse = false;
+                            if (isOnline)
                             {
-                                MountContext.IsWaitingForDriveInfoResponse = false;
                                 // Checked again inside the probe, because the mount may have
                                 // finished or ended while it ran.
                                 if (!MountContext.IsMounted && MountContext.IsBlockedByDokany)
