@@ -29,9 +29,8 @@ namespace Galsatec.Managers.FileSystem
         {
             get
             {
-                // This locks the dictionary itself, not LockObject, so it does not exclude the
-                // writers that lock LockObject.
-                lock (OpenFiles)
+                // This locks LockObject, so it excludes the writers that lock LockObject.
+                lock (LockObject)
                 {
                     return new List<OpenFileDetails>(OpenFiles.Values);
                 }
