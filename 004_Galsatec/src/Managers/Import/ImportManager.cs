@@ -348,6 +348,7 @@ namespace Galsatec.Managers.Import
 
         private static async Task ImportFileItem(string drivePath, GalsatecImportItem item, GalsatecShare share, string serverPath, FileInfo localFile, ImportOperationCallback? callback)
         {
+            Task? uploadTask = null;
             await CheckIfFileItemExists(localFile, drivePath, (ex, shouldUpload) =>
             {
                 if (ex != null)
@@ -361,10 +362,9 @@ namespace Galsatec.Managers.Import
                     return;
                 }
 
-                // Fire-and-forget: the upload is not awaited, so ImportItems moves to the next
-                // item before this one completes. Its success or error callbacks run later,
-                // outside the try in ImportItems.
-                ThreadUtils.FireAsync(() => GalsatecClient.UploadFile(share, serverPath, true, localFile.FullName, localFile.LastWriteTimeUtc, (bytesUploaded, bytesTotal) =>
+                // The upload is kept and awaited below, so ImportItems moves to the next item
+                // only after this one completes, and its callbacks run within the try there.
+                uploadTask = GalsatecClient.UploadFile(share, serverPath, true, localFile.FullName, localFile.LastWriteTimeUtc, (bytesUploaded, bytesTotal) =>
                 {
                     Listener?.ImportItemsProgress(BytesProcessed + (ulong)bytesUploaded, BytesToProcess);
                     // Returning false from the progress callback is how a cancel is passed to the
@@ -381,8 +381,12 @@ namespace Galsatec.Managers.Import
                 {
                     Logger.e("ImportManager:: Failed to import file: " + item.RelativePath + ". Error=" + error?.ToString());
                     callback?.Invoke(false, error);
-                }), "Import.UploadFile");
+                });
             });
+            if (uploadTask != null)
+            {
+                await uploadTask;
+            }
         }
 
         private static async Task CheckIfFileItemExists(FileInfo localFile, string drivePath, FileItemExistsCallback? callback)
