@@ -343,45 +343,56 @@ namespace Galsatec.Managers
         static async Task importFileItem(string drivePath, GalsatecImportItem item, GalsatecShare share, string serverPath, FileInfo localFile, ImportOperationCallback callback)
         {
             // Check if a file, with the same name, already exists at this location
-            await checkIfFileItemExists(localFile, drivePath, async (ex, shouldUpload) =>
+            Exception? existsException = null;
+            bool? existsShouldUpload = null;
+            await checkIfFileItemExists(localFile, drivePath, (ex, shouldUpload) =>
             {
-                if (ex != null)
-                {
-                    throw new Exception("Failed to access file details.", ex);
-                }
-
-                if (!shouldUpload)
-                {
-                    SkipCount++;
-                    callback?.Invoke(true, null);
-                    return;
-                }
-
-                await GalsatecClient.UploadFile(share, serverPath, true, localFile.FullName, localFile.LastWriteTimeUtc,
-                    (bytesUploaded, bytesTotal) =>
-                    {
-                        // Reports running bytes as the bytes of finished items plus this file's
-                        // progress. Returning false on cancel asks the client to abort the
-                        // transfer.
-                        Listener?.ImportItemsProgress(BytesProcessed + (ulong)bytesUploaded, BytesToProcess);
-                        return !CancelImport;
-                    },
-                    async uploadedFile =>
-                    {
-                        Logger.i("ImportManager:: Imported File: " + item.RelativePath);
-                        GalsatecCache.AddFile(drivePath, uploadedFile);
-                        await GalsatecCache.InvalidateParentDirectory(drivePath);
-                        SuccessCount++;
-
-                        callback?.Invoke(true, null);
-                    },
-                    error =>
-                    {
-                        Logger.e("ImportManager:: Failed to import file: " + item.RelativePath + ". Error=" + error);
-
-                        callback?.Invoke(false, error);
-                    });
+                existsException = ex;
+                existsShouldUpload = shouldUpload;
             });
+
+            // Stop and cancel invoke no callback, so nothing is done for this file.
+            if (existsShouldUpload == null)
+            {
+                return;
+            }
+
+            if (existsException != null)
+            {
+                throw new Exception("Failed to access file details.", existsException);
+            }
+
+            if (existsShouldUpload == false)
+            {
+                SkipCount++;
+                callback?.Invoke(true, null);
+                return;
+            }
+
+            await GalsatecClient.UploadFile(share, serverPath, true, localFile.FullName, localFile.LastWriteTimeUtc,
+                (bytesUploaded, bytesTotal) =>
+                {
+                    // Reports running bytes as the bytes of finished items plus this file's
+                    // progress. Returning false on cancel asks the client to abort the
+                    // transfer.
+                    Listener?.ImportItemsProgress(BytesProcessed + (ulong)bytesUploaded, BytesToProcess);
+                    return !CancelImport;
+                },
+                async uploadedFile =>
+                {
+                    Logger.i("ImportManager:: Imported File: " + item.RelativePath);
+                    GalsatecCache.AddFile(drivePath, uploadedFile);
+                    await GalsatecCache.InvalidateParentDirectory(drivePath);
+                    SuccessCount++;
+
+                    callback?.Invoke(true, null);
+                },
+                error =>
+                {
+                    Logger.e("ImportManager:: Failed to import file: " + item.RelativePath + ". Error=" + error);
+
+                    callback?.Invoke(false, error);
+                });
         }
 
         delegate void FileItemExistsCallback(Exception? ex, bool shouldUpload);
