@@ -127,8 +127,6 @@ namespace Galsatec.Managers
                 return;
             }
 
-            // A fresh context resets every flag from any previous mount.
-            MountContext = new MountState(letter[0], letter);
             MountDriveWithRoot(letter, callback);
         }
 
@@ -166,9 +164,9 @@ namespace Galsatec.Managers
 
                     Logger.i($"MountManager: Successfully unmounted Drive: {MountContext.DriveLetter}");
 
-                    MountContext.IsDisconnecting = false;
                     MountContext.IsDisconnected = true;
                     MountContext.IsMounted = false;
+                    MountContext.IsDisconnecting = false;
 
                     InvokeCallbackWithResult(callback, null);
                 }
@@ -259,6 +257,9 @@ namespace Galsatec.Managers
                         }
                     }
 
+                    // A fresh context resets every flag from any previous mount.
+                    MountContext = new MountState(driveRoot[0], driveRoot);
+
                     CacheLocationManager.CreateLocationOrDie(null);
 
                     Dokan = new Dokan(DokanNetLogger.Instance);
@@ -305,6 +306,7 @@ namespace Galsatec.Managers
                     // A failed mount reports its exception through the callback and skips the
                     // disconnect handling.
                     MountContext.IsFailedMount = true;
+                    MountContext.IsBlockedByDokany = false;
                     Logger.e($"MountManager: Failed to mount shares on: '{MountContext.DriveRoot}'. Reason: {mountFailedException.Message}");
                     InvokeCallbackWithResult(callback, mountFailedException);
                     return;
@@ -350,9 +352,11 @@ namespace Galsatec.Managers
                         MountContext.IsWaitingForDriveInfoResponse = true;
                         ThreadUtils.RunActionInBackground(() =>
                         {
-                            // If the drive is not online, the waiting flag is never cleared, so no
-                            // further probe starts for this context.
-                            if (DriveUtils.IsDriveOnline($"{MountContext.DriveLetter}:"))
+                            // The waiting flag is cleared after each probe, so the next check can
+                            // start another one.
+                            var isOnline = DriveUtils.IsDriveOnline($"{MountContext.DriveLetter}:");
+                            MountContext.IsWaitingForDriveInfoResponse = false;
+                            if (isOnline)
                             {
                                 if (MountContext.IsMounted)
                                 {
