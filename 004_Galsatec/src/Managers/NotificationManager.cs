@@ -174,9 +174,9 @@ namespace Galsatec.Managers.Notifications
                 TaskBarIcon.NoLeftClickDelay = false;
 
                 TaskBarIcon.DoubleClickCommand = new DoubleClickCommand();
-                // Double-click opens the context menu and left-click opens the tray popup (set
-                // below), so the two gestures stay separate.
-                TaskBarIcon.MenuActivation = PopupActivationMode.DoubleClick;
+                // Right-click opens the context menu and left-click opens the tray popup (set
+                // below), so the gestures stay separate.
+                TaskBarIcon.MenuActivation = PopupActivationMode.RightClick;
 
                 TaskBarIcon.ContextMenu = ContextMenu;
                 TaskBarIcon.TrayBalloonTipClicked += TaskBarIcon_TrayBalloonTipClicked;
