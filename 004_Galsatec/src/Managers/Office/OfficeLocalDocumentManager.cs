@@ -40,6 +40,7 @@ namespace Galsatec.Managers.Office
     {
         // -=-( DATA )-=-
         private static readonly Dictionary<string, OfficeDoc> recentlyOpenedOfficeDocs = new Dictionary<string, OfficeDoc>();
+        private static readonly object docsLock = new object();
 
         // -=-( STATIC METHODS )-=-
         public static bool IsBeingEdited(string filePath)
@@ -47,7 +48,9 @@ namespace Galsatec.Managers.Office
             // Keys are lower-cased so paths that differ only by case map to the same entry; every
             // lookup, add and remove must use ToLower the same way.
             string lowerPath = filePath.ToLower();
-            if (recentlyOpenedOfficeDocs.TryGetValue(lowerPath, out OfficeDoc? entry))
+            OfficeDoc? entry;
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(lowerPath, out entry);
+            if (entry != null)
             {
                 // A known owner path means the lock file was seen for this document, so it counts
                 // as still being edited without touching the cache.
@@ -101,7 +104,9 @@ namespace Galsatec.Managers.Office
             string lowerPath = documentPath.ToLower();
             // Documents never seen opening are not tracked, so an upload alone never triggers a
             // check-in.
-            if (recentlyOpenedOfficeDocs.TryGetValue(lowerPath, out OfficeDoc? doc) == false)
+            OfficeDoc? doc;
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(lowerPath, out doc);
+            if (doc == null)
             {
                 return;
             }
@@ -144,12 +149,16 @@ namespace Galsatec.Managers.Office
 
             // If we are the first to reference it then add it to the list
             string lowerPath = documentPath.ToLower();
-            if (recentlyOpenedOfficeDocs.TryGetValue(lowerPath, out OfficeDoc? entry) == false)
+            OfficeDoc? entry;
+            lock (docsLock)
             {
-                entry = new OfficeDoc(documentPath);
-                // The first open of a document creates its entry; later opens reuse it until
-                // check-in or deletion removes it.
-                recentlyOpenedOfficeDocs.Add(documentPath.ToLower(), entry);
+                if (recentlyOpenedOfficeDocs.TryGetValue(lowerPath, out entry) == false)
+                {
+                    entry = new OfficeDoc(documentPath);
+                    // The first open of a document creates its entry; later opens reuse it until
+                    // check-in or deletion removes it.
+                    recentlyOpenedOfficeDocs.Add(documentPath.ToLower(), entry);
+                }
             }
 
             // Already has an owner path so don't do anything
@@ -208,7 +217,7 @@ namespace Galsatec.Managers.Office
                 Logger.d1("OfficeDocManager: CheckIn - File is not checked-out: " + documentPath);
                 // Dropping the entry here stops later deletes or uploads from trying to check in a
                 // file this user never held.
-                recentlyOpenedOfficeDocs.Remove(documentPath.ToLower());
+                lock (docsLock) recentlyOpenedOfficeDocs.Remove(documentPath.ToLower());
                 return;
             }
             string fullPath = DriveUtils.DrivePathForPath(documentPath)!;
@@ -222,7 +231,7 @@ namespace Galsatec.Managers.Office
                      return;
                  }
                  Logger.i("OfficeDocManager: Checked In: " + fullPath);
-                 recentlyOpenedOfficeDocs.Remove(documentPath.ToLower());
+                 lock (docsLock) recentlyOpenedOfficeDocs.Remove(documentPath.ToLower());
              });
         }
 
@@ -283,6 +292,7 @@ namespace Galsatec.Managers.Office
             string lcOwnerPath = ownerPath.ToLower();
 
             OfficeDoc? entry = null;
+            lock (docsLock)
             foreach (KeyValuePair<string, OfficeDoc> keyValue in recentlyOpenedOfficeDocs)
             {
                 if (keyValue.Value.HasOwnerPath)
@@ -335,7 +345,9 @@ namespace Galsatec.Managers.Office
         private static void RemoveEntryWithDocumentPath(string documentPath)
         {
             string lowerPath = documentPath.ToLower();
-            if (recentlyOpenedOfficeDocs.TryGetValue(lowerPath, out OfficeDoc? entry) == false)
+            OfficeDoc? entry;
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(lowerPath, out entry);
+            if (entry == null)
             {
                 return;
             }
@@ -350,7 +362,7 @@ namespace Galsatec.Managers.Office
             }
             // Remove it from the list if we have no owner file or the owner file
             // does not exist.
-            recentlyOpenedOfficeDocs.Remove(lowerPath);
+            lock (docsLock) recentlyOpenedOfficeDocs.Remove(lowerPath);
         }
 
         private static bool AreCheckoutsEnabledOnShareForFile(GalsatecFile file)
