@@ -388,13 +388,15 @@ namespace Galsatec.Managers.Security
             {
                 if (SystemSettings.Security.WindowsServer.BypassBitlockerRequirement)
                 {
-                    // These are antivirus flags, yet the BitLocker bypass clears them too. It runs
-                    // after the antivirus check in CheckSecurityProtection, so it overwrites that
-                    // check's results.
-                    IsAntivirusProductThreat = false;
+                    // These are antivirus flags, so the BitLocker bypass clears them only when the
+                    // antivirus bypass also applies. Otherwise the antivirus check's results stand.
+                    if (SystemSettings.Security.WindowsServer.BypassAVRequirement)
+                    {
+                        IsAntivirusProductThreat = false;
 
-                    IsWithinUpdateGracePeriod = false;
-                    IsWithinDisabledGracePeriod = false;
+                        IsWithinUpdateGracePeriod = false;
+                        IsWithinDisabledGracePeriod = false;
+                    }
 
                     return true;
                 }
