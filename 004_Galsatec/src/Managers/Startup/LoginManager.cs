@@ -285,6 +285,11 @@ internal class LoginManager
     {
         Logger.i("LoginManager: WebSignIn signed-in");
 
+        if (allowInsecure)
+        {
+            AllowInsecureForSession = true;
+        }
+
         // The stored login details are used together with the web tokens.
         GalsatecClient.SetLoginDetails(LoginDetails, signInTokens);
         await GetUserProfile(null);
