@@ -183,15 +183,22 @@ namespace Galsatec.Managers.Startup
 
                             RefreshGalsatecShares(() =>
                             {
+                                var stateBeforeComplete = CurrentState;
+
                                 UpdateState(StartupState.RefreshGalsatecSharesComplete);
 
                                 // Runs after the nested RefreshGalsatecSharesComplete update, so that
                                 // transition is announced to listeners while the current state is
-                                // put back to whatever preceded the refresh without raising
-                                // another change. The refresh thus acts as a detour: if the user
-                                // was SignedIn before, CurrentState reads SignedIn again
-                                // afterwards.
-                                CurrentState = StatePriorToRefreshShares;
+                                // put back to whatever preceded the refresh, or to any state
+                                // reached while it ran, without raising another change. The
+                                // refresh thus acts as a detour: if the user was SignedIn before,
+                                // CurrentState reads SignedIn again afterwards.
+                                if (CurrentState == StartupState.RefreshGalsatecSharesComplete)
+                                {
+                                    CurrentState = stateBeforeComplete == StartupState.RefreshGalsatecShares
+                                        ? StatePriorToRefreshShares
+                                        : stateBeforeComplete;
+                                }
                                 IsRefreshingMyFiles = false;
                             });
                         });
