@@ -505,7 +505,11 @@ namespace Galsatec.Managers.Process
             List<ProcessItem> temp = new List<ProcessItem>();
             foreach (string processPath in Configuration.UserProcessBlacklist)
             {
-                temp.Add(new ProcessItem(processPath));
+                ProcessItem processItem = new ProcessItem(processPath);
+                if (processItem.IsValid)
+                {
+                    temp.Add(processItem);
+                }
             }
 
             UserBlacklistedProcesses = temp;
