@@ -436,8 +436,8 @@ namespace Galsatec.Managers.Trash
                 // location.
                 _TrashDirectory = null;
 
-                // After a cache move, the old location is deleted rather than the new one.
-                string traashDirectory = overriddenOldCacheLocation ?? TrashDirectory;
+                // After a cache move, the folder under the old location is deleted rather than the new one.
+                string traashDirectory = overriddenOldCacheLocation != null ? Path.Combine(overriddenOldCacheLocation, "restore") : TrashDirectory;
 
                 if (Directory.Exists(traashDirectory))
                     Directory.Delete(traashDirectory, true);
