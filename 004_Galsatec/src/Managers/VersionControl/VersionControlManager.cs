@@ -250,10 +250,10 @@ namespace Galsatec.Managers.VersionControl
             if (share.Checkout?.Enabled == false && warnWhenCheckoutsDisabled)
             {
                 Logger.w($"VCM[PERFORM] Checkouts are disabled for {path}");
-                // Null tells the local handler the request ended without a progress item, matching
-                // the null-path case above.
-                localHandler?.Invoke(null);
-                return false;
+                var errorMessage = LocaliseManager.LocaliseUsingKeysAndValues(Strings.CHECKOUT_ERROR_INVALID_ITEM, ["action", "file"], [actionName, fileName]);
+                // The item already sent to the global handler is marked failed, as in the other
+                // validation exits above; the global handler shows the failure to the user.
+                return CheckoutResult(false, errorMessage, item, localHandler);
             }
 
             // A check-in goes to the server only if the file is checked out by the current user,
