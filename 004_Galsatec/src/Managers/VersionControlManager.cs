@@ -154,6 +154,7 @@ namespace Galsatec.Managers
             if (share.Checkout?.Enabled == false && warnWhenCheckoutsDisabled)
             {
                 Logger.w($"VCM[PERFORM] Checkouts are disabled for {path}");
+                checkoutResult(false, null, item, null);
                 localHandler?.Invoke(null);
                 return false;
             }
