@@ -26,6 +26,7 @@ namespace Galsatec.Models
         public DateTime LastRefreshed { get; private set; }
         private Dictionary<string, GalsatecFile> Files { get; set; }
         private Dictionary<string, GalsatecFile> SharePointers;
+        private Dictionary<string, GalsatecFile> ParsingFiles;
         private string Content { get; set; }
 
         public bool IsServiceAuthRequired
@@ -325,10 +326,11 @@ namespace Galsatec.Models
         {
             bool excludeWindowsShortcuts = !Configuration.IsDisplayWindowsShortcuts;
 
-            // Files is rebuilt before parsing, so GetUniqueNameForFileDictionary only checks for
-            // clashes against pointers and entries from this listing. If parsing fails, the
-            // partial set is kept.
-            Files = new Dictionary<string, GalsatecFile>(SharePointers);
+            // A new set is built before parsing, so GetUniqueNameForFileDictionary only checks for
+            // clashes against pointers and entries from this listing. It replaces Files once
+            // filled. If parsing fails, the partial set is kept.
+            var files = new Dictionary<string, GalsatecFile>(SharePointers);
+            ParsingFiles = files;
             try
             {
                 int fileCount = 0;
@@ -365,7 +367,7 @@ namespace Galsatec.Models
                         else
                         {
                             if (file.IsDirectory) dirCount++; else fileCount++;
-                            Files.Add(uniqueFilename.ToLower(), file);
+                            files.Add(uniqueFilename.ToLower(), file);
                         }
                     }
                 }
@@ -377,10 +379,12 @@ namespace Galsatec.Models
                 {
                     Logger.i(string.Format("LIST[dirs:{0}, files:{1}] {2}", dirCount, fileCount, DrivePath));
                 }
+                Files = files;
             }
             catch (Exception ex)
             {
                 Logger.e("GalsatecDirectory: Failed to parse JSON: " + ex.Message);
+                Files = files;
                 return;
             }
         }
@@ -396,7 +400,7 @@ namespace Galsatec.Models
 
             var driveName = DriveUtils.GetDriveNameForServerName(serverName, mimeType);
 
-            if (!Files.ContainsKey(driveName.ToLower()))
+            if (!ParsingFiles.ContainsKey(driveName.ToLower()))
             {
                 return driveName;
             }
@@ -409,7 +413,7 @@ namespace Galsatec.Models
             {
                 var lowestUniqueFileName = FileSystemUtils.FileNameWithCount(driveBaseName, driveExtension, count+1);
 
-                if (!Files.ContainsKey(lowestUniqueFileName.ToLower()))
+                if (!ParsingFiles.ContainsKey(lowestUniqueFileName.ToLower()))
                 {
                     return lowestUniqueFileName;
                 }
