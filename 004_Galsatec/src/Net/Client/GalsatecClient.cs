@@ -1017,6 +1017,7 @@ namespace Galsatec.Net.Client
                         {"direct", "1"}
                     };
                 }
+                requestUri = SharedClient.GetServerUri(uri, queryParams);
                 request.RequestUri = requestUri;
                 request.Method = HttpMethod.Get;
                 Logger.net($"{logPrefix} {request.RequestUri} [{range}]");
