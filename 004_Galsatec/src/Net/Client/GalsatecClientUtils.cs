@@ -54,13 +54,13 @@ namespace Galsatec.Net.Client
         }
 
         /// <summary>
-        /// Compares the whole lowercased Content-Type string, so a value carrying parameters such
-        /// as a charset does not equal "application/json" and is rejected.
+        /// Compares only the lowercased media type of the Content-Type, so parameters such as a
+        /// charset do not cause a rejection.
         /// </summary>
         public static void ThrowExceptionOnInvalidContentTypeForResponse(HttpResponseMessage response)
         {
             // Make sure it really is a json response (might be a 404 or something)
-            if (!(response?.Content?.Headers?.ContentType?.ToString()?.ToLower() == "application/json"))
+            if (!(response?.Content?.Headers?.ContentType?.MediaType?.ToLower() == "application/json"))
             {
                 // This task is not awaited, so the log line gets the Task object's text rather
                 // than the headers and body; the exception below is thrown either way.
