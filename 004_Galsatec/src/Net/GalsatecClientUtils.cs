@@ -62,9 +62,9 @@ namespace Galsatec.Net
 
         static public void ThrowExceptionOnInvalidContentTypeForResponse(HttpResponseMessage response)
         {
-            // Any media-type parameter makes this fail, because ToString includes it:
-            // "application/json; charset=utf-8" is not equal to "application/json".
-            var contentType = response?.Content?.Headers?.ContentType?.ToString()?.ToLower();
+            // Only the media type is compared, so parameters such as charset are ignored:
+            // "application/json; charset=utf-8" is accepted as "application/json".
+            var contentType = response?.Content?.Headers?.ContentType?.MediaType?.ToLower();
             if (contentType == null || !String.Equals(contentType, "application/json")) {
                 String logHeaders = HeadersAndTruncatedContentForResponse(response);
                 Logger.e("NetUtils: Non jSON response:\n" + logHeaders);
