@@ -36,10 +36,10 @@ namespace Galsatec.Net {
             try {
                 // @NOTE: Some filenames contain # - needs escaping or the query truncates the URI!
                 UriBuilder builder = NetUtils.StandardURIForWebRequestWithPath(endpoint.Replace("#", "%23"));
-                // When a key is present, the URL carries device_signing=1 and the key itself as
-                // query parameters, ahead of any caller parameters.
+                // When a key is present, the URL carries device_signing=1 as a query parameter,
+                // ahead of any caller parameters.
                 if(!string.IsNullOrWhiteSpace(SigningKey)) {
-                    builder = builder.QueryParam("device_signing", "1").QueryParam("signing_key", SigningKey);
+                    builder = builder.QueryParam("device_signing", "1");
                 }
                 if(queryParams != null) {
                     foreach(KeyValuePair<string, string> pair in queryParams) {
