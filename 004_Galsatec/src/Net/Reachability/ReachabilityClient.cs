@@ -53,16 +53,18 @@ namespace Galsatec.Net.Reachability
             ThreadUtils.RunActionInBackground(async () =>
             {
                 Logger.i($"ReachabilityClient: Checking connection to server: {serverAddress}");
+                // The check has its own client, so it neither changes nor drops the shared client
+                // that a wait for the server may be using.
+                HttpClient oneShotClient = null;
                 try
                 {
-                    System.ArgumentNullException.ThrowIfNull(Client, nameof(Client));
+                    oneShotClient = InitialiseClient();
                     // The timeout must be set before the client sends its first request;
-                    // HttpClient throws if it is changed afterwards. Dropping the client after
-                    // each check keeps this valid.
-                    Client.Timeout = SystemSettings.ReachabilitySettings.OneShot.ClientTimeout;
+                    // HttpClient throws if it is changed afterwards.
+                    oneShotClient.Timeout = SystemSettings.ReachabilitySettings.OneShot.ClientTimeout;
 
                     System.UriBuilder uriBuilder = new(validAddress);
-                    bool success = await IsResponseReceivedForRequestUri(new System.UriBuilder(System.Uri.UriSchemeHttps, uriBuilder.Host, uriBuilder.Port, "/login").Uri);
+                    bool success = await IsResponseReceivedForRequestUri(oneShotClient, new System.UriBuilder(System.Uri.UriSchemeHttps, uriBuilder.Host, uriBuilder.Port, "/login").Uri);
                     callback?.Invoke(success);
                 }
                 catch (System.Exception ex)
@@ -73,7 +75,7 @@ namespace Galsatec.Net.Reachability
                 finally
                 {
                     // Bump connection re-use since this ping client is short-lived and the client isn't needed after the ping.
-                    Client = null;
+                    oneShotClient?.Dispose();
                 }
             }
             );
@@ -84,8 +86,7 @@ namespace Galsatec.Net.Reachability
             // Also clears the busy flag, so later calls to WaitForServerToBecomeAvailable start
             // their own wait instead of queuing behind the cancelled one.
             CurrentlyWaitingForServer = false;
-            // This flag is never reset in the code shown, so after one cancel, later waits stop
-            // after their first 0.5s delay.
+            // This flag is cleared when the next wait starts polling.
             CancelWaitingForServer = true;
         }
 
@@ -163,6 +164,7 @@ namespace Galsatec.Net.Reachability
                 // Set only after the address and URI are valid, so bad input never leaves other
                 // callers stuck waiting.
                 CurrentlyWaitingForServer = true;
+                CancelWaitingForServer = false;
                 Client.Timeout = SystemSettings.ReachabilitySettings.WaitForServer.ClientTimeout;
                 await ReachabilityTest(testURI);
             }
@@ -188,7 +190,7 @@ namespace Galsatec.Net.Reachability
                 bool warnedUser = false;
                 while (true)
                 {
-                    if (await IsResponseReceivedForRequestUri(requestUri))
+                    if (await IsResponseReceivedForRequestUri(Client, requestUri))
                     {
                         System.TimeSpan polliedFor = System.DateTime.UtcNow.Subtract(realStartIme);
                         Logger.i($"ReachabilityClient: Connected to '{requestUri.Host}' after {polliedFor.HumanizePeriod("0 seconds")} ({polliedFor}s)");
@@ -230,15 +232,15 @@ namespace Galsatec.Net.Reachability
             }
         }
 
-        private static async Task<bool> IsResponseReceivedForRequestUri(System.Uri requestUri)
+        private static async Task<bool> IsResponseReceivedForRequestUri(HttpClient client, System.Uri requestUri)
         {
             try
             {
-                System.ArgumentNullException.ThrowIfNull(Client, nameof(Client));
+                System.ArgumentNullException.ThrowIfNull(client, nameof(client));
 
-                // Aborts any earlier request still in flight on the shared client before sending a
-                // new one.
-                Client.CancelPendingRequests();
+                // Aborts any earlier request still in flight on the client before sending a new
+                // one.
+                client.CancelPendingRequests();
                 if (!NetUtils.LogResolvedAddressesForHost("ping address", requestUri.Host))
                 {
                     throw new System.Exception("Failed to resolve address");
@@ -251,7 +253,7 @@ namespace Galsatec.Net.Reachability
                 request.RequestUri = requestUri;
                 // Any HTTP response counts as reachable, whatever its status code, including
                 // errors.
-                _ = await Client.SendAsync(request);
+                _ = await client.SendAsync(request);
 
                 return true;
             }
