@@ -26,6 +26,9 @@ namespace Galsatec.Net.SSE
 
         private static System.DateTime TimeLastPingReceived { get; set; } = System.DateTime.MinValue;
 
+        private static readonly object ProcessorQueueLock = new();
+        private static System.Threading.Tasks.Task LastProcessorTask = System.Threading.Tasks.Task.CompletedTask;
+
         private delegate void Processor(SSEItem item, System.TimeSpan timeConnected);
         private static readonly System.Collections.Generic.Dictionary<SSEItemType, Processor> Processors = new()
         {
@@ -59,10 +62,13 @@ namespace Galsatec.Net.SSE
 
             if (Processors.TryGetValue(item.EventType, out Processor processor))
             {
-                // Handlers run on a background thread and are not awaited, so two events can be
-                // applied out of order or at the same time. A true return only means the event was
-                // dispatched, not applied.
-                RunActionInBackground(() => { processor?.Invoke(item, timeConnected); });
+                // Handlers run on a background thread and are not awaited, but each one starts only
+                // after the previous one, so events are applied one at a time and in order. A true
+                // return only means the event was dispatched, not applied.
+                lock (ProcessorQueueLock)
+                {
+                    LastProcessorTask = LastProcessorTask.ContinueWith(_ => { processor?.Invoke(item, timeConnected); }, System.Threading.Tasks.TaskScheduler.Default);
+                }
                 return true;
             }
             else
