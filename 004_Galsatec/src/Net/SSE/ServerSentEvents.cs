@@ -204,13 +204,14 @@ namespace Galsatec.Net.SSE {
                             // This will return once the connection has ended
                             await ReadEvents(reader);
                             // Ending the read because of a requested disconnect counts as a clean
-                            // stop. Any other end counts as a failure, which the monitor loop then
-                            // retries.
-                            if(Status != ServerSentEventsStatus.DisconnectPending) {
+                            // stop. An end after the monitor restarted a stalled stream is left to
+                            // that restart. Any other end counts as a failure, which the monitor
+                            // loop then retries.
+                            if(Status == ServerSentEventsStatus.Connected || Status == ServerSentEventsStatus.Failed) {
                                 Logger.w("SSE[CONNECT] Connection terminated");
                                 Status = ServerSentEventsStatus.Failed;
                             }
-                            else {
+                            else if(Status == ServerSentEventsStatus.DisconnectPending) {
                                 Status = ServerSentEventsStatus.Disconnected;
                             }
                         });
@@ -260,9 +261,9 @@ namespace Galsatec.Net.SSE {
                 }
             }
             catch(Exception e) {
-                // Errors caused by closing the stream during a requested disconnect are expected,
-                // so they are not marked as failures.
-                if(Status != ServerSentEventsStatus.DisconnectPending) {
+                // Errors caused by closing the stream during a requested disconnect or a stall
+                // restart are expected, so they are not marked as failures.
+                if(Status == ServerSentEventsStatus.Connected) {
                     Status = ServerSentEventsStatus.Failed;
                     Logger.e($"SSE[READ] Failed. Reason: {e.Message}");
                 }
