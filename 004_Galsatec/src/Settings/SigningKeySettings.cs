@@ -174,9 +174,9 @@ internal class SigningKeySettings
             catch (Exception ex)
             {
                 Logger.e("SigningKeySettings: Failed to load signing keys. Error=" + ex.Message);
-                // Caches an empty set before rethrowing, so later calls see no keys instead of
-                // retrying. A later save then overwrites the stored data with only the new keys.
-                CachedSigningKeys = new Dictionary<string, string>(); // empty
+                // Clears the cache before rethrowing, so later calls retry the load and the stored
+                // data is not overwritten by a save built from an incomplete set.
+                CachedSigningKeys = null;
                 throw;
             }
         }
