@@ -38,6 +38,7 @@ namespace Galsatec.UI
                 if (owner.IsVisible)
                 {
                     this.DialogOwner = owner;
+                    this.Owner = owner;
                 }
             }
             // Named elements such as AlertText exist only after InitializeComponent, so their
