@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Web;
 
@@ -19,6 +20,8 @@ namespace Galsatec.UI
         private delegate void invalidCertificateCallback(string hostName, bool allow);
 
         private BrowserHandlerFatalErrorCallback FatalErrorCallback { get; set; }
+
+        private static readonly HashSet<string> allowedInsecureHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         public BrowserRequestHander(BrowserHandlerFatalErrorCallback fatalErrorCallback)
         {
@@ -53,7 +56,11 @@ namespace Galsatec.UI
             if (Uri.TryCreate(requestUrl, UriKind.Absolute, out Uri uri))
                 hostName = uri.Host;
 
-            if (LoginManager.AllowInsecureForSession)
+            bool hostAllowed;
+            lock (allowedInsecureHosts)
+                hostAllowed = allowedInsecureHosts.Contains(hostName);
+
+            if (LoginManager.AllowInsecureForSession || hostAllowed)
             { 
                 callback?.Invoke(hostName, true);
                 return;
@@ -63,7 +70,8 @@ namespace Galsatec.UI
                 string message = LocaliseManager.LocaliseUsingKeyValue(Strings.MESSAGE_CERT_FAILURE_SERVER, "server", hostName, Managers.LocaliseOptions.None);
                 if (UIUtils.Alert(null, message, MessageBoxButton.YesNo, MessageBoxImage.Question, HorizontalAlignment.Center) == MessageBoxResult.Yes)
                 { 
-                    LoginManager.AllowInsecureForSession = true;
+                    lock (allowedInsecureHosts)
+                        allowedInsecureHosts.Add(hostName);
 
                     callback?.Invoke(hostName, true);
                 }
