@@ -336,10 +336,11 @@ namespace Galsatec.UI
                 {
                     loggingIn = false;
 
+                    bool wasCancelled = Cancelled;
                     Cancelled = false;
 
                     ThreadUtils.RunActionOnUIThread(() => { LoginButtonProgress.Visibility = Visibility.Collapsed; });
-                    if (!Cancelled)
+                    if (!wasCancelled)
                     {
                         LoginManager.LoginResult(success, error);
 
