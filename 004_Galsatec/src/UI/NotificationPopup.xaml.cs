@@ -91,7 +91,10 @@ namespace Galsatec.UI
                 ThreadUtils.RunActionInBackgroundAfterTimespan("updateUI", TimeSpan.FromSeconds(1),
                     new Action(() =>
                     {
-                        updateUI();
+                        ThreadUtils.RunActionOnUIThread(() =>
+                        {
+                            updateUI();
+                        });
                     }));
             }
             else
