@@ -62,12 +62,14 @@ namespace Galsatec.UI {
             ThreadUtils.RunActionInBackground(async () => {
                 // Refreshes relative times every 30 seconds and stops after the control is hidden,
                 // so a hide/show within one delay may need a new visibility change to restart it.
-                while (IsVisible) {
-                    foreach (var item in DataGridHistory.Items) {
-                        if (item is ProgressBaseItem progressItem) {
-                            progressItem.InvalidateTime();
+                while (Dispatcher.Invoke(() => IsVisible)) {
+                    Dispatcher.Invoke(() => {
+                        foreach (var item in DataGridHistory.Items) {
+                            if (item is ProgressBaseItem progressItem) {
+                                progressItem.InvalidateTime();
+                            }
                         }
-                    }
+                    });
                     await Task.Delay(TimeSpan.FromSeconds(30));
                 }
                 lock (lockObject) {
