@@ -48,6 +48,7 @@ namespace Galsatec.UI
         }
 
         private readonly SSOPasswordConfirmationCallback callback;
+        private bool passwordSent;
         public bool Canceled { get; protected set; }
 
         #region C'tor
@@ -147,8 +148,16 @@ namespace Galsatec.UI
 
         private void invokeCallback()
         {
-            Close();
-            invokeCallback(callback);
+            ThreadUtils.RunActionOnUIThread(() =>
+            {
+                if (Canceled)
+                {
+                    return;
+                }
+                passwordSent = true;
+                Close();
+                invokeCallback(callback);
+            });
         }
 
         #endregion
@@ -235,11 +244,12 @@ namespace Galsatec.UI
             ssoPasswordWindow.ShowDialog();
             UIUtils.UnDimWindow(owner, ref ssoPasswordWindow.DimGrid, ref ssoPasswordWindow.OwnerOriginalContent);
 
-            // Canceled is set only by the Cancel button. On success the callback was already
-            // queued from the instance invokeCallback, and Canceled stays false, so the callback
-            // runs once.
-            if (ssoPasswordWindow.Canceled)
+            // Canceled is set by the Cancel button, or here when the window closed without a
+            // successful send. On success the callback was already queued from the instance
+            // invokeCallback, so the callback runs once.
+            if (!ssoPasswordWindow.passwordSent)
             {
+                ssoPasswordWindow.Canceled = true;
                 Logger.w("SSOPassword: User cancelled password entry");
                 invokeCallback(callback);
             }
