@@ -128,7 +128,12 @@ namespace Galsatec.UI.Update
                         catch (Exception ex)
                         {
                             Logger.e($"{UpdateWebDataFolderName}[Start] Invalid release notes link {url}. Reason:\n{ex}");
+                            BusyWindow.Show(false, "");
                         }
+                    }
+                    else
+                    {
+                        BusyWindow.Show(false, "");
                     }
                 }
             }
