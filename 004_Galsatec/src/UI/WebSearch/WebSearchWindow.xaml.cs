@@ -203,9 +203,9 @@ namespace Galsatec.UI.WebSearch
             }
 
             var webResult = new WebSearchResult(jsonMsg);
-            // Invalid messages and ones without a server path are ignored silently, so a
-            // session-expired message is only reported if it also carries a server path.
-            if (!webResult.IsValid || webResult.ServerPath == null) return;
+            // Invalid messages and ones without a server path are ignored silently, except a
+            // session-expired message, which is reported even without a server path.
+            if (!webResult.IsValid || (webResult.ServerPath == null && webResult.Action != WebSearchResult.WebSearchAction.SessionExpired)) return;
 
             ThreadUtils.RunActionInBackground(async () =>
             {
