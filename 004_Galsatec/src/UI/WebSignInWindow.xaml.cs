@@ -384,7 +384,7 @@ namespace Galsatec.UI
                 var nameValues = part.Split('=');
                 if (nameValues.Length == 2)
                 {
-                    resultParams.Add(nameValues[0], nameValues[1]);
+                    resultParams.Add(Uri.UnescapeDataString(nameValues[0]), Uri.UnescapeDataString(nameValues[1]));
                 }
             }
             return resultParams;
