@@ -60,9 +60,13 @@ internal class ConfigurationUtils
         }
         catch (System.Configuration.ConfigurationErrorsException e)
         {
+            // The broken config file is deleted so the Save inside Restore writes a fresh file
+            // rather than failing on the same one.
+            if (e.Filename is not null) File.Delete(e.Filename);
+
             // UpgradeSettings is still true here only when the throw on line 29 got us here;
             // otherwise the config failed to load and is treated as corrupt.
-            if (Properties.Settings.Default.UpgradeSettings)
+            if (e.Filename is null && Properties.Settings.Default.UpgradeSettings)
             {
                 // InTune Upgrade
                 Logger.LogImmediately(LogLevel.Info, "Config[Check] Restoring user settings (after InTune upgrade)");
@@ -73,9 +77,6 @@ internal class ConfigurationUtils
                 Logger.LogImmediately(LogLevel.Error, $"Config[RESTORE] Corrupt settings. Reason:\n{e}");
             }
 
-            // The broken config file is deleted so the Save inside Restore writes a fresh file
-            // rather than failing on the same one.
-            if (e.Filename is not null) File.Delete(e.Filename);
             Properties.Settings.Default.Reset();
             Restore(SystemSettings.Database.BackupSettings, false);
         }
