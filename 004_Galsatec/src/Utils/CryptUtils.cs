@@ -169,6 +169,7 @@ internal class CryptUtils
         {
             // Accepts payloads with their padding stripped. Example: a length of 10 gives mod4 =
             // 2, so two "=" are appended.
+            base64String = base64String.Replace('-', '+').Replace('_', '/');
             int mod4 = base64String.Length % 4;
             if (mod4 > 0)
             {
