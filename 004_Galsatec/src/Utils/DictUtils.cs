@@ -108,6 +108,11 @@ internal static class DictUtils
     {
         try
         {
+            if (dictionary.TryGetValue(key, out object? rawDate) && rawDate is DateTime storedDate)
+            {
+                return storedDate;
+            }
+
             string? strDate = GetString(dictionary, key);
             if (string.IsNullOrEmpty(strDate))
             {
