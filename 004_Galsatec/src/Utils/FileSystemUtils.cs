@@ -1083,7 +1083,7 @@ class FileSystemUtils
     static void checkUserCanMoveFileWithCheckouts(GalsatecShare oldServerShare, GalsatecShare newServerShare, GalsatecFile file)
     {
         // If the file is not checked out, nothing prevents the move
-        if (file.Checkout?.IsCheckedOut == false)
+        if (file.Checkout?.IsCheckedOut != true)
         {
             return;
         }
