@@ -150,6 +150,7 @@ namespace Galsatec.Utils
             if( null == line ) { return null; } // EOF
 
             if( string.IsNullOrWhiteSpace( line ) ) { continue; }
+            if( line.StartsWith( "URL=", StringComparison.OrdinalIgnoreCase ) ) { line = line.Substring( "URL=".Length ); }
 
             try
             {
@@ -157,6 +158,7 @@ namespace Galsatec.Utils
               if( null != uri && uri.IsAbsoluteUri ) { return uri.AbsoluteUri; }
             } catch( Exception )
             {
+              if( ! line.StartsWith( $"{Uri.UriSchemeHttp}://", StringComparison.OrdinalIgnoreCase ) && ! line.StartsWith( $"{Uri.UriSchemeHttps}://", StringComparison.OrdinalIgnoreCase ) ) { continue; }
               throw( line.StartsWith( $"{Uri.UriSchemeHttp}://", StringComparison.OrdinalIgnoreCase ) || line.StartsWith( $"{Uri.UriSchemeHttps}://", StringComparison.OrdinalIgnoreCase )
                 ? new Exception( "Failed to parse the Google Documents url from: " + line )
                 : new Exception( "The file does not appear to contain a valid URL." ) );
@@ -346,6 +348,12 @@ namespace Galsatec.Utils
     {
       if( sslPolicyErrors == SslPolicyErrors.None )
         return true;
+
+      if( ( sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch ) != 0 )
+      {
+        Logger.w( "NetUtils:: Invalid Certificate" );
+        return false;
+      }
 
       if( ( sslPolicyErrors & SslPolicyErrors.RemoteCertificateChainErrors ) != 0 )
       {
