@@ -58,6 +58,8 @@ namespace Galsatec.Utils
         };
 
         process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
         process.WaitForExit();
 
         return process.ExitCode;
