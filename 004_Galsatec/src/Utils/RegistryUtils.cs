@@ -158,7 +158,7 @@ namespace Galsatec.Utils
         
             public static bool ReadStringBool(string keyName, string valueKeyName, bool defaultValue)
             {
-                return RegistryUtils.Helper.ReadStringBool(Microsoft.Win32.RegistryHive.LocalMachine, keyName, valueKeyName, defaultValue);
+                return RegistryUtils.Helper.ReadStringBool(Microsoft.Win32.RegistryHive.CurrentUser, keyName, valueKeyName, defaultValue);
             }
 
             public static TimeSpan ReadStringTimespanDays(string keyName, string valueKeyName, TimeSpan defaultValue)
