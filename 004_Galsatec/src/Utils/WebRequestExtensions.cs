@@ -33,9 +33,12 @@ namespace Galsatec.Utils
         {
             var asyncResult = begin(null, null);
 
-            // On timeout the request is not aborted, and the pending operation keeps running.
+            // On timeout the request is aborted, so the pending operation does not keep running.
             if (!asyncResult.AsyncWaitHandle.WaitOne(millisecondsTimeout))
             {
+                var pendingRequest = begin.Target as WebRequest;
+                if (pendingRequest != null)
+                    pendingRequest.Abort();
                 var timeoutEx = new TimeoutException();
                 // Wrapped as WebException with status Timeout, so callers can handle it like a
                 // native WebRequest timeout.
