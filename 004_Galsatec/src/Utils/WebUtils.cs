@@ -121,8 +121,8 @@ public class WebUtils
 
     /// <summary>
     /// If insecure access has already been allowed for this session, the callback fires at once
-    /// without a prompt. Otherwise the user is asked on the UI thread, and answering Yes sets the
-    /// session flag, so later certificate errors are accepted silently.
+    /// without a prompt. Otherwise the user is asked on the UI thread, and answering Yes remembers
+    /// that host for the session, so later certificate errors for the same host are accepted silently.
     /// </summary>
     public static void ShowCertificateError(string requestUrl, InvalidCertificateCallback? callback)
     {
@@ -133,7 +133,11 @@ public class WebUtils
         if(Uri.TryCreate(requestUrl,UriKind.Absolute, out Uri? webUrl) && webUrl.Host != null)
             hostName = webUrl.Host;
 
-        if(Managers.Startup.LoginManager.AllowInsecureForSession)
+        bool hostAllowed;
+        lock(allowedInsecureHosts)
+            hostAllowed = allowedInsecureHosts.Contains(hostName);
+
+        if(Managers.Startup.LoginManager.AllowInsecureForSession || hostAllowed)
         {
             callback?.Invoke(hostName,true);
         } else {
@@ -145,7 +149,8 @@ public class WebUtils
 
                     if(result == MessageBoxResult.Yes)
                     {
-                        Managers.Startup.LoginManager.AllowInsecureForSession = true;
+                        lock(allowedInsecureHosts)
+                            allowedInsecureHosts.Add(hostName);
                         callback?.Invoke(hostName,true);
                     } else
                         callback?.Invoke(hostName,false);
@@ -153,6 +158,8 @@ public class WebUtils
             );
         }
     }
+
+    private static readonly HashSet<string> allowedInsecureHosts = new();
 
     public static string HttpStatusDescription(int statusCode)
     {
