@@ -11,8 +11,13 @@ public class NamedPipeClient<TRead, TWrite> where TRead : class where TWrite : c
 
     private readonly string _pipeName;
     private readonly string _serverName;
+    private readonly object _lock = new();
     private CancellationTokenSource? _connecting;
     private NamedPipeConnection<TRead, TWrite>? _connection;
+
+    /// <summary>Whether the client connects again when the server ends the connection (not after
+    /// <see cref="Stop"/>); true, as in the library.</summary>
+    public bool AutoReconnect { get; set; } = true;
 
     /// <param name="serverName">The machine that serves the pipe; "." is this one.</param>
     public NamedPipeClient(string pipeName, string serverName)
@@ -28,11 +33,15 @@ public class NamedPipeClient<TRead, TWrite> where TRead : class where TWrite : c
     public void Start()
     {
         _connecting = new CancellationTokenSource();
+        Connect(_connecting.Token);
+    }
 
+    private void Connect(CancellationToken token)
+    {
         var pipe = new NamedPipeClientStream(_serverName, _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
         try
         {
-            pipe.ConnectAsync(_connecting.Token).GetAwaiter().GetResult();
+            pipe.ConnectAsync(token).GetAwaiter().GetResult();
         }
         catch
         {
@@ -43,15 +52,44 @@ public class NamedPipeClient<TRead, TWrite> where TRead : class where TWrite : c
         var connection = new NamedPipeConnection<TRead, TWrite>(0, _pipeName, pipe);
         connection.ReceiveMessage += (c, message) => ServerMessage?.Invoke(c, message);
         connection.Error += e => Error?.Invoke(e);
-        connection.Disconnected += c => Disconnected?.Invoke(c);
-        _connection = connection;
+        connection.Disconnected += c =>
+        {
+            Disconnected?.Invoke(c);
+            if (AutoReconnect && !token.IsCancellationRequested)
+            {
+                Task.Run(() =>
+                {
+                    try
+                    {
+                        Connect(token);
+                    }
+                    catch (Exception e)
+                    {
+                        // Stopped while waiting for the server is no error.
+                        if (!token.IsCancellationRequested) Error?.Invoke(e);
+                    }
+                });
+            }
+        };
+        lock (_lock)
+        {
+            if (token.IsCancellationRequested)
+            {
+                pipe.Dispose();
+                return;
+            }
+            _connection = connection;
+        }
         connection.Open();
     }
 
     public void Stop()
     {
-        _connecting?.Cancel();
-        _connection?.Close();
+        lock (_lock)
+        {
+            _connecting?.Cancel();
+            _connection?.Close();
+        }
     }
 
     /// <summary>Sends the message to the server; throws when not connected.</summary>

@@ -72,7 +72,7 @@ internal class WelriNiaCommsClient {
 	private void Client_Disconnected(NamedPipeConnection<WelriNiaClientMessage, WelriNiaServerMessage> connection) {
 		Logger.shutdown("WelriNiaCommsClient: Disconnected");
 
-		Started = false;
+		Started = Started && (Client?.AutoReconnect ?? false);
 	}
 
 	private void Client_MessageReceived(NamedPipeConnection<WelriNiaClientMessage, WelriNiaServerMessage> connection, WelriNiaClientMessage message) {
