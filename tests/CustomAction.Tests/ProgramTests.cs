@@ -103,6 +103,17 @@ public class ProgramTests
     }
 
     [Fact]
+    public void ExecReadsWhatTheProgramWrites()
+    {
+        var made = Path.Combine(Root, Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Root);
+
+        // More output than a pipe holds, then the file.
+        Assert.Equal(0, Run("-exec", "/bin/sh", $"-c \"head -c 200000 /dev/zero; touch {made}\"").exit);
+        Assert.True(File.Exists(made));
+    }
+
+    [Fact]
     public void UILevelIsStoredForLaterRuns()
     {
         Assert.Equal(0, Run("-uilevel", "3").exit);

@@ -74,7 +74,14 @@ namespace CustomAction.Utils
 				// Embedded quotes are backslash-escaped so the whole message stays one argument; a
 				// null message gives an empty quoted argument.
 				string args = "-xreboot \"" + message?.Replace("\"", "\\\"") + "\"";
-				StartProcess(exe, args);
+				try
+				{
+					Process.Start(exe, args)?.Dispose();
+				}
+				catch (Exception ex)
+				{
+					Logger.LogError("ConfirmReboot:: Failed to start reboot prompt process. Error=" + ex.Message);
+				}
 			}
 		}
 
@@ -248,7 +255,7 @@ namespace CustomAction.Utils
 				// Ensure the destination directory exists first
 				//
 				string destinationDirectory = Path.GetDirectoryName(dstFilepath);
-                if (destinationDirectory != null && !Directory.Exists(destinationDirectory))
+                if (!string.IsNullOrEmpty(destinationDirectory) && !Directory.Exists(destinationDirectory))
                 {
                     Directory.CreateDirectory(destinationDirectory);
                 }
@@ -540,6 +547,8 @@ namespace CustomAction.Utils
 				};
 				
 				p.Start();
+				p.BeginOutputReadLine();
+				p.BeginErrorReadLine();
 				// A timeout is reported as a failure, but the child is left running.
 				if (p.WaitForExit(millisecondsTimeout) == false)
 				{
