@@ -86,9 +86,10 @@ namespace Galsatec.Managers.Cache
                 // With the default max age this hit is reused for as long as MaxCacheAgeForFile
                 // allows. With TimeSpan.MaxValue it is reused until the name changes or the cache
                 // is cleared.
-                if (lastFileAccessed.Matches(fileName, customMaxCacheAge))
+                CachedFileItem lastFile = lastFileAccessed;
+                if (lastFile.Matches(fileName, customMaxCacheAge))
                 {
-                    return lastFileAccessed.FileItem;
+                    return lastFile.FileItem;
                 }
 
 				// Offline files are checked before any directory lookup, and their result is never
@@ -241,9 +242,10 @@ namespace Galsatec.Managers.Cache
                 return DesktopIniManager.GetCachePathForDesktopIni(fileName);
             }
 
-            if (lastCachePathAccessed.Matches(fileName))
+            CachedFilePath lastPath = lastCachePathAccessed;
+            if (lastPath.Matches(fileName))
             {
-                return lastCachePathAccessed.CachePath;
+                return lastPath.CachePath;
             }
 
             // Shortcut paths are resolved before the component count is checked, so a shortcut at
