@@ -360,8 +360,9 @@ namespace Galsatec.Managers.Cache
             var shouldSkipShortcutFiles = !Configuration.IsDisplayWindowsShortcuts;
             // Parsing starts from the pointers alone, so server entries that collide with a
             // pointer name get a numbered name from GetUniqueNameForFileDictionary rather than
-            // replacing the pointer.
-            Files = new Dictionary<String, GalsatecFile>(SharePointers);
+            // replacing the pointer. The new set replaces Files once filled, so readers never
+            // see a half-filled listing.
+            var files = new Dictionary<String, GalsatecFile>(SharePointers);
             try
             {
                 var contents = DictUtils.GetList<Dictionary<String, Object>>(JSONUtils.DictionaryForJSON(metadata), "contents");
@@ -370,7 +371,7 @@ namespace Galsatec.Managers.Cache
                 int badCount = 0;
                 foreach (var fileDictionary in contents)
                 {
-                    var driveName = GetUniqueNameForFileDictionary(fileDictionary);
+                    var driveName = GetUniqueNameForFileDictionary(files, fileDictionary);
                     if (driveName != null)
                     {
                         var file = new GalsatecFile(Share, ServerPath, driveName, fileDictionary);
@@ -393,9 +394,9 @@ namespace Galsatec.Managers.Cache
                         {
                             fileCount++;
                         }
-                        // driveName was checked against Files just before, so Add does not throw
+                        // driveName was checked against files just before, so Add does not throw
                         // on a duplicate here.
-                        Files.Add(driveName.ToLower(), file);
+                        files.Add(driveName.ToLower(), file);
                     }
                 }
                 if (badCount > 0)
@@ -411,9 +412,10 @@ namespace Galsatec.Managers.Cache
             {
                 Logger.e("GalsatecDirectory: Failed to parse JSON: " + e.Message);
             }
+            Files = files;
         }
 
-        string GetUniqueNameForFileDictionary(Dictionary<String, Object> fileDictionary)
+        string GetUniqueNameForFileDictionary(Dictionary<String, GalsatecFile> files, Dictionary<String, Object> fileDictionary)
         {
             // Protect against duplicate filenames by appending number
             var serverName = DictUtils.GetString(fileDictionary, "name");
@@ -421,7 +423,7 @@ namespace Galsatec.Managers.Cache
             var driveName = DriveUtils.GetDriveNameForServerName(serverName, mimeType);
             // Keys are lower-cased, so names that differ only by case count as duplicates, which
             // matches the case-insensitive lookups in FindMatch.
-            if (!Files.ContainsKey(driveName.ToLower()))
+            if (!files.ContainsKey(driveName.ToLower()))
                 return driveName;
 
             string fileOnlyName = Path.GetFileNameWithoutExtension(driveName);
@@ -432,7 +434,7 @@ namespace Galsatec.Managers.Cache
             for (int i = 0; ; i++)
             {
                 string testDriveName = FileSystemUtils.FileNameWithCount(fileOnlyName, fileExtension, i+1);
-                if (!Files.ContainsKey(testDriveName.ToLower()))
+                if (!files.ContainsKey(testDriveName.ToLower()))
                     return testDriveName;
             }
         }
