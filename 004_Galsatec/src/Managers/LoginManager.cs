@@ -370,6 +370,11 @@ namespace Galsatec.Managers
         {
             Logger.i("LoginManager: WebSignIn signed-in");
 
+            if (allowInsecure)
+            {
+                AllowInsecureForSession = true;
+            }
+
             // Passes the saved LoginDetails, not the loginDetails argument, along with the tokens
             // from the web flow.
             GalsatecClient.SetLoginDetails(LoginDetails, signInTokens);
