@@ -156,12 +156,19 @@ namespace Galsatec.Managers
                             StatePriorToRefreshShares = LastState;
                             RefreshGalsatecShares(() =>
                             {
+                                var stateBeforeComplete = CurrentState;
                                 UpdateState(StartupState.RefreshGalsatecSharesComplete, true);
                                 // Assigned directly rather than through UpdateState, so the
                                 // restored state is neither logged, raised to OnStateChange nor
                                 // acted on again; the Complete state is raised first so listeners
-                                // still see the refresh end.
-                                CurrentState = StatePriorToRefreshShares;
+                                // still see the refresh end. A state reached while the refresh
+                                // ran (shutdown, sign-out) is kept instead.
+                                if (CurrentState == StartupState.RefreshGalsatecSharesComplete)
+                                {
+                                    CurrentState = stateBeforeComplete == StartupState.RefreshGalsatecShares
+                                        ? StatePriorToRefreshShares
+                                        : stateBeforeComplete;
+                                }
                                 // Cleared last; until then any further RefreshGalsatecShares
                                 // request is ignored, which keeps only one refresh running at a
                                 // time.
