@@ -18,6 +18,7 @@ namespace Galsatec.Managers
     class OfficeDocManager
     {
         static Dictionary<string, OfficeDoc> recentlyOpenedOfficeDocs = new Dictionary<string, OfficeDoc>();
+        static readonly object docsLock = new object();
 
         /// <summary>
         /// A document counts as edited once its owner file is known, or, failing that, while it is
@@ -28,7 +29,9 @@ namespace Galsatec.Managers
             OfficeDoc entry;
             var entryKey = filePath.ToLower();
 
-            if (recentlyOpenedOfficeDocs.TryGetValue(entryKey, out entry))
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(entryKey, out entry);
+
+            if (entry != null)
             {
                 if (entry.HasOwnerPath)
                 {
@@ -99,7 +102,9 @@ namespace Galsatec.Managers
             OfficeDoc entry;
             var entryKey = documentPath.ToLower();
 
-            if (!recentlyOpenedOfficeDocs.TryGetValue(entryKey, out entry))
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(entryKey, out entry);
+
+            if (entry == null)
             {
                 return;
             }
@@ -149,11 +154,14 @@ namespace Galsatec.Managers
 
             entryKey = documentPath.ToLower();
 
-            if (!recentlyOpenedOfficeDocs.TryGetValue(entryKey, out entry))
+            lock (docsLock)
             {
-                entry = new OfficeDoc(documentPath);
+                if (!recentlyOpenedOfficeDocs.TryGetValue(entryKey, out entry))
+                {
+                    entry = new OfficeDoc(documentPath);
 
-                recentlyOpenedOfficeDocs.Add(documentPath.ToLower(), entry);
+                    recentlyOpenedOfficeDocs.Add(documentPath.ToLower(), entry);
+                }
             }
 
             if (entry.HasOwnerPath)
@@ -213,7 +221,7 @@ namespace Galsatec.Managers
                 Logger.d1($"OfficeDocManager: CheckIn - File is not checked-out: {entry.DocumentPath}");
 
                 // The entry is dropped because nothing is left to check in.
-                recentlyOpenedOfficeDocs.Remove(entry.DocumentPath.ToLower());
+                lock (docsLock) recentlyOpenedOfficeDocs.Remove(entry.DocumentPath.ToLower());
 
                 return;
             }
@@ -232,7 +240,7 @@ namespace Galsatec.Managers
 
                     // The entry is removed only on success, so a failed check-in can be retried on
                     // a later event.
-                    recentlyOpenedOfficeDocs.Remove(entry.DocumentPath.ToLower());
+                    lock (docsLock) recentlyOpenedOfficeDocs.Remove(entry.DocumentPath.ToLower());
                 }
             });
         }
@@ -315,6 +323,7 @@ namespace Galsatec.Managers
             var search = ownerPath.ToLower();
             OfficeDoc foundEntry = null;
 
+            lock (docsLock)
             foreach (KeyValuePair<string, OfficeDoc> pair in recentlyOpenedOfficeDocs)
             {
                 if (pair.Value.HasOwnerPath)
@@ -375,7 +384,9 @@ namespace Galsatec.Managers
             OfficeDoc entry;
             var entryKey = documentPath.ToLower();
 
-            if (!recentlyOpenedOfficeDocs.TryGetValue(entryKey, out entry))
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(entryKey, out entry);
+
+            if (entry == null)
             {
                 return;
             }
@@ -385,7 +396,7 @@ namespace Galsatec.Managers
                 return;
             }
 
-            recentlyOpenedOfficeDocs.Remove(entryKey);
+            lock (docsLock) recentlyOpenedOfficeDocs.Remove(entryKey);
         }
 
         static bool areCheckoutsEnabledOnShareForFile(GalsatecFile file)

@@ -20,10 +20,11 @@ namespace Galsatec.Managers
     class OfficeLocalDocumentManager
     {
         /// <summary>
-        /// Keyed by the lower-cased document path, so lookups must lower-case the same way. The
-        /// shown code takes no lock around this dictionary.
+        /// Keyed by the lower-cased document path, so lookups must lower-case the same way. Every
+        /// access takes docsLock.
         /// </summary>
         static readonly Dictionary<string, OfficeDoc> recentlyOpenedOfficeDocs = new Dictionary<string, OfficeDoc>();
+        static readonly object docsLock = new object();
 
         /// <summary>
         /// True once an owner file is known for the tracked document. Without one, it is true only
@@ -32,7 +33,9 @@ namespace Galsatec.Managers
         public static bool IsBeingEdited(string filePath)
         {
             string path = filePath.ToLower();
-            if (recentlyOpenedOfficeDocs.TryGetValue(path, out OfficeDoc? entry))
+            OfficeDoc? entry;
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(path, out entry);
+            if (entry != null)
             {
                 if (entry.HasOwnerPath)
                 {
@@ -108,7 +111,9 @@ namespace Galsatec.Managers
             }
 
             var path = documentPath.ToLower();
-            if (!recentlyOpenedOfficeDocs.TryGetValue(path, out OfficeDoc? entry))
+            OfficeDoc? entry;
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(path, out entry);
+            if (entry == null)
             {
                 return;
             }
@@ -159,12 +164,16 @@ namespace Galsatec.Managers
             }
 
             var path = documentPath.ToLower();
-            if (!recentlyOpenedOfficeDocs.TryGetValue(path, out OfficeDoc? entry))
+            OfficeDoc? entry;
+            lock (docsLock)
             {
-                entry = new OfficeDoc(documentPath);
-                // The key must match the lower-casing used by every other lookup, or entries would
-                // be missed or duplicated.
-                recentlyOpenedOfficeDocs.Add(documentPath.ToLower(), entry);
+                if (!recentlyOpenedOfficeDocs.TryGetValue(path, out entry))
+                {
+                    entry = new OfficeDoc(documentPath);
+                    // The key must match the lower-casing used by every other lookup, or entries would
+                    // be missed or duplicated.
+                    recentlyOpenedOfficeDocs.Add(documentPath.ToLower(), entry);
+                }
             }
 
             // If have the owner file, we are done
@@ -235,7 +244,7 @@ namespace Galsatec.Managers
             {
                 // Wasnt checked out by this user, just clear the tracking entry
                 Logger.d1("OfficeDocManager: CheckIn - File is not checked-out: " + documentPath);
-                recentlyOpenedOfficeDocs.Remove(documentPath.ToLower());
+                lock (docsLock) recentlyOpenedOfficeDocs.Remove(documentPath.ToLower());
                 return;
             }
 
@@ -255,7 +264,7 @@ namespace Galsatec.Managers
                 Logger.i("OfficeDocManager: Checked In: " + fullPath);
 
                 // We lost track of the doc, remove
-                recentlyOpenedOfficeDocs.Remove(documentPath.ToLower());
+                lock (docsLock) recentlyOpenedOfficeDocs.Remove(documentPath.ToLower());
             });
         }
 
@@ -360,6 +369,7 @@ namespace Galsatec.Managers
             var path = ownerPath.ToLower();
 
             OfficeDoc? entry = null;
+            lock (docsLock)
             foreach (var kvp in recentlyOpenedOfficeDocs)
             {
                 // An entry with a known owner path is compared only against that path. It never
@@ -420,7 +430,9 @@ namespace Galsatec.Managers
         private static void removeEntryWithDocumentPath(string documentPath)
         {
             string lookupKey = documentPath.ToLower();
-            if (!recentlyOpenedOfficeDocs.TryGetValue(lookupKey, out OfficeDoc? entry))
+            OfficeDoc? entry;
+            lock (docsLock) recentlyOpenedOfficeDocs.TryGetValue(lookupKey, out entry);
+            if (entry == null)
             {
                 return;
             }
@@ -433,7 +445,7 @@ namespace Galsatec.Managers
                 return;
             }
 
-            recentlyOpenedOfficeDocs.Remove(lookupKey);
+            lock (docsLock) recentlyOpenedOfficeDocs.Remove(lookupKey);
         }
 
         /// <summary>
