@@ -134,6 +134,8 @@ namespace Galsatec.Utils
                     string line = sr.ReadLine();
                     while (line != null)
                     {
+                        if (line.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))
+                            line = line.Substring("URL=".Length);
                         try
                         {
                             // use a try because the creation of the Uri may throw an exception ...
