@@ -49,14 +49,12 @@ namespace CustomAction.Utils
                         }
 
                         string existing = rk.GetValue(valueName) as string;
-                        // The Contains test can match an item with no comma before it, such as the
-                        // first item, or part of a longer item. Replace then removes only ",value"
-                        // forms, so a leading match is left unchanged.
-                        if (existing != null && existing.Contains(removeValue))
+                        // Whole items after the first are removed, e.g. "a,b,bc" with "b" becomes
+                        // "a,bc"; the first item is left unchanged.
+                        string[] items = existing?.Split(',');
+                        if (items != null && items.Skip(1).Contains(removeValue))
                         {
-                            // Every ",value" occurrence is removed, including ones that are only
-                            // the start of a longer item, e.g. "a,bc" with "b" becomes "ac".
-                            string updated = existing.Replace(("," + removeValue), "");
+                            string updated = string.Join(",", items.Where((item, i) => i == 0 || item != removeValue));
                             rk.SetValue(valueName, updated);
                         }
                     }
@@ -81,9 +79,8 @@ namespace CustomAction.Utils
                         }
                         
                         string existing = rk.GetValue(valueName) as string;
-                        // A missing value is never created. Contains is a substring test, so "ab"
-                        // already present stops "b" from being appended.
-                        if (existing != null && !existing.Contains(appendValue))
+                        // A missing value is never created, nor an item that is already listed.
+                        if (existing != null && !existing.Split(',').Contains(appendValue))
                         {
                             StringBuilder sb = new StringBuilder(existing);
                             sb.Append(",").Append(appendValue);
