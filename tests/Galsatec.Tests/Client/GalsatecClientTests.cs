@@ -154,6 +154,35 @@ public class GalsatecClientTests
         Assert.NotNull(await Documents());
     }
 
+    [Fact]
+    public void SignsWithTheKeyFromABase64UrlTokenWithoutPuttingItInTheAddress()
+    {
+        // Token parts are base64url: this payload's encoding holds a '_' (from "Zoë").
+        var payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes("{\"sub\":\"alice\",\"iss\":\"https://127.0.0.1:8443\",\"name\":\"Zoë\"}"))
+            .TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        GalsatecRequestSigner.SetupSigningKeyForAuthToken(new GalsatecTokens(new Dictionary<string, object> { ["token"] = $"e30.{payload}.c2ln", ["signing_key"] = "device-key-1234" }));
+        try
+        {
+            var url = GalsatecRequestSigner.UrlForWebRequestWithEndpoint("https://127.0.0.1:8443/search");
+
+            Assert.Contains("device_signing=1", url);
+            Assert.DoesNotContain("device-key-1234", url);
+        }
+        finally
+        {
+            GalsatecRequestSigner.DeleteSigningKey();
+        }
+    }
+
+    [Fact]
+    public void ReadsTheAddressOfAGoogleDocsShortcut()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("galsatec-gdoc-").FullName, "Notes.gdoc");
+        File.WriteAllText(path, "{\"doc_id\":\"1i5ZXJ9Ltlwa\"}\n[InternetShortcut]\nURL=https://docs.google.com/document/d/1i5ZXJ9Ltlwa/edit?usp=drivesdk\n");
+
+        Assert.Equal("https://docs.google.com/document/d/1i5ZXJ9Ltlwa/edit?usp=drivesdk", NetUtils.ExtractUrlFromLocalGoogleSuiteFile(path));
+    }
+
     //
     // Helpers
     //
