@@ -225,7 +225,7 @@ internal class CryptUtils
         // hash.
         path = path.ToLower();
 
-        // Issue 453: Ensure we remove "My Files\
+        // Ensure we remove "My Files\
         if (path.StartsWith(MyFilesPrefix))
         {
             path = path[MyFilesPrefix.Length..];

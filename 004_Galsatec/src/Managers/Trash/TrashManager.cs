@@ -437,10 +437,10 @@ namespace Galsatec.Managers.Trash
                 _TrashDirectory = null;
 
                 // After a cache move, the folder under the old location is deleted rather than the new one.
-                string traashDirectory = overriddenOldCacheLocation != null ? Path.Combine(overriddenOldCacheLocation, "restore") : TrashDirectory;
+                string trashDirectory = overriddenOldCacheLocation != null ? Path.Combine(overriddenOldCacheLocation, "restore") : TrashDirectory;
 
-                if (Directory.Exists(traashDirectory))
-                    Directory.Delete(traashDirectory, true);
+                if (Directory.Exists(trashDirectory))
+                    Directory.Delete(trashDirectory, true);
 
                 FileSystemUtils.CreateApplicationDirectory(TrashDirectory, FileAttributes.Directory);
 
