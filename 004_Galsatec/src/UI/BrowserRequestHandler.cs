@@ -15,7 +15,7 @@ using Galsatec.Utils;
 
 namespace Galsatec.UI
 {
-    internal class BrowserRequestHander : DefaultRequestHandler
+    internal class BrowserRequestHandler : DefaultRequestHandler
     {
         private delegate void invalidCertificateCallback(string hostName, bool allow);
 
@@ -23,7 +23,7 @@ namespace Galsatec.UI
 
         private static readonly HashSet<string> allowedInsecureHosts = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        public BrowserRequestHander(BrowserHandlerFatalErrorCallback fatalErrorCallback)
+        public BrowserRequestHandler(BrowserHandlerFatalErrorCallback fatalErrorCallback)
         {
             FatalErrorCallback = fatalErrorCallback;
         }
