@@ -55,7 +55,7 @@ namespace Galsatec.Managers.Cache
                 await serverDirectory.Invalidate(invalidatePolicy, updateExplorer, false);
         }
 
-        private static bool TryGetCachedDirectory (string directoryKey, out GalsatecDirectory serverDirectory)
+        private static bool TryGetCachedDirectory(string directoryKey, out GalsatecDirectory serverDirectory)
         {
             lock (directories)
                 return directories.TryGetValue(directoryKey, out serverDirectory);
