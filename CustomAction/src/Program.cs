@@ -35,6 +35,8 @@ namespace CustomAction {
                         }
                     } catch (Exception e) {
                         Logger.LogError($"Failed to execute action: {action}. Error={e.Message}");
+                        exitValue = -1;
+                        break;
                     }
                 }
             }

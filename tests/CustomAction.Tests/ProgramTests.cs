@@ -60,7 +60,7 @@ public class ProgramTests
         var src = NewFile("src.txt", "new");
         var dst = NewFile("dst.txt", "old");
 
-        // The refusal's message box needs WinForms: here Main logs that it is missing and goes on.
+        // The refusal's message box needs WinForms: here Main logs that it is missing.
         Assert.Contains("Refusing to overwrite", Run("-copy", src, dst).output);
         Assert.Equal("old", File.ReadAllText(dst));
 
@@ -184,6 +184,10 @@ public class ProgramTests
         var dst = Path.Combine(Path.GetDirectoryName(src)!, "dst.txt");
 
         Assert.Equal(-1, Run("-uilevel", "loud", "-copy", src, dst).exit);
+        Assert.False(File.Exists(dst));
+
+        // An action that throws (here the refused copy's box, which needs WinForms) fails the run too.
+        Assert.Equal(-1, Run("-copy", src, src, "-copy", src, dst).exit);
         Assert.False(File.Exists(dst));
     }
 
