@@ -204,7 +204,7 @@ api.MapPost("/fileops/{operation}", async (HttpContext ctx, string operation) =>
             {
                 return Error(404, "NOT_FOUND");
             }
-            bool overwrite = form["overwite"] == "1" || ctx.Request.Headers["GALSATEC-FILE-OVERWRITE"] == "TRUE";
+            bool overwrite = form["overwrite"] == "1" || ctx.Request.Headers["GALSATEC-FILE-OVERWRITE"] == "TRUE";
             // A file copied onto itself is a duplicate: the copy takes the next free name beside it, "a (1).txt".
             if (operation == "copy" && to == from && !overwrite)
             {

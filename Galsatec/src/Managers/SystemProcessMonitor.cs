@@ -380,8 +380,8 @@ namespace Galsatec.Managers.Process
 
         /// <summary>
         /// Clears appliance rules, the verdict history and the single-entry verdict cache.
-        /// FilterType goes back to None, which allows every process until a configuration is
-        /// applied again.
+        /// FilterType goes back to None, so until a configuration is applied again only the user or
+        /// built-in blacklist denies.
         /// </summary>
         public static void Invalidate()
         {
@@ -516,12 +516,12 @@ namespace Galsatec.Managers.Process
         }
 
         /// <summary>
-        /// This checks the global FilterType, not the filterType argument. Until an appliance mode
-        /// is applied, no source denies anything, including the user and built-in lists.
+        /// This checks the filterType argument: the user and built-in lists deny as blacklists
+        /// whatever the appliance's mode.
         /// </summary>
         private static bool ShouldDenyAccessForPid(int? processId, string source, List<ProcessItem> configuredProcesses, ProcessFilterType filterType)
         {
-            if (FilterType == ProcessFilterType.None)
+            if (filterType == ProcessFilterType.None)
             {
                 return false;
             }

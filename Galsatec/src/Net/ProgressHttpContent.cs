@@ -70,32 +70,27 @@ internal class ProgressHttpContent : StreamContent
 
         try
         {
-            // The source stream is disposed after the first full send, so a second send cannot
-            // rewind it even though PrepareContent allows it.
-            using (content)
+            while (true)
             {
-                while (true)
+                // The read ignores the cancel token; cancellation takes effect only while
+                // writing or through the progress callback.
+                var length = await content.ReadAsync(buffer, 0, buffer.Length);
+                if (length <= 0)
                 {
-                    // The read ignores the cancel token; cancellation takes effect only while
-                    // writing or through the progress callback.
-                    var length = await content.ReadAsync(buffer, 0, buffer.Length);
-                    if (length <= 0)
-                    {
-                        break;
-                    }
+                    break;
+                }
 
-                    await stream.WriteAsync(buffer.AsMemory(0, length), this.cancelToken.Token);
+                await stream.WriteAsync(buffer.AsMemory(0, length), this.cancelToken.Token);
 
-                    uploaded += length;
+                uploaded += length;
 
-                    // The callback receives bytes sent so far and the declared total; returning
-                    // false aborts the upload, and a null callback means the upload is never
-                    // stopped this way.
-                    var allow = this.progressHandler?.Invoke(uploaded, this.contentLength);
-                    if (allow is not null && allow.Value == false)
-                    {
-                        throw new TaskCanceledException("Cancelled");
-                    }
+                // The callback receives bytes sent so far and the declared total; returning
+                // false aborts the upload, and a null callback means the upload is never
+                // stopped this way.
+                var allow = this.progressHandler?.Invoke(uploaded, this.contentLength);
+                if (allow is not null && allow.Value == false)
+                {
+                    throw new TaskCanceledException("Cancelled");
                 }
             }
         }

@@ -337,10 +337,10 @@ namespace Galsatec.UI
 
                 // user confirmed drive letter change
                 Logger.i("Drive[CHANGE] User confirmed new drive letter: " + selectedLetter);
-                // The letter is stored only when the drive is mounted, inside RemountShares; when
-                // not mounted this handler returns without saving the selection.
-                RemountShares(selectedLetter);
             }
+
+            // RemountShares stores the letter, remounting first when the drive is mounted.
+            RemountShares(selectedLetter);
         }
 
         private void ButtonChooseDrive_Click(object sender, RoutedEventArgs e)

@@ -363,8 +363,9 @@ namespace Galsatec.Utils
           {
             if( ( certificate.Subject == certificate.Issuer ) && ( status.Status == X509ChainStatusFlags.UntrustedRoot ) )
             {
-              // Self-signed certificates with an untrusted root are valid. 
-              continue;
+              // A self-signed certificate with an untrusted root is not trusted: the user is asked
+              // (or the admin's setting answers) before an insecure sign-in.
+              return false;
             }
             if( status.Status != X509ChainStatusFlags.NoError )
             {
@@ -375,8 +376,7 @@ namespace Galsatec.Utils
           }
         }
 
-        // When processing reaches this line, the only errors in the certificate chain are 
-        // untrusted root errors for self-signed certificates, so return true.
+        // When processing reaches this line, no chain element reported an error, so return true.
         return true;
       } else
       {

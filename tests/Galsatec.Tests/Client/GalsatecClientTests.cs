@@ -36,6 +36,8 @@ public class GalsatecClientTests
         Assert.Equal([GalsatecSignInMechanism.LegacySignInMechanism], mechanisms.Result);
 
         Assert.Null(await SignIn(server, StandInServer.Password));
+        // Reached only through the session's insecure consent: Settings shows it as not trusted.
+        Assert.False(GalsatecBaseClient.IsTrustedCertificate);
 
         var profile = await Call<GalsatecUserProfile>(done => GalsatecClient.GetUserData(true, p => done(p, null), e => done(null, e)));
         Assert.Equal(StandInServer.User, profile.Result.Username);
@@ -76,6 +78,19 @@ public class GalsatecClientTests
         // Once there, the file is only replaced when asked to overwrite it.
         var again = await Call<GalsatecFile>(done => GalsatecClient.UploadFile(share, "/b.bin", false, local, modified, null, f => done(f, null), e => done(null, e)));
         Assert.IsType<GalsatecBadRequestException>(again.Error.Exception);
+    }
+
+    [Fact]
+    public async Task AnUploadBodyIsSentAgainWhenTheHandlerResendsIt()
+    {
+        // A redirect or an authentication challenge makes the handler send the same content twice.
+        using var content = new ProgressHttpContent(new MemoryStream("body"u8.ToArray()), 4, new GalsatecCancelToken(), null);
+        foreach (var send in new[] { 1, 2 })
+        {
+            var sent = new MemoryStream();
+            await content.CopyToAsync(sent);
+            Assert.Equal("body"u8.ToArray(), sent.ToArray());
+        }
     }
 
     [Fact]

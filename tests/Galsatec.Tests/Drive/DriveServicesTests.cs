@@ -7,6 +7,7 @@ using Galsatec.IconHandlerPipe;
 using Galsatec.Managers.Cache;
 using Galsatec.Managers.DesktopIni;
 using Galsatec.Managers.FileSystem;
+using Galsatec.Managers.Process;
 using Galsatec.Managers.WebServer;
 using Galsatec.Models;
 using Galsatec.Settings;
@@ -14,7 +15,8 @@ using Galsatec.Settings;
 namespace Galsatec.Tests.Drive;
 
 /// <summary>
-/// The services around the drive: the cache cleaner, the local web server and the overlay pipes.
+/// The services around the drive: the cache cleaner, the process filter, the local web server and
+/// the overlay pipes.
 /// </summary>
 [Collection(nameof(DriveSession))]
 public class DriveServicesTests
@@ -37,6 +39,24 @@ public class DriveServicesTests
         Assert.True(File.Exists(recent));
         Assert.Equal(3, sizeKept);
         cache.Delete(true);
+    }
+
+    [Fact]
+    public void ProcessFilterDeniesTheUserBlacklistWithoutAnApplianceConfiguration()
+    {
+        var name = "deny" + Environment.ProcessId;
+        var exe = Path.Combine(Directory.CreateTempSubdirectory("galsatec-filter-").FullName, name);
+        File.Copy("/bin/sleep", exe);
+        using var process = System.Diagnostics.Process.Start(exe, "60");
+        Properties.Settings.Default.UserProcessBlacklist = name;
+
+        // A profile without a process filter: the appliance enables none, and the user's list applies.
+        ProcessFilterManager.Invalidate();
+        ProcessFilterManager.ApplyApplianceConfigurationWithDictionary(null!, true);
+
+        Assert.True(ProcessFilterManager.ShouldDenyAccessForPid(process.Id));
+        process.Kill();
+        Properties.Settings.Default.UserProcessBlacklist = "";
     }
 
     [Fact]

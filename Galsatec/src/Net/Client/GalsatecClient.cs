@@ -510,7 +510,7 @@ namespace Galsatec.Net.Client
             postData.Add("path", fromPath);
             postData.Add("to_share", newShare.ShareId);
             postData.Add("to_path", toPath);
-            postData.Add("overwite", overwrite ? "1" : "0");
+            postData.Add("overwrite", overwrite ? "1" : "0");
             // The overwrite choice is sent as a form field and also passed to PostAsync.
             await SharedClient.PostAsync(cancelToken, "/fileops/copy", postData, true, overwrite, false, success: (headers, result) =>
            {
